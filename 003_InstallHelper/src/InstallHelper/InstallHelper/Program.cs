@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+
+namespace InstallHelper
+{
+    internal class Program
+    {
+        static void Main(string[] args)
+        {
+            if (args == null || args.Count() < 1)
+            {
+                return;
+            }
+
+            switch (args[0].ToUpper())
+            {
+                case "ACAD":
+
+                    if (Process.GetProcessesByName("ACAD").Length > 0)
+                    {
+                        Console.Write("Yes");
+                    }
+                    else
+                    {
+                        Console.Write("No");
+                    }
+
+                    break;
+
+                case "REMOVEACADMENUS":
+                    if (args.Count() < 2)
+                    {
+                        return;
+                    }
+
+                    if (string.IsNullOrEmpty(args[1]) || args[1].Length < 4)
+                    {
+                        return;
+                    }
+
+                    DeleteCustomMenuesFromSupportPaths(args[1]);
+
+                    break;
+            }
+        }
+
+        public static void DeleteCustomMenuesFromSupportPaths(string client)
+        {
+            string userDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).TrimEnd('\\') + "\\";
+            List<string> revPaths = new List<string>()
+            {
+                userDir + "AppData\\Roaming\\Autodesk\\AutoCAD 2016\\",
+                userDir + "AppData\\Roaming\\Autodesk\\AutoCAD 2017\\",
+                userDir + "AppData\\Roaming\\Autodesk\\AutoCAD 2018\\",
+                userDir + "AppData\\Roaming\\Autodesk\\AutoCAD 2019\\",
+            };
+
+            foreach (string revPath in revPaths)
+            {
+                if (!Directory.Exists(revPath))
+                {
+                    continue;
+                }
+
+                string productPath = Directory.GetDirectories(revPath).FirstOrDefault();
+
+                if (string.IsNullOrEmpty(productPath))
+                {
+                    continue;
+                }
+
+                string supportpath = productPath.TrimEnd('\\') + "\\enu\\Support\\";
+
+                if (!Directory.Exists(supportpath))
+                {
+                    continue;
+                }
+
+                DirectoryInfo di = new DirectoryInfo(supportpath);
+                
+                foreach (FileInfo file in di.GetFiles())
+                {
+                    if (file.Extension.ToUpper() != ".CUIX" && file.Extension.ToUpper() != ".MNR")
+                    {
+                        continue;
+                    }
+
+                    if (!file.Name.ToUpper().StartsWith(client.ToUpper()))
+                    {
+                        continue;
+                    }
+
+                    file.Delete();
+                }
+            }
+        }
+    }
+}
