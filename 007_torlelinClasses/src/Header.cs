@@ -96,6 +96,21 @@ namespace BelneNia
             return headers;
         }
 
+        public static List<Header> GetChartHeaders(Transaction trans, BlockTableRecord btr, string whatChart)
+        {
+            List<Header> headers = new List<Header>();
+            foreach (ObjectId oid in btr)
+            {
+                if (oid.ObjectClass.Name != "AcDbText") continue;
+                DBText dText = (DBText)trans.GetObject(oid, OpenMode.ForRead);
+                if (!dText.TextString.StartsWith(whatChart)) continue;
+                headers.Add(new Header(dText.TextString, dText.AlignmentPoint));
+                dText.UpgradeOpen();
+                dText.Erase();
+            }
+            return headers;
+        }
+
         public static void  RemoveChartHeaders(Transaction trans , BlockTableRecord btr, string whatChart)
         {
             foreach (ObjectId oid in btr)

@@ -15,7 +15,6 @@ using Autodesk.AutoCAD.Runtime;
 
 using SydeTiaExtension;
 using SydeTia = SydeTiaExtension;
-using SydeTiaTable = SydeTiaTable;
 
 using CAD_APP = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Exception = System.Exception;

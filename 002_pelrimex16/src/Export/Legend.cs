@@ -9,6 +9,7 @@ namespace Export
     using System.Linq;
     using Application = Autodesk.AutoCAD.ApplicationServices.Application;
     using Autodesk.AutoCAD.Colors;
+    using BelneNia;
 
     internal class Legend
     {

@@ -12,14 +12,14 @@ namespace MelviTo
         [CommandMethod("Quavavan_Increase")]
         public static void Quavavan_Increase()
         {
-            Scale.ChangeScale(Scale.ScaleType.Increase);
+            Scale.ChangeScale(Scale.ScaleType.Up);
             Application.DocumentManager.MdiActiveDocument.Editor.Command("Regen");
         }
 
         [CommandMethod("Quavavan_Decrease")]
         public static void Quavavan_Decrease()
         {
-            Scale.ChangeScale(Scale.ScaleType.Decrease);
+            Scale.ChangeScale(Scale.ScaleType.Down);
             Application.DocumentManager.MdiActiveDocument.Editor.Command("Regen");
         }
         [CommandMethod("Quavavan_Original")]

@@ -4,7 +4,7 @@ using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using IXMETEC_UserInput;
+using UserInput;
 
 namespace Export
 {

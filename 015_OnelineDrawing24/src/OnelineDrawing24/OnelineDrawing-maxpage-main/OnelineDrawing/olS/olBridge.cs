@@ -1,0 +1,7 @@
+namespace OnelineDrawing
+{
+    class olBridge : olBase
+    {
+        internal static string groupName = "BRIDGE";
+    }
+}

@@ -1,0 +1,7 @@
+namespace OnelineDrawing
+{
+    class olOccupancySensor : olBase
+    {
+        internal static string groupName = "OCCSENSOR";
+    }
+}

@@ -1,0 +1,7 @@
+namespace OnelineDrawing
+{
+    class olPhotoCell : olBase
+    {
+        internal static string groupName = "PHOTOCELL";
+    }
+}

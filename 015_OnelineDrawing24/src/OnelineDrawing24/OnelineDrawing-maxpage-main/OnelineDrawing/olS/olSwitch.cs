@@ -1,0 +1,7 @@
+namespace OnelineDrawing
+{
+    class olSwitch : olBase
+    {
+        internal static string groupName = "SWITCH";
+    }
+}

@@ -1,0 +1,6 @@
+namespace OnelineDrawing
+{
+    class LayoutBorder
+    {
+    }
+}
