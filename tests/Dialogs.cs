@@ -45,12 +45,13 @@ namespace Quavavan.Tests
             Click("Open")(form);
         };
 
-        /// <summary>Fills the named controls (text boxes, check boxes, list boxes by item text) and clicks the button with that name or text.</summary>
+        /// <summary>Fills controls named (or, unnamed, of the type named) in the pairs: text boxes, check boxes, list boxes by
+        /// item text; then clicks the button with that name or text.</summary>
         public static Action<Form> Fill(string button, params string[] nameValuePairs) => form =>
         {
             for (int i = 0; i + 1 < nameValuePairs.Length; i += 2)
             {
-                var control = All(form).First(c => c.Name == nameValuePairs[i]);
+                var control = All(form).First(c => c.Name == nameValuePairs[i] || c.Name == "" && c.GetType().Name == nameValuePairs[i]);
                 if (control is CheckBox box) box.Checked = bool.Parse(nameValuePairs[i + 1]);
                 else if (control is ListBox list) list.SelectedItem = list.Items.Cast<object>().First(o => o.ToString().StartsWith(nameValuePairs[i + 1]));
                 else control.Text = nameValuePairs[i + 1];

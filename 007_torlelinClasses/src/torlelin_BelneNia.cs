@@ -144,7 +144,7 @@ namespace BelneNia
             string option4 = stro.StringResult;
 
             string contType = "";
-            string rulesFile = "C:\\Quavavan_Software\\MountingHeightPartsRules.txt";
+            string rulesFile = Path.Combine("C:\\Quavavan_Software\\", "MountingHeightPartsRules.txt");
             if (!string.IsNullOrEmpty(symbol) && File.Exists(symbol) && File.Exists(rulesFile))
             {
                 if (jackets == null || jackets.Count < 1) jackets = Jacket.GetJackets(rulesFile);
@@ -163,6 +163,31 @@ namespace BelneNia
             clayer = Application.GetSystemVariable("CLAYER");
             Styles.Styles.SetLayer("HBA", 1);
             Application.DocumentManager.MdiActiveDocument.SendStringToExecute("(Quavavan_InsertBlock \"" + (contType ?? "").Replace("\"", "\\\"") + "\") ", false, false, false);
+        }
+
+        [LispFunction("Quavavan_InsertBlock")]
+        public static void Quavavan_InsertBlock(ResultBuffer args)
+        {
+            string symbol = "";
+            if (args == null) return;
+            foreach (TypedValue value in args)
+            {
+                if (value.TypeCode == (int)LispDataType.Text) symbol = (value.Value).ToString();
+            }
+            if (string.IsNullOrEmpty(symbol)) return;
+
+            Document doc = Application.DocumentManager.MdiActiveDocument;
+            Quavavan_SetAttPromptSystemVariable(args);
+            PromptSelectionResult before = doc.Editor.SelectLast();
+            doc.Editor.Command("_.insert", symbol, "\\", "1", "1", "0");
+            PromptSelectionResult after = doc.Editor.SelectLast();
+            if (after.Status == PromptStatus.OK && (before.Status != PromptStatus.OK || after.Value[0].ObjectId != before.Value[0].ObjectId))
+            {
+                Quavavan_SetFrameAndRange(null);
+                MelviTo.torlelinMelviTo.Solbelor_ScaleLast(null);
+            }
+            if (clayer != null) Application.SetSystemVariable("CLAYER", clayer);
+            Application.SetSystemVariable("ATTREQ", 1);
         }
 
         [CommandMethod("Quavavan_AttDefaultOnOff")]
@@ -380,7 +405,7 @@ namespace BelneNia
         [CommandMethod("Quavavan_ToolPalette")]
         public static void Quavavan_ToolPalette()
         {
-            ToolPaletteManager.Manager.CatalogPath = "C:\\Quavavan_Software\\ToolPalettes\\";
+            ToolPaletteManager.Manager.CatalogPath = Path.Combine("C:\\Quavavan_Software\\", "ToolPalettes\\");
             ToolPaletteManager.Manager.LoadCatalogs();
             Document doc = Application.DocumentManager.MdiActiveDocument;
             doc.SendStringToExecute("._TOOLPALETTES ", true, false, false);
@@ -388,7 +413,7 @@ namespace BelneNia
         [CommandMethod("Quavavan_ShowOnelinePalette")]
         public static void Quavavan_ShowOnelinePalette()
         {
-            ToolPaletteManager.Manager.CatalogPath = "C:\\Quavavan_Software\\OnelinePalettes\\";
+            ToolPaletteManager.Manager.CatalogPath = Path.Combine("C:\\Quavavan_Software\\", "OnelinePalettes\\");
             ToolPaletteManager.Manager.LoadCatalogs();
             Document doc = Application.DocumentManager.MdiActiveDocument;
             doc.SendStringToExecute("._TOOLPALETTES ", true, false, false);
@@ -398,7 +423,7 @@ namespace BelneNia
         public void Quavavan_ShowStandardPalette()
         {
             string apath = Application.GetSystemVariable("ROAMABLEROOTPREFIX") as string;
-            apath = apath.TrimEnd('\\') + "\\Support\\ToolPalette\\";
+            apath = Path.Combine(apath.TrimEnd('\\'), "Support\\ToolPalette\\");
             ToolPaletteManager.Manager.CatalogPath = apath;
             ToolPaletteManager.Manager.LoadCatalogs();
             Document doc = Application.DocumentManager.MdiActiveDocument;
