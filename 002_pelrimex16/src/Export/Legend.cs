@@ -13,8 +13,8 @@ namespace Export
 
     internal class Legend
     {
-        static FileInfo legendFile = new FileInfo(@"c:\quavavan_software\legend.dwg");
-        static FileInfo notesFile = new FileInfo(@"c:\quavavan_software\notes.txt");
+        static FileInfo legendFile => new FileInfo(@"c:\quavavan_software\legend.dwg");
+        static FileInfo notesFile => new FileInfo(@"c:\quavavan_software\notes.txt");
         static FileInfo legendFileToInsert = new FileInfo(@"c:\quavavan_software\legendToInsert.dwg");
         static Autodesk.AutoCAD.DatabaseServices.ObjectId quavavanStandardTextStyleId = ObjectId.Null;
         static double symbolTextHeight = 6.75;
