@@ -4,4 +4,4 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build Quavavan.sln -nologo -v q
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: *//')
-xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Debug/net48/Quavavan.Tests.dll -parallel none "$@"
+xvfb-run -a mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Debug/net48/Quavavan.Tests.dll -parallel none -noshadow "$@"

@@ -49,13 +49,13 @@ namespace InstallHelper
 
         public static void DeleteCustomMenuesFromSupportPaths(string client)
         {
-            string userDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).TrimEnd('\\') + "\\";
+            string userDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             List<string> revPaths = new List<string>()
             {
-                userDir + "AppData\\Roaming\\Autodesk\\AutoCAD 2016\\",
-                userDir + "AppData\\Roaming\\Autodesk\\AutoCAD 2017\\",
-                userDir + "AppData\\Roaming\\Autodesk\\AutoCAD 2018\\",
-                userDir + "AppData\\Roaming\\Autodesk\\AutoCAD 2019\\",
+                Path.Combine(userDir, "AppData\\Roaming\\Autodesk\\AutoCAD 2016\\"),
+                Path.Combine(userDir, "AppData\\Roaming\\Autodesk\\AutoCAD 2017\\"),
+                Path.Combine(userDir, "AppData\\Roaming\\Autodesk\\AutoCAD 2018\\"),
+                Path.Combine(userDir, "AppData\\Roaming\\Autodesk\\AutoCAD 2019\\"),
             };
 
             foreach (string revPath in revPaths)
@@ -72,7 +72,7 @@ namespace InstallHelper
                     continue;
                 }
 
-                string supportpath = productPath.TrimEnd('\\') + "\\enu\\Support\\";
+                string supportpath = Path.Combine(productPath.TrimEnd('\\'), "enu\\Support\\");
 
                 if (!Directory.Exists(supportpath))
                 {
