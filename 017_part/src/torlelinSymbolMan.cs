@@ -101,6 +101,8 @@ namespace SymbolMan
                     }
 
                     if (!blockdef.Name.ToUpper().Contains("-QUAVAVAN__")) continue;
+
+                    return new Symbol(trans, br, blockdef);
                 }
             }
             return null;

@@ -29,7 +29,7 @@ namespace OnelineDrawing
 
         internal static List<Symbol> GetControllers(List<Symbol> allSymbols)
         {
-            List<Symbol> controllers = allSymbols.Where(s => s.GroupName.ToUpper().Contains(groupName)).ToList();
+            List<Symbol> controllers = allSymbols.Where(s => s.GroupName.ToUpper().Contains(groupName) || s.Ports.Count > 0).ToList();
             if (controllers == null || controllers.Count < 1)
                 return null;
             return controllers;
