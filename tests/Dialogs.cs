@@ -33,7 +33,8 @@ namespace Quavavan.Tests
             seen.Add(form);
             var message = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form);
             Shown.Add(form.Text + (message == null ? "" : ": " + message));
-            (answers.Count > 0 ? answers.Dequeue() : Press(DialogResult.Cancel))(form);
+            try { (answers.Count > 0 ? answers.Dequeue() : Press(DialogResult.Cancel))(form); }
+            catch (Exception ex) { Shown.Add("answer failed: " + ex.Message); form.DialogResult = DialogResult.Cancel; } // fail, not hang
         }
 
         public static Action<Form> Press(DialogResult result) => form => form.DialogResult = result;

@@ -1085,9 +1085,9 @@ namespace AutoConnect
                 string layer = "";
                 string color = "";
 
-                if (File.Exists(folder.FullName + name + ".txt"))
+                if (File.Exists(Path.Combine(folder.FullName, name + ".txt")))
                 {
-                    string[] lines = File.ReadAllLines(folder.FullName + name + ".txt");
+                    string[] lines = File.ReadAllLines(Path.Combine(folder.FullName, name + ".txt"));
                     if (lines != null && lines.Length > 1)
                     {
                         layer = lines[0];
@@ -1111,7 +1111,7 @@ namespace AutoConnect
         {
             name = name.ToUpper();
             DirectoryInfo folder = new DirectoryInfo(ConnectionFolder);
-            FileInfo txtFile = new FileInfo(folder.FullName + name.ToUpper() + ".txt");
+            FileInfo txtFile = new FileInfo(Path.Combine(folder.FullName, name.ToUpper() + ".txt"));
             if (txtFile.Exists)
             {
                 var lines = File.ReadAllLines(txtFile.FullName);
@@ -1128,8 +1128,8 @@ namespace AutoConnect
         {
             name = name.ToUpper();
             DirectoryInfo folder = new DirectoryInfo(ConnectionFolder);
-            FileInfo linFile = new FileInfo(folder.FullName + name.ToUpper() + ".lin");
-            FileInfo txtFile = new FileInfo(folder.FullName + name.ToUpper() + ".txt");
+            FileInfo linFile = new FileInfo(Path.Combine(folder.FullName, name.ToUpper() + ".lin"));
+            FileInfo txtFile = new FileInfo(Path.Combine(folder.FullName, name.ToUpper() + ".txt"));
 
             if (linFile.Exists)
             {
@@ -1146,14 +1146,14 @@ namespace AutoConnect
 
         private static bool ConnectionType_GileExist(string name)
         {
-            return File.Exists(ConnectionFolder + name.ToUpper() + ".lin");
+            return File.Exists(Path.Combine(ConnectionFolder, name.ToUpper() + ".lin"));
         }
 
         private static string ConnectionTypes_GetMakeFiles(string name, string layer, string color)
         {
             DirectoryInfo folder = new DirectoryInfo(ConnectionFolder);
-            FileInfo linFile = new FileInfo(folder.FullName + name.ToUpper() + ".lin");
-            FileInfo txtFile = new FileInfo(folder.FullName + name.ToUpper() + ".txt");
+            FileInfo linFile = new FileInfo(Path.Combine(folder.FullName, name.ToUpper() + ".lin"));
+            FileInfo txtFile = new FileInfo(Path.Combine(folder.FullName, name.ToUpper() + ".txt"));
 
             if (!linFile.Exists)
             {
@@ -1179,7 +1179,7 @@ namespace AutoConnect
         #region Default Connections
         private static bool DefaultConnections_Add(Symbol one, Symbol two, string lineType)
         {
-            FileInfo file = new FileInfo(ConnectionFolder + "DefaultConnections.txt");
+            FileInfo file = new FileInfo(Path.Combine(ConnectionFolder, "DefaultConnections.txt"));
             List<string> lines = new List<string>();
             lines.Add($@"{one.Name}{Delimeter}{two.Name}{Delimeter}{lineType}");
 
@@ -1196,7 +1196,7 @@ namespace AutoConnect
             string lineToDelete = values[0].TrimEnd(' ') + Delimeter + values[1].TrimEnd(' ') + Delimeter + values[2].TrimEnd(' ');
 
 
-            FileInfo file = new FileInfo(ConnectionFolder + "DefaultConnections.txt");
+            FileInfo file = new FileInfo(Path.Combine(ConnectionFolder, "DefaultConnections.txt"));
 
             var lines = File.ReadAllLines(file.FullName);
 
@@ -1215,7 +1215,7 @@ namespace AutoConnect
 
         private static string DefaultConnection_Get(string firstSymbolName, string secondSymbolName)
         {
-            FileInfo file = new FileInfo(ConnectionFolder + "DefaultConnections.txt");
+            FileInfo file = new FileInfo(Path.Combine(ConnectionFolder, "DefaultConnections.txt"));
             if (!file.Exists) { return ""; }
 
             var lines = File.ReadAllLines(file.FullName);
@@ -1236,7 +1236,7 @@ namespace AutoConnect
 
         private static List<string> DefaultConnection_GetAll()
         {
-            FileInfo file = new FileInfo(ConnectionFolder + "DefaultConnections.txt");
+            FileInfo file = new FileInfo(Path.Combine(ConnectionFolder, "DefaultConnections.txt"));
             if (!file.Exists) { return new List<string>(); }
 
             var lines = File.ReadAllLines(file.FullName);
