@@ -107,7 +107,7 @@ namespace Autodesk.AutoCAD.Windows
         {
             dialog = new System.Windows.Forms.OpenFileDialog
             {
-                Title = title, FileName = defaultName ?? "", CheckFileExists = false,
+                Title = title, FileName = defaultName ?? "", CheckFileExists = false, CheckPathExists = false,
                 Filter = $"{extension} files (*.{extension})|*.{extension}|All files (*.*)|*.*",
             };
         }
@@ -132,13 +132,13 @@ namespace Autodesk.AutoCAD.Windows.ToolPalette
             if (!Directory.Exists(CatalogPath)) { Host.Write($"\nNo catalog folder {CatalogPath}"); return; }
             foreach (var file in Directory.GetFiles(CatalogPath, "*.atc"))
             {
-                var catalog = XElement.Load(file);
+                var catalog = XElement.Parse(File.ReadAllText(file));
                 foreach (var palette in catalog.Descendants("Palette"))
                 {
                     string href = palette.Element("Url")?.Attribute("href")?.Value;
                     string paletteName = palette.Element("Properties")?.Element("ItemName")?.Value ?? href;
                     string paletteFile = href == null ? null : Path.Combine(CatalogPath, href.Replace('\\', Path.DirectorySeparatorChar));
-                    var source = paletteFile != null && File.Exists(paletteFile) ? XElement.Load(paletteFile) : palette;
+                    var source = paletteFile != null && File.Exists(paletteFile) ? XElement.Parse(File.ReadAllText(paletteFile)) : palette;
                     Palettes[paletteName] = source.Descendants("Macro").Select(m => m.Value).ToList();
                 }
                 Host.Write($"\nLoaded catalog {Path.GetFileName(file)}");

@@ -137,9 +137,9 @@ namespace FenlaNix
                 index = "0" + index;
             }
 
-            DirectoryInfo symChartFolder = new DirectoryInfo($"{blockFolder}{index}_{symChart.Header.Name}\\");
+            DirectoryInfo symChartFolder = new DirectoryInfo(Path.Combine(blockFolder.FullName, $"{index}_{symChart.Header.Name}"));
             symChartFolder.Create();
-            DirectoryInfo imageFolder = new DirectoryInfo($"{symChartFolder.FullName}Images\\");
+            DirectoryInfo imageFolder = new DirectoryInfo(Path.Combine(symChartFolder.FullName, "Images"));
             imageFolder.Create();
             
             Application.SetSystemVariable("REGENMODE", 1);
@@ -252,7 +252,7 @@ namespace FenlaNix
                         symBtrId = CreateBtr(masterSymDb, trans, bt, symChart.Symbols[torlelinFenlaNix.symbolIndex].Objects.Objects, mainBlkName, symChart.Symbols[torlelinFenlaNix.symbolIndex].Objects.CntPnt);
 
                         //Create BMP file if it does not already exist
-                        FileInfo bitFile = new FileInfo(imageFolder.FullName + symbolName + ".bmp");
+                        FileInfo bitFile = new FileInfo(Path.Combine(imageFolder.FullName, symbolName + ".bmp"));
                         if (!bitFile.Exists)
                         {                         
                             BlockImage.ExtractImage(bitFile, (BlockTableRecord)trans.GetObject(symBtrId, OpenMode.ForRead));
@@ -291,7 +291,7 @@ namespace FenlaNix
                         string sIndex = torlelinFenlaNix.symbolIndex.ToString();
                         if (sIndex.Length < 2)
                             sIndex = "0" + sIndex;
-                        FileInfo outFileName = new FileInfo(symChartFolder.FullName + sIndex + "-" + symbolName + ".dwg");                            
+                        FileInfo outFileName = new FileInfo(Path.Combine(symChartFolder.FullName, sIndex + "-" + symbolName + ".dwg"));                            
                         using (Database symDb = masterSymDb.Wblock(symBlock.ObjectId))
                         {
                             symDb.SaveAs(outFileName.FullName, DwgVersion.AC1027);

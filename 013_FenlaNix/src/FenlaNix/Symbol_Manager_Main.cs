@@ -28,11 +28,11 @@ namespace FenlaNix
 
         public static DirectoryInfo tempFolder = new DirectoryInfo(@"c:\temp\");
         public static DirectoryInfo coreProgramFolder = new DirectoryInfo(@"C:\Quavavan_Software\");
-        public static DirectoryInfo corePaletteFolder = new DirectoryInfo(coreProgramFolder + @"ToolPalettes\");
-        public static DirectoryInfo blocksFolder = new DirectoryInfo(corePaletteFolder.FullName + @"Blocks\");
+        public static DirectoryInfo corePaletteFolder = new DirectoryInfo(Path.Combine(coreProgramFolder.FullName, "ToolPalettes"));
+        public static DirectoryInfo blocksFolder = new DirectoryInfo(Path.Combine(corePaletteFolder.FullName, "Blocks"));
         public static DirectoryInfo coreOnelineFolder =
-            new DirectoryInfo(coreProgramFolder + @"OnelinePalettes\");
-        public static DirectoryInfo onelineFolder = new DirectoryInfo(coreOnelineFolder.FullName + @"Blocks\");
+            new DirectoryInfo(Path.Combine(coreProgramFolder.FullName, "OnelinePalettes"));
+        public static DirectoryInfo onelineFolder = new DirectoryInfo(Path.Combine(coreOnelineFolder.FullName, "Blocks"));
 
         [CommandMethod("Quavavan_UpdateEverythingElse")]
         public static void Quavavan_UpdateLegend()
@@ -54,7 +54,7 @@ namespace FenlaNix
                 return;
             }
             DirectoryInfo directory = 
-                new DirectoryInfo(masterTemp.Directory.FullName.TrimEnd(new char[] { '\\' }) + "\\");
+                new DirectoryInfo(masterTemp.Directory.FullName.TrimEnd(new char[] { '\\' }) + Path.DirectorySeparatorChar);
             bool ok = SetFoldersEverythingElse(directory);
             if (ok)
             {
@@ -82,11 +82,11 @@ namespace FenlaNix
                 return;
             }
             DirectoryInfo directory = 
-                new DirectoryInfo(masterTemp.Directory.FullName.TrimEnd(new char[] { '\\' }) + "\\");
+                new DirectoryInfo(masterTemp.Directory.FullName.TrimEnd(new char[] { '\\' }) + Path.DirectorySeparatorChar);
             SetFolders(directory);
-            if (System.IO.Directory.Exists(directory.FullName + "Onelines\\"))
+            if (System.IO.Directory.Exists(Path.Combine(directory.FullName, "Onelines")))
             {
-                DirectoryCopy(directory.FullName + @"Onelines\", onelineFolder.FullName, true);
+                DirectoryCopy(Path.Combine(directory.FullName, "Onelines"), onelineFolder.FullName, true);
                 BlockImage.BuildImages(onelineFolder);
                 BuildPalette.BuildOnelinePalette(coreOnelineFolder, onelineFolder);
             }
@@ -101,7 +101,7 @@ namespace FenlaNix
                 return;
             }
             masterTemplate = Application.DocumentManager.MdiActiveDocument;
-            masterTemplate.Database.SaveAs(tempFolder.FullName + @"MasterSymbolTables.dwg", DwgVersion.AC1027);
+            masterTemplate.Database.SaveAs(Path.Combine(tempFolder.FullName, "MasterSymbolTables.dwg"), DwgVersion.AC1027);
 
             chartIndex = 1;
             symbolIndex = 0;
@@ -226,13 +226,13 @@ namespace FenlaNix
         }
         private static bool CopyMetaFiles(DirectoryInfo masterTemplateFolder,DirectoryInfo coreProgramFolder)
         {
-            FileInfo file = new FileInfo(masterTemplateFolder.FullName + @"Legend.dwg");
+            FileInfo file = new FileInfo(Path.Combine(masterTemplateFolder.FullName, "Legend.dwg"));
             if (file.Exists)
             {
                 try
                 {
-                    file.CopyTo(coreProgramFolder.FullName.TrimEnd(new char[] { '\\' }) + "\\" + 
-                        file.Name, true);
+                    file.CopyTo(Path.Combine(coreProgramFolder.FullName, 
+                        file.Name), true);
                 }
                 catch
                 {
@@ -246,8 +246,8 @@ namespace FenlaNix
                 { continue; }
                 try
                 {
-                    file2.CopyTo(coreProgramFolder.FullName.TrimEnd(new char[] { '\\' }) + "\\" + 
-                        file2.Name, true);
+                    file2.CopyTo(Path.Combine(coreProgramFolder.FullName, 
+                        file2.Name), true);
                 }
                 catch
                 {

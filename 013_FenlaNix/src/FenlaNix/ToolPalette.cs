@@ -76,7 +76,7 @@ namespace FenlaNix
         {
             Tool tool = new Tool();
             List<Tool> tools = new List<Tool>();
-            DirectoryInfo imageFolder = new DirectoryInfo(folder.FullName.TrimEnd('\\') + "\\Images\\");
+            DirectoryInfo imageFolder = new DirectoryInfo(Path.Combine(folder.FullName, "Images"));
             if (!imageFolder.Exists)
             {
                 return null;
@@ -103,9 +103,9 @@ namespace FenlaNix
                 tool.Name = name;
                 tool.DwgFile = file.FullName;
                 tool.Description = "Insert Symbol";
-                tool.ImageFile16 = imageFolder.FullName + image;
-                tool.ImageFile32 = imageFolder.FullName + image;
-                tool.ImageFile64 = imageFolder.FullName + image;
+                tool.ImageFile16 = Path.Combine(imageFolder.FullName, image);
+                tool.ImageFile32 = Path.Combine(imageFolder.FullName, image);
+                tool.ImageFile64 = Path.Combine(imageFolder.FullName, image);
                 tool.Option1 = "Empty";
                 tool.Option2 = "Empty";
                 tool.Option3 = "Empty";
@@ -119,7 +119,7 @@ namespace FenlaNix
         {
             Tool tool = new Tool();
             List<Tool> tools = new List<Tool>();
-            DirectoryInfo imageFolder = new DirectoryInfo(folder.FullName.TrimEnd('\\') + "\\Images\\");
+            DirectoryInfo imageFolder = new DirectoryInfo(Path.Combine(folder.FullName, "Images"));
             if (!imageFolder.Exists)
             {
                 return null;
@@ -145,9 +145,9 @@ namespace FenlaNix
                 tool.Name = name;
                 tool.DwgFile = file.FullName;
                 tool.Description = "Insert Symbol";
-                tool.ImageFile16 = imageFolder.FullName + image;
-                tool.ImageFile32 = imageFolder.FullName + image;
-                tool.ImageFile64 = imageFolder.FullName + image;
+                tool.ImageFile16 = Path.Combine(imageFolder.FullName, image);
+                tool.ImageFile32 = Path.Combine(imageFolder.FullName, image);
+                tool.ImageFile64 = Path.Combine(imageFolder.FullName, image);
                 tool.Option1 = "Empty";
                 tool.Option2 = "Empty";
                 tool.Option3 = "Empty";

@@ -23,7 +23,7 @@ namespace FenlaNix
 
         public static XmlWriter GetWriter(string TabName, DirectoryInfo folder)
         {
-            string file = folder.FullName.TrimEnd('\\') + "\\" + TabName + ".atc";
+            string file = Path.Combine(folder.FullName, TabName + ".atc");
             XmlWriterSettings setting = new XmlWriterSettings();
             setting.Indent = true;
             setting.OmitXmlDeclaration = true;

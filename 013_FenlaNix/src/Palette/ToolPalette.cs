@@ -12,7 +12,7 @@ namespace FenlaNix
 
         public void Write(DirectoryInfo corePaletteFolder)
         {
-            DirectoryInfo folder = new DirectoryInfo(corePaletteFolder.FullName + "Palettes\\");
+            DirectoryInfo folder = new DirectoryInfo(Path.Combine(corePaletteFolder.FullName, "Palettes"));
             if (!folder.Exists) folder.Create();
             XmlWriter writer = GetWriter(this.Name, corePaletteFolder);
             WriteHeader(writer);
@@ -23,7 +23,7 @@ namespace FenlaNix
 
         private static XmlWriter GetWriter(string PaletteName, DirectoryInfo folder)
         {
-            string file = folder.FullName + PaletteName + ".atc";
+            string file = Path.Combine(folder.FullName, PaletteName + ".atc");
             XmlWriterSettings setting = new XmlWriterSettings();
             setting.Indent = true;
             setting.OmitXmlDeclaration = true;

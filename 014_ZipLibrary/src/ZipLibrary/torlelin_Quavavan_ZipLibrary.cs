@@ -28,7 +28,7 @@ namespace ZipLibrary
             // Extract to the directory
             ZipFile.ExtractToDirectory(masterZip.FullName,directoryToHoldThePaletteFilesInfo.FullName);
             // Show the new palette
-            var toolpaletteCatalogInfo = new DirectoryInfo(@"c:\Quavavan_Software\ToolPalettes\");
+            var toolpaletteCatalogInfo = new DirectoryInfo(Path.Combine(@"c:\Quavavan_Software\", "ToolPalettes"));
             if (!Directory.Exists(toolpaletteCatalogInfo.FullName))
             {
                 ShowMessage("Something went wrong");
@@ -59,13 +59,13 @@ namespace ZipLibrary
             DateTime testDay = DateTime.Now;
             string tempDateTimeString = string.Format("{0}{1}{2}", testDay.Year.ToString().Substring(2), testDay.Month.ToString("00"), testDay.Day.ToString("00"));
             var fileInQuestionInfo =
-                new FileInfo(tempFolderInfo + $"ToolPalettes{tempDateTimeString}.zip");
+                new FileInfo(Path.Combine(tempFolderInfo.FullName, $"ToolPalettes{tempDateTimeString}.zip"));
             // delete it if it already exists
             if (fileInQuestionInfo.Exists) fileInQuestionInfo.Delete();
             // Make the zip file
             ZipFile.CreateFromDirectory(directoryToHoldThePaletteFilesInfo.FullName,fileInQuestionInfo.FullName);
             // Move the zip file to the external file location
-            var targetFileInfo = new FileInfo(masterDwgFile.Directory.FullName.TrimEnd('\\')+@"\"+fileInQuestionInfo.Name);
+            var targetFileInfo = new FileInfo(Path.Combine(masterDwgFile.Directory.FullName.TrimEnd('\\'), fileInQuestionInfo.Name));
             if(targetFileInfo.Exists) targetFileInfo.Delete();
             File.Copy(fileInQuestionInfo.FullName,targetFileInfo.FullName);
             if (File.Exists(targetFileInfo.FullName))

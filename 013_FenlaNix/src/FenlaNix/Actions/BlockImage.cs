@@ -50,7 +50,7 @@ namespace FenlaNix
         /// create the Images folder, or empty it when it already exists
         private static DirectoryInfo MakeClearImageFolder(DirectoryInfo folder)
         {
-            DirectoryInfo iFolder = new DirectoryInfo(folder.FullName.TrimEnd('\\') + "\\Images\\");
+            DirectoryInfo iFolder = new DirectoryInfo(Path.Combine(folder.FullName, "Images"));
             if (!iFolder.Exists) iFolder.Create();
             else ClearFolder(iFolder);
 
@@ -91,7 +91,7 @@ namespace FenlaNix
                     // Open up the block table record from drawing for read   
                     BlockTableRecord btr = (BlockTableRecord)trans.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
 
-                    FileInfo imageFile = new FileInfo(imageFolder + Path.GetFileNameWithoutExtension(drawing.Name) + ".bmp");
+                    FileInfo imageFile = new FileInfo(Path.Combine(imageFolder.FullName, Path.GetFileNameWithoutExtension(drawing.Name) + ".bmp"));
                     ExtractImage(imageFile, btr);
                 }
             }
