@@ -107,7 +107,7 @@ namespace Autodesk.AutoCAD.Windows
         {
             dialog = new System.Windows.Forms.OpenFileDialog
             {
-                Title = title, FileName = defaultName ?? "", CheckFileExists = false,
+                Title = title, FileName = defaultName ?? "", CheckFileExists = false, CheckPathExists = false,
                 Filter = $"{extension} files (*.{extension})|*.{extension}|All files (*.*)|*.*",
             };
         }
