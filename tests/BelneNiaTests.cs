@@ -226,9 +226,9 @@ namespace Quavavan.Tests
         }
 
         [Theory]
-        [InlineData("Quavavan_ToolPalette", "C:\\Quavavan_Software\\", "ToolPalettes\\")]
-        [InlineData("Quavavan_ShowOnelinePalette", "C:\\Quavavan_Software\\", "OnelinePalettes\\")]
-        [InlineData("Quavavan_ShowStandardPalette", "C:\\Users\\Quavavan\\AppData\\Roaming\\Autodesk\\AutoCAD 2024\\R24.3\\enu", "Support\\ToolPalette\\")]
+        [InlineData("Quavavan_ToolPalette", "C:\\Quavavan_Software\\", "ToolPalettes")]
+        [InlineData("Quavavan_ShowOnelinePalette", "C:\\Quavavan_Software\\", "OnelinePalettes")]
+        [InlineData("Quavavan_ShowStandardPalette", "C:\\Users\\Quavavan\\AppData\\Roaming\\Autodesk\\AutoCAD 2024\\R24.3\\enu", "Support\\ToolPalette")]
         public void Palette_commands_load_the_catalogs_of_their_folder(string command, string folder, string catalogs)
         {
             using (var cad = new Cad(ModelSpace()))

@@ -77,6 +77,7 @@ namespace Quavavan.Tests
                 File.WriteAllText(Path.Combine("lib", "Legend.dwg"), "QUAVAVAN DRAWING");
                 string output = Build(cad, Master(cad, Charts.Concat(Symbols).ToArray(), "OS1", "WSP-2", "X_YJM150"));
                 Assert.EndsWith("Loaded catalog Quavavan.atc\nTool palettes: Sensors (2 tools)", output);
+                Assert.EndsWith("Loaded catalog Quavavan.atc\nTool palettes: Sensors (2 tools)", cad.Run("Quavavan_ToolPalette")); // part 007 finds it
                 Assert.Equal(Path.GetFullPath("test.dwg"), Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Name);
                 Assert.True(File.Exists(Path.Combine(torlelinFenlaNix.coreProgramFolder.FullName, "Legend.dwg")));
                 // three symbols a pass: the drawing is reopened for the third

@@ -405,7 +405,7 @@ namespace BelneNia
         [CommandMethod("Quavavan_ToolPalette")]
         public static void Quavavan_ToolPalette()
         {
-            ToolPaletteManager.Manager.CatalogPath = Path.Combine("C:\\Quavavan_Software\\", "ToolPalettes\\");
+            ToolPaletteManager.Manager.CatalogPath = Path.Combine("C:\\Quavavan_Software\\", "ToolPalettes");
             ToolPaletteManager.Manager.LoadCatalogs();
             Document doc = Application.DocumentManager.MdiActiveDocument;
             doc.SendStringToExecute("._TOOLPALETTES ", true, false, false);
@@ -413,7 +413,7 @@ namespace BelneNia
         [CommandMethod("Quavavan_ShowOnelinePalette")]
         public static void Quavavan_ShowOnelinePalette()
         {
-            ToolPaletteManager.Manager.CatalogPath = Path.Combine("C:\\Quavavan_Software\\", "OnelinePalettes\\");
+            ToolPaletteManager.Manager.CatalogPath = Path.Combine("C:\\Quavavan_Software\\", "OnelinePalettes");
             ToolPaletteManager.Manager.LoadCatalogs();
             Document doc = Application.DocumentManager.MdiActiveDocument;
             doc.SendStringToExecute("._TOOLPALETTES ", true, false, false);
@@ -423,7 +423,7 @@ namespace BelneNia
         public void Quavavan_ShowStandardPalette()
         {
             string apath = Application.GetSystemVariable("ROAMABLEROOTPREFIX") as string;
-            apath = Path.Combine(apath.TrimEnd('\\'), "Support\\ToolPalette\\");
+            apath = Path.Combine(apath.TrimEnd('\\'), "Support\\ToolPalette");
             ToolPaletteManager.Manager.CatalogPath = apath;
             ToolPaletteManager.Manager.LoadCatalogs();
             Document doc = Application.DocumentManager.MdiActiveDocument;
