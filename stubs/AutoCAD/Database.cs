@@ -75,14 +75,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal abstract RXClass Class { get; }
         public ObjectId ObjectId => Db == null ? ObjectId.Null : new ObjectId(this);
         public ObjectId Id => ObjectId;
-        public ObjectId OwnerId => Owner == null ? ObjectId.Null : Owner.ObjectId;
         public Database Database => Db;
         public Handle Handle => new Handle(HandleValue);
         public bool IsErased { get; internal set; }
-        public bool IsWriteEnabled { get; private set; } = true;
         public ResultBuffer XData { get; set; }
-        public void UpgradeOpen() { IsWriteEnabled = true; }
-        public void DowngradeOpen() { IsWriteEnabled = false; }
+        /// <summary>Open modes are not kept: every open object can be changed.</summary>
+        public void UpgradeOpen() { }
+        public void DowngradeOpen() { }
         public void Erase() => Erase(true);
         public virtual void Erase(bool erasing) { IsErased = erasing; }
         public void Dispose() { }
@@ -242,7 +241,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             set { Array.Resize(ref Dashes, value); Array.Resize(ref Texts, value); Array.Resize(ref ShapeStyles, value); }
         }
         public void SetDashLengthAt(int index, double length) => Dashes[index] = length;
-        public double DashLengthAt(int index) => Dashes[index];
         public void SetTextAt(int index, string text) => Texts[index] = text;
         public string TextAt(int index) => Texts[index];
         public void SetShapeStyleAt(int index, ObjectId styleId) => ShapeStyles[index] = (styleId.Object as TextStyleTableRecord)?.Name;
@@ -262,7 +260,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class Layout : DBObject
     {
         internal override RXClass Class => new RXClass("AcDbLayout", "LAYOUT");
-        public string LayoutName { get; internal set; }
         public ObjectId BlockTableRecordId { get; internal set; }
     }
 
@@ -276,7 +273,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             var ms = (BlockTableRecord)db.ModelSpace;
             if (db.ModelLayout == null)
             {
-                db.ModelLayout = new Layout { LayoutName = "Model", BlockTableRecordId = ms.ObjectId };
+                db.ModelLayout = new Layout { BlockTableRecordId = ms.ObjectId };
                 db.Register(db.ModelLayout, null);
             }
             return db.ModelLayout.ObjectId;
@@ -305,7 +302,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => openErased ? id.Object : Open(id);
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { if (!add) obj.IsErased = true; }
         public void Commit() { }
-        public void Abort() { }
         public void Dispose() { }
     }
 

@@ -29,7 +29,6 @@ namespace Autodesk.AutoCAD.EditorInput
     {
         public bool AllowZero { get; set; } = true;
         public bool AllowNegative { get; set; } = true;
-        public bool AllowNone { get; set; }
         public PromptIntegerOptions(string message) : base(message) { }
     }
     public class PromptSelectionOptions

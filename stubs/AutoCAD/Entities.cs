@@ -201,7 +201,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         { Vertices.Insert(index, point); Bulges.Insert(index, bulge); }
         public Point2d GetPoint2dAt(int index) => Vertices[index];
         public Point3d GetPoint3dAt(int index) => new Point3d(Vertices[index].X, Vertices[index].Y, 0);
-        public double GetBulgeAt(int index) => Bulges[index];
         public override Point3d StartPoint { get => GetPoint3dAt(0); set { } }
         public override Point3d EndPoint { get => Closed ? GetPoint3dAt(0) : GetPoint3dAt(Vertices.Count - 1); set { } }
         int SegmentCount => Closed ? Vertices.Count : Vertices.Count - 1;
@@ -215,7 +214,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public CircularArc3d GetArcSegmentAt(int index)
         {
             Point3d a = GetPoint3dAt(index), b = GetPoint3dAt((index + 1) % Vertices.Count);
-            double sweep = 4 * Math.Atan(Bulges[index]);
             var chord = a.GetVectorTo(b);
             double half = chord.Length / 2, sagitta = Bulges[index] * half;
             var mid = a + chord * 0.5;

@@ -10,7 +10,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double EqualPoint { get; }
         public double EqualVector { get; }
         public Tolerance(double equalVector, double equalPoint) { EqualVector = equalVector; EqualPoint = equalPoint; }
-        public static Tolerance Global => new Tolerance(1e-10, 1e-10);
     }
 
     public struct Point2d
@@ -97,7 +96,6 @@ namespace Autodesk.AutoCAD.Geometry
         private double[] M => m ?? (m = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
         public double this[int row, int col] => M[row * 4 + col];
 
-        public static Matrix3d Identity => new Matrix3d { m = new double[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 } };
         public static Matrix3d Displacement(Vector3d v) =>
             new Matrix3d { m = new double[] { 1, 0, 0, v.X, 0, 1, 0, v.Y, 0, 0, 1, v.Z, 0, 0, 0, 1 } };
         public static Matrix3d Scaling(double s, Point3d c) =>
@@ -230,7 +228,7 @@ namespace Autodesk.AutoCAD.Geometry
             if (Math.Abs(v.DotProduct(Normal)) > tolerance.EqualPoint) return false;
             if (Math.Abs(v.Length - Radius) > tolerance.EqualPoint) return false;
             double ang = AngleOf(point);
-            return ang >= StartAngle - 1e-9 && ang <= EndAngle + 1e-9 || ang + 2 * Math.PI <= EndAngle + 1e-9;
+            return ang >= StartAngle - 1e-9 && ang <= EndAngle + 1e-9 || StartAngle < 1e-9 && 2 * Math.PI - ang < 1e-9;
         }
     }
 

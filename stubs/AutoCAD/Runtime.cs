@@ -10,9 +10,8 @@ namespace Autodesk.AutoCAD.Runtime
     public class CommandMethodAttribute : Attribute
     {
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
         public CommandMethodAttribute(string globalName) { GlobalName = globalName; }
-        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; Flags = flags; }
+        public CommandMethodAttribute(string globalName, CommandFlags flags) { GlobalName = globalName; }
     }
 
     [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
@@ -90,9 +89,6 @@ namespace Autodesk.AutoCAD.Colors
             else if (method == ColorMethod.ByBlock) index = 0;
             return new Color(index == 256 ? ColorMethod.ByLayer : index == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, index);
         }
-        public bool IsByLayer => ColorIndex == 256;
-        public bool IsByBlock => ColorIndex == 0;
-        public override string ToString() => IsByLayer ? "BYLAYER" : IsByBlock ? "BYBLOCK" : ColorIndex.ToString();
     }
 
     public struct Transparency
@@ -108,11 +104,8 @@ namespace Autodesk.AutoCAD.GraphicsInterface
     {
         public string TypeFace { get; }
         public bool Bold { get; }
-        public bool Italic { get; }
-        public int CharacterSet { get; }
-        public int PitchAndFamily { get; }
         public FontDescriptor(string typeFace, bool bold, bool italic, int characterSet, int pitchAndFamily)
-        { TypeFace = typeFace; Bold = bold; Italic = italic; CharacterSet = characterSet; PitchAndFamily = pitchAndFamily; }
+        { TypeFace = typeFace; Bold = bold; }
     }
 }
 
