@@ -1,6 +1,9 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Xunit;
 
 namespace Quavavan.Tests
@@ -22,6 +25,26 @@ namespace Quavavan.Tests
                 return (T)trans.GetObject(((SymbolTable)trans.GetObject(tableId, OpenMode.ForRead))[name], OpenMode.ForRead);
         }
 
+        static string SavedLinetype(Cad cad, string name)
+        {
+            cad.Saved();
+            return File.ReadAllLines("saved.dwg").Single(l => l.StartsWith("LTYPE name=" + name + " "));
+        }
+
+        static void AssertNear(Point3d expected, Point3d actual) => Assert.True(expected.DistanceTo(actual) < 1e-6, expected + " != " + actual);
+
+        /// <summary>The arc between two symbols runs from the left one to the right one through the point 9 % of their distance off the middle, to the right of that direction.</summary>
+        static void AssertConnects(Arc arc, Point3d a, Point3d b)
+        {
+            Point3d left = a.X > b.X ? b : a, right = a.X > b.X ? a : b;
+            var along = left.GetVectorTo(right);
+            var bow = left + along * 0.5 + new Vector3d(along.Y, -along.X, 0) * 0.09;
+            AssertNear(left, arc.StartPoint);
+            AssertNear(right, arc.EndPoint);
+            double end = arc.EndAngle < arc.StartAngle ? arc.EndAngle + 2 * Math.PI : arc.EndAngle, middle = (arc.StartAngle + end) / 2;
+            AssertNear(bow, arc.Center + new Vector3d(Math.Cos(middle), Math.Sin(middle), 0) * arc.Radius);
+        }
+
         [Fact]
         public void AddConnection_makes_the_linetype_that_writes_its_name()
         {
@@ -32,9 +55,23 @@ namespace Quavavan.Tests
                     cad.Run("Quavavan_AddConnection");
                     Assert.Equal("Quavavan: Done", dialogs.Shown.Last());
                 }
-                var linetype = Record<LinetypeTableRecord>(cad.Saved(), cad.Db.LinetypeTableId, "Quavavan_LV");
-                Assert.Equal("--- LV ---- LV ---- LV ----", linetype.AsciiDescription);
-                Assert.Equal(new[] { null, "LV", null, null }, Enumerable.Range(0, linetype.NumDashes).Select(linetype.TextAt));
+                // the gap after the text is its width (2 characters of height 6 in the stand-in's estimate) and 3 more
+                Assert.Equal("LTYPE name=Quavavan_LV desc=\"--- LV ---- LV ---- LV ----\" length=57 pattern=\"15,-3,[\\\"LV\\\",Quavavan_Custom_Linetype_Text]," + (-(2 * 6 * 0.8 + 3)).ToString("R") + ",15\"",
+                    SavedLinetype(cad, "Quavavan_LV"));
+                Assert.Empty(Cad.Objects(cad.Db).OfType<DBText>());
+            }
+        }
+
+        [Fact]
+        public void AddConnection_and_Connect_reuse_an_existing_linetype()
+        {
+            using (var cad = new Cad(Symbols.Concat(new[] { "LTYPE name=Quavavan_LV desc=mine pattern=5,-5" }).ToArray()))
+            {
+                using (new Dialogs(Dialogs.Fill("OK", "Input", "LV"), Dialogs.Press(DialogResult.OK)))
+                    cad.Run("Quavavan_AddConnection");
+                cad.Run("Quavavan_ConnectThree", "100", "101", "");
+                Assert.Equal("LTYPE name=Quavavan_LV desc=mine length=10 pattern=5,-5", SavedLinetype(cad, "Quavavan_LV"));
+                Assert.Equal("Quavavan_LV", Cad.Objects(cad.Saved()).OfType<Arc>().Single().Linetype);
             }
         }
 
@@ -60,12 +97,31 @@ namespace Quavavan.Tests
             using (var cad = new Cad(Symbols))
             {
                 cad.Run(command, "100", "101", "102", "");
-                var arcs = Cad.Objects(cad.Saved()).OfType<Arc>().ToList();
+                var saved = cad.Saved();
+                var arcs = Cad.Objects(saved).OfType<Arc>().ToList();
                 Assert.Equal(2, arcs.Count);
                 Assert.All(arcs, a => Assert.Equal(("MileZo", linetype, color), (a.Layer, a.Linetype, a.ColorIndex)));
-                var ends = arcs.Select(a => new[] { a.StartPoint, a.EndPoint }.Select(p => (System.Math.Round(p.X, 6), System.Math.Round(p.Y, 6))).OrderBy(p => p).ToArray()).ToList();
-                Assert.Equal(new[] { (0.0, 0.0), (100.0, 0.0) }, ends[0]);
-                Assert.Equal(new[] { (50.0, 80.0), (100.0, 0.0) }, ends[1]);
+                AssertConnects(arcs[0], new Point3d(0, 0, 0), new Point3d(100, 0, 0));
+                AssertConnects(arcs[1], new Point3d(100, 0, 0), new Point3d(50, 80, 0));
+                var layer = Record<LayerTableRecord>(saved, saved.LayerTableId, "MileZo");
+                Assert.Equal((3, false), (layer.Color.ColorIndex, layer.IsOff));
+            }
+        }
+
+        [Fact]
+        public void Connect_bows_the_same_side_when_the_points_come_in_reverse_order_and_turns_the_layer_on()
+        {
+            using (var cad = new Cad(Symbols.Concat(new[] { "LAYER name=MileZo color=1 off=1" }).ToArray()))
+            {
+                cad.Run("MileZo", "101", "100", "");
+                var saved = cad.Saved();
+                var arc = Cad.Objects(saved).OfType<Arc>().Single();
+                AssertNear(new Point3d(50, (2500 - 81) / 18.0, 0), arc.Center);
+                Assert.Equal((2500 - 81) / 18.0 + 9, arc.Radius, 6);
+                Assert.Equal(Math.Atan2(-arc.Center.Y, -50) + 2 * Math.PI, arc.StartAngle, 6);
+                Assert.Equal(Math.Atan2(-arc.Center.Y, 50) + 2 * Math.PI, arc.EndAngle, 6);
+                var layer = Record<LayerTableRecord>(saved, saved.LayerTableId, "MileZo");
+                Assert.Equal((1, false), (layer.Color.ColorIndex, layer.IsOff));
             }
         }
 
@@ -74,7 +130,7 @@ namespace Quavavan.Tests
         {
             using (var cad = new Cad(Symbols))
             {
-                var output = cad.Run("MileZo", "103", "100", "100");
+                var output = cad.Run("MileZo", "103", "100", "100", "101");
                 Assert.Contains("You must select a symbol.", output);
                 Assert.Contains("A symbol cannot be both parent and child.", output);
                 Assert.Empty(Cad.Objects(cad.Saved()).OfType<Arc>());

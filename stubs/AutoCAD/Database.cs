@@ -242,7 +242,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         public void SetDashLengthAt(int index, double length) => Dashes[index] = length;
         public void SetTextAt(int index, string text) => Texts[index] = text;
-        public string TextAt(int index) => Texts[index];
         public void SetShapeStyleAt(int index, ObjectId styleId) => ShapeStyles[index] = (styleId.Object as TextStyleTableRecord)?.Name;
         public void SetShapeNumberAt(int index, int number) { }
         public void SetShapeOffsetAt(int index, Vector2d offset) { }
