@@ -71,26 +71,12 @@ namespace BelneNia
         public static List<Header> GetChartHeaders(Database db, string whatChart)
         {
             List<Header> headers = new List<Header>();
-            Header header;
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
                 BlockTable blocktable = (BlockTable)trans.GetObject(db.BlockTableId, OpenMode.ForRead);
                 BlockTableRecord ModelSpace = (BlockTableRecord)trans.GetObject(blocktable[BlockTableRecord.ModelSpace], OpenMode.ForRead);
                 ModelSpace.UpgradeOpen();
-                foreach (ObjectId oid in ModelSpace)
-                {
-                    if (oid.ObjectClass.Name == "AcDbText")
-                    {
-                        DBText dText = (DBText)trans.GetObject(oid, OpenMode.ForRead);
-                        if (dText.TextString.StartsWith(whatChart))
-                        {
-                            header = new Header(dText.TextString, dText.AlignmentPoint);
-                            headers.Add(header);
-                            dText.UpgradeOpen();
-                            dText.Erase();
-                        }
-                    }
-                }
+                headers = GetChartHeaders(trans, ModelSpace, whatChart);
                 trans.Commit();
             }
             return headers;
