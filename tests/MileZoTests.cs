@@ -25,11 +25,8 @@ namespace Quavavan.Tests
                 return (T)trans.GetObject(((SymbolTable)trans.GetObject(tableId, OpenMode.ForRead))[name], OpenMode.ForRead);
         }
 
-        static string SavedLinetype(Cad cad, string name)
-        {
-            cad.Saved();
-            return File.ReadAllLines("saved.dwg").Single(l => l.StartsWith("LTYPE name=" + name + " "));
-        }
+        /// <summary>The saved drawing's line of a linetype, as the stand-in writes it.</summary>
+        static string SavedLinetype(string name) => File.ReadAllLines("saved.dwg").Single(l => l.StartsWith("LTYPE name=" + name + " "));
 
         static void AssertNear(Point3d expected, Point3d actual) => Assert.True(expected.DistanceTo(actual) < 1e-6, expected + " != " + actual);
 
@@ -55,10 +52,11 @@ namespace Quavavan.Tests
                     cad.Run("Quavavan_AddConnection");
                     Assert.Equal("Quavavan: Done", dialogs.Shown.Last());
                 }
+                var saved = cad.Saved();
                 // the gap after the text is its width (2 characters of height 6 in the stand-in's estimate) and 3 more
                 Assert.Equal("LTYPE name=Quavavan_LV desc=\"--- LV ---- LV ---- LV ----\" length=57 pattern=\"15,-3,[\\\"LV\\\",Quavavan_Custom_Linetype_Text]," + (-(2 * 6 * 0.8 + 3)).ToString("R") + ",15\"",
-                    SavedLinetype(cad, "Quavavan_LV"));
-                Assert.Empty(Cad.Objects(cad.Db).OfType<DBText>());
+                    SavedLinetype("Quavavan_LV"));
+                Assert.Empty(Cad.Objects(saved).OfType<DBText>());
             }
         }
 
@@ -70,8 +68,9 @@ namespace Quavavan.Tests
                 using (new Dialogs(Dialogs.Fill("OK", "Input", "LV"), Dialogs.Press(DialogResult.OK)))
                     cad.Run("Quavavan_AddConnection");
                 cad.Run("Quavavan_ConnectThree", "100", "101", "");
-                Assert.Equal("LTYPE name=Quavavan_LV desc=mine length=10 pattern=5,-5", SavedLinetype(cad, "Quavavan_LV"));
-                Assert.Equal("Quavavan_LV", Cad.Objects(cad.Saved()).OfType<Arc>().Single().Linetype);
+                var saved = cad.Saved();
+                Assert.Equal("LTYPE name=Quavavan_LV desc=mine length=10 pattern=5,-5", SavedLinetype("Quavavan_LV"));
+                Assert.Equal("Quavavan_LV", Cad.Objects(saved).OfType<Arc>().Single().Linetype);
             }
         }
 
