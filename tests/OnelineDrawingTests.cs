@@ -28,7 +28,7 @@ namespace Quavavan.Tests
         {
             var lines = new List<string>();
             foreach (var s in new[] { "RC RMCONTROLLER OL_RC", "OS OCCSENSOR OL_DEV", "SW SWITCH OL_DEV", "REL NXEMRELAY OL_RELAY",
-                                      "DIM DIMMER OL_DEV", "MIS SWITCH OL_NONE", "SP NXSMARTPORT OL_SP" })
+                                      "DIM DIMMER OL_DEV", "MIS SWITCH OL_NONE", "PC PHOTOCELL OL_DEV", "SP NXSMARTPORT OL_SP" })
             {
                 var p = s.Split(' ');
                 lines.AddRange(new[] { "BLOCK name=X-QUAVAVAN__" + p[0], "CIRCLE center=0,0,0 radius=1",
@@ -42,7 +42,7 @@ namespace Quavavan.Tests
             Write(Path.Combine(Blocks, "01_OL_RC.dwg"), "VISIBILITY name=Vis states=RC0,RC1,RC2,RC3", "PLINE points=0,0;4,0;4,-2;0,-2 closed=1",
                 "TEXT text=<CON1> at=1,-2,0", "TEXT text=<CON2> at=3,-2,0");
             Write(Path.Combine(Blocks, "OL_SP.dwg"), "PLINE points=-3,-1;3,-1;3,1;-3,1 closed=1",
-                "MTEXT text=<PORT1A> at=-2,1,0", "MTEXT text=<PORT2A> at=2,1,0", "MTEXT text=<PORT1B> at=-2,-1,0");
+                "MTEXT text=<PORT1A> at=-2,1,0", "MTEXT text=<PORT2A> at=2,1,0", "MTEXT text=<PORT1B> at=-2,-1,0", "TEXT text=<CON1> at=2,-1,0");
             Write(Path.Combine(Blocks, "Devices", "OL_DEV.dwg"), "PLINE points=0,0;2,0;2,-1;0,-1 closed=1", "TEXT text=<CON> at=0,-0.5,0");
             Write(Path.Combine(Blocks, "OL_RELAY.dwg"), "VISIBILITY name=Vis states=R1,R2", "PLINE points=0,0;1,0;1,-1;0,-1 closed=1");
             string connections = @"C:\ProgramData\SydeTia\QuavavanSoftware\Connections\";
@@ -132,6 +132,52 @@ namespace Quavavan.Tests
                 Near(sp + new Vector3d(-2, -1, 0), lines[5].StartPoint);
                 Near(on1B + new Vector3d(0, -0.5, 0), lines[5].EndPoint);
                 Assert.True(on1A.Y > on2A.Y && on2A.Y > sp.Y + 1 && on1B.Y < sp.Y - 1);
+            }
+        }
+
+        // smart port SP with switch S1 on port 2A and S2 connected on from S1, a sensor on 1B and a photocell on no port
+        static readonly string[] SwitchesOnASmartPort =
+        {
+            Insert("SP", 0, 0), Insert("SW", 10, 10), Insert("SW", 20, 10), Insert("OS", 10, -10), Insert("PC", -10, 0),
+            Line(2, 1, 10, 10), Line(10, 10, 20, 10), Line(-2, -1, 10, -10), Line(0, 0, -10, 0),
+        };
+
+        [Fact]
+        public void Switches_on_a_smart_port_go_side_by_side_above_it_joined_from_the_port_and_to_each_other()
+        {
+            using (var cad = Open(SwitchesOnASmartPort))
+            {
+                var all = Run(cad);
+                var inserts = all.OfType<BlockReference>().ToList();
+                Assert.Equal(new[] { "OL_SP", "OL_DEV", "OL_DEV", "OL_DEV", "OL_DEV" }, inserts.Select(b => b.Name));
+                Point3d sp = inserts[0].Position, s1 = inserts[1].Position, s2 = inserts[2].Position;
+                // the lowest of the switches clears the cabinet (7.341) by 1, 3 to the right of the controller
+                Near(sp + new Vector3d(3, 7.341 + 1 + 1, 0), s1);
+                Near(s1 + new Vector3d(3, 0, 0), s2);
+                Polyline fromPort = Connections(all)[0];
+                Assert.Equal(new[] { sp + new Vector3d(2, 1, 0), new Point3d(sp.X + 2, s1.Y - 0.5, 0), s1 + new Vector3d(0, -0.5, 0) },
+                             Enumerable.Range(0, fromPort.NumberOfVertices).Select(fromPort.GetPoint3dAt));
+                Line between = all.OfType<Line>().Single();
+                Near(s2 + new Vector3d(0, -0.5, 0), between.StartPoint);
+                Near(s1 + new Vector3d(0, -0.5, 0), between.EndPoint);
+                Assert.Equal("CAT5", between.Linetype);
+            }
+        }
+
+        [Fact]
+        public void A_device_on_no_port_takes_the_first_con_after_a_port_device_and_the_sensor_stays_below()
+        {
+            using (var cad = Open(SwitchesOnASmartPort))
+            {
+                var all = Run(cad);
+                var inserts = all.OfType<BlockReference>().ToList();
+                var lines = Connections(all);
+                Point3d sp = inserts[0].Position, sensor = inserts[3].Position;
+                Near(sp + new Vector3d(-2, -1, 0), lines[1].StartPoint);
+                Near(sensor + new Vector3d(0, -0.5, 0), lines[1].EndPoint);
+                Assert.True(sensor.Y < sp.Y - 1);
+                Near(sp + new Vector3d(2, -1, 0), lines[2].StartPoint);
+                Near(inserts[4].Position + new Vector3d(0, -0.5, 0), lines[2].EndPoint);
             }
         }
 

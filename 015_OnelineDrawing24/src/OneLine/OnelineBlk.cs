@@ -242,7 +242,7 @@ namespace OnelineDrawing
                             string slot = value.Substring("<CON".Length).TrimEnd('>');
                             int index = slot.ToInt();
                             if (index == 0) { break; }
-                            if (!ports.Any(p => p.Number == index))
+                            if (!ports.Any(p => p.Name == index.ToString()))
                                 ports.Add(new Port(index.ToString(), index, location.TransformBy(br.BlockTransform)));
                         }
                     }

@@ -267,8 +267,8 @@ namespace OnelineDrawing
             Point3d pntFrom = olRmCtrler.Location;
             if (portPoint == null)
             {
-                if (olRmCtrler.Ports.Any(p => p.Number == index))
-                    pntFrom = olRmCtrler.Ports.Where(p => p.Number == index).First().Point;
+                if (olRmCtrler.Ports.Any(p => p.Name == index.ToString()))
+                    pntFrom = olRmCtrler.Ports.Where(p => p.Name == index.ToString()).First().Point;
             }
             else
             {

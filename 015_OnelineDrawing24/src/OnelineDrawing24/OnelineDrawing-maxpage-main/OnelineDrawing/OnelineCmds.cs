@@ -111,17 +111,55 @@ namespace OnelineDrawing
                 if (olRmCtrler.IsSmartPort && connection.PortAtStart != null)
                 {
                     int numberOfPortsUsedAfterThisOne = olBase.GetNumberOfPortsUsedAfterThisOne(connection, usedPorts[0], usedPorts[1]);
+                    if (olBase.IsInGroup(device, olSwitch.groupName))
+                    {
+                        AddSwitches(side, olRmCtrler, connection, oneline, numberOfPortsUsedAfterThisOne);
+                        continue;
+                    }
                     olBase.MoveSmartPortDeviceVertical(side, connection.PortAtStart.IsUpper, numberOfPortsUsedAfterThisOne, ref oneline);
                     portPoint = olBase.GetPortPoint(olRmCtrler.Ports, connection.PortAtStart);
                 }
                 else
                     olBase.MoveToCenter(side, 1, ref oneline, ref bottomY);
-                ObjectId lineId = olBase.AddConnectionBetween(side, olRmCtrler, oneline, ++olRmCtrler.ConnectionsUsed,
+                ObjectId lineId = olBase.AddConnectionBetween(side, olRmCtrler, oneline, portPoint.HasValue ? 0 : ++olRmCtrler.ConnectionsUsed,
                                                             connection.LinetypeName, portPoint: portPoint);
                 olRmCtrler.ExtentsCollection.Add(oneline.Extents);
                 olRmCtrler.ObjectCollection.Add(oneline.BrId);
                 olRmCtrler.ObjectCollection.Add(lineId);
             }
+        }
+
+        /// <summary>
+        /// adds the switch on a smart port and the switches connected on from it, side by side 1 unit apart,
+        /// moves them as one above or below the controller, and joins them to the port and to each other
+        /// </summary>
+        private static void AddSwitches(Database side, OnelineRmCtrlerBlk olRmCtrler, Connection connection, OnelineBlk first, int numberOfPortsUsedAfterThisOne)
+        {
+            List<OnelineBlk> switches = new List<OnelineBlk>() { first };
+            for (Connection next = olBase.GetFirstConnectionFor(first.SymbolDevice, olSwitch.groupName); next != null && !next.SymbolAtEnd.HasOnelineBeenAdded;
+                 next = olBase.GetFirstConnectionFor(next.SymbolAtEnd, olSwitch.groupName))
+            {
+                OnelineBlk last = switches.Last();
+                OnelineBlk oneline = OnelineBlk.AddToDwg(side, last.Location + new Vector3d(last.Extents.Width() + 1, 0, 0), next.SymbolAtEnd);
+                if (oneline == null)
+                    break;
+                switches.Add(oneline);
+            }
+            List<Extents2d> extents = switches.Select(s => s.Extents).ToList();
+            List<ObjectId> objects = switches.Select(s => s.BrId).ToList();
+            bool isUp = connection.PortAtStart.IsUpper;
+            Vector3d shift = olRmCtrler.Location.GetVectorTo(olBase.MoveSmartPortSwithes(side, isUp, numberOfPortsUsedAfterThisOne,
+                                                                                         olRmCtrler.Location, 0, ref extents, ref objects));
+            List<ObjectId> lines = olBase.AddConnectionBetweenSmartPortAndSwithes(side, ConnectionPoint(switches.Last()) + shift,
+                olBase.GetPortPoint(olRmCtrler.Ports, connection.PortAtStart), ConnectionPoint(first) + shift, isUp, connection.LinetypeName);
+            olRmCtrler.ExtentsCollection.AddRange(extents);
+            olRmCtrler.ObjectCollection.AddRange(objects);
+            olRmCtrler.ObjectCollection.AddRange(lines);
+        }
+
+        private static Point3d ConnectionPoint(OnelineBlk oneline)
+        {
+            return oneline.Ports.Count > 0 ? oneline.Ports[0].Point : oneline.Location;
         }
 
         /// <summary>
