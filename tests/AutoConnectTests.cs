@@ -24,14 +24,14 @@ namespace Quavavan.Tests
             "BLOCK name=Ctl-Hubbell__NX__NXC",
             "CIRCLE center=0,0,0 radius=3",
             "INSERT block=NXC_Ports at=0,0,0",
-            "BLOCK name=Dev-Hubbell__SW",
+            "BLOCK name=Dev-Hubbell__Sw",
             "CIRCLE center=0,0,0 radius=1",
             "ATTDEF tag=* prompt=Port text=\"\" at=0,-2,0 height=0.5",
             "BLOCK name=*Model_Space",
             "INSERT block=Ctl-Hubbell__NX__NXC at=0,0,0 handle=A0",
-            "INSERT block=Dev-Hubbell__SW at=20,0,0 handle=A1",
+            "INSERT block=Dev-Hubbell__Sw at=20,0,0 handle=A1",
             "ATTRIB tag=* text=a1 at=20,-2,0 height=0.5",
-            "INSERT block=Dev-Hubbell__SW at=40,0,0 handle=A2",
+            "INSERT block=Dev-Hubbell__Sw at=40,0,0 handle=A2",
             "ATTRIB tag=* text=a2 at=40,-2,0 height=0.5",
         }.Concat(more).ToArray();
 
@@ -108,7 +108,7 @@ namespace Quavavan.Tests
                     Dialogs.Fill("Add", "ConnectionName", "Data", "Layer", "Wires", "Colour", "4"), Dialogs.Click("Close"),
                     Dialogs.Fill("Connect", "Types", "DATA", "SetAsDefault", "True")))
                     cad.Run("Hubbell_AutoConnect", "A1", "A2", "");
-                Assert.Equal(new[] { "SW" + D + "SW" + D + "DATA" }, File.ReadAllLines(InFolder("DefaultConnections.txt")));
+                Assert.Equal(new[] { "Sw" + D + "Sw" + D + "DATA" }, File.ReadAllLines(InFolder("DefaultConnections.txt")));
                 using (var d = new Dialogs())
                 {
                     cad.Run("Hubbell_AutoConnect", "A2", "A1", "");
@@ -151,7 +151,7 @@ namespace Quavavan.Tests
             }
         }
 
-        static readonly string[] Chain = { "INSERT block=Dev-Hubbell__SW at=20,-20,0 handle=A3", "ATTRIB tag=* text=a3 at=20,-22,0 height=0.5",
+        static readonly string[] Chain = { "INSERT block=Dev-Hubbell__Sw at=20,-20,0 handle=A3", "ATTRIB tag=* text=a3 at=20,-22,0 height=0.5",
             "LINE layer=MileZo from=0,1,0 to=20,0,0", "LINE layer=MileZo from=20,0,0 to=40,0,0", "LINE layer=MileZo from=0,-1,0 to=20,-20,0" };
 
         [Fact]
@@ -162,7 +162,7 @@ namespace Quavavan.Tests
             {
                 cad.Run("Hubbell_DeviceTable", "A1", "A0");
                 cad.Run("Hubbell_DeviceTable", "A0");
-                var expected = new[] { "P1,SW : a1,SW : a2", "P2,SW : a3" };
+                var expected = new[] { "P1,Sw : a1,Sw : a2", "P2,Sw : a3" };
                 Assert.Equal(expected, File.ReadAllLines("test.csv"));
                 Assert.Equal(expected, File.ReadAllLines("test (1).csv"));
                 Assert.StartsWith("Northwind Automation: Would you like", d.Shown[0]);

@@ -188,6 +188,7 @@ namespace Quavavan.Tests
         [Theory]
         [InlineData("Quavavan_PaletteCommand", "00-Quavavan__Sensors__OS1.dwg", "Empty", "Empty", "Empty", "Empty", "*Cancel*")]
         [InlineData("Quavavan_PaletteCommand", "00-Quavavan__Sensors__OS1.dwg", "Empty", "*Cancel*")]
+        [InlineData("Quavavan_PaletteCommand", "", "Empty", "Empty", "Empty", "Empty")]
         [InlineData("Quavavan_WaxOnSelect", "")]
         [InlineData("Quavavan_AttOn", "*Cancel*")]
         public void A_cancel_or_an_empty_answer_ends_the_job_without_a_change(string command, params string[] answers)

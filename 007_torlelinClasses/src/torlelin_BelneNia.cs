@@ -174,17 +174,18 @@ namespace BelneNia
             {
                 if (value.TypeCode == (int)LispDataType.Text) symbol = (value.Value).ToString();
             }
-            if (string.IsNullOrEmpty(symbol)) return;
-
-            Document doc = Application.DocumentManager.MdiActiveDocument;
-            Quavavan_SetAttPromptSystemVariable(args);
-            PromptSelectionResult before = doc.Editor.SelectLast();
-            doc.Editor.Command("_.insert", symbol, "\\", "1", "1", "0");
-            PromptSelectionResult after = doc.Editor.SelectLast();
-            if (after.Status == PromptStatus.OK && (before.Status != PromptStatus.OK || after.Value[0].ObjectId != before.Value[0].ObjectId))
+            if (!string.IsNullOrEmpty(symbol))
             {
-                Quavavan_SetFrameAndRange(null);
-                MelviTo.torlelinMelviTo.Solbelor_ScaleLast(null);
+                Document doc = Application.DocumentManager.MdiActiveDocument;
+                Quavavan_SetAttPromptSystemVariable(args);
+                PromptSelectionResult before = doc.Editor.SelectLast();
+                doc.Editor.Command("_.insert", symbol, "\\", "1", "1", "0");
+                PromptSelectionResult after = doc.Editor.SelectLast();
+                if (after.Status == PromptStatus.OK && (before.Status != PromptStatus.OK || after.Value[0].ObjectId != before.Value[0].ObjectId))
+                {
+                    Quavavan_SetFrameAndRange(null);
+                    MelviTo.torlelinMelviTo.Solbelor_ScaleLast(null);
+                }
             }
             if (clayer != null) Application.SetSystemVariable("CLAYER", clayer);
             Application.SetSystemVariable("ATTREQ", 1);

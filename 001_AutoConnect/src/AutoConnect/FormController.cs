@@ -48,8 +48,8 @@ namespace Hubbell
             ListBox typeList = AddList(form, "Types", types, 30);
             CheckBox setAsDefault = new CheckBox() { Name = "SetAsDefault", Text = "Save as the default connection", AutoSize = true, Location = new Point(12, 186) };
             form.Controls.Add(setAsDefault);
-            AddButton(form, "Connect", "Connect", 252, () => response = typeList.SelectedItem == null ? "" : typeList.SelectedItem + ";" + setAsDefault.Checked);
-            AddButton(form, "Manager", "Connection Manager", 372, () => response = "RESTART_CONNECTION_SELECTOR");
+            AddButton(form, "Connect", "Connect", 212, () => response = typeList.SelectedItem == null ? "" : typeList.SelectedItem + ";" + setAsDefault.Checked);
+            AddButton(form, "Manager", "Connection Manager", 332, () => response = "RESTART_CONNECTION_SELECTOR");
             form.ShowDialog();
             return response;
         }
@@ -88,7 +88,7 @@ namespace Hubbell
 
         private static void AddButton(Form form, string name, string text, int x, Action onClick)
         {
-            Button button = new Button() { Name = name, Text = text, Bounds = new Rectangle(x, form.ClientSize.Height - 32, 100, 23) };
+            Button button = new Button() { Name = name, Text = text, Bounds = new Rectangle(x, form.ClientSize.Height - 32, 100, 23), AutoSize = true };
             button.Click += (sender, e) => { onClick(); form.Close(); };
             form.Controls.Add(button);
         }

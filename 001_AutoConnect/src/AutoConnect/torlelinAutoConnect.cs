@@ -1225,7 +1225,7 @@ namespace AutoConnect
                 string[] values = Regex.Split(line, Delimeter);
                 if (values.Count() < 3) continue;
 
-                if (values[0] == firstSymbolName.ToUpper() && values[1] == secondSymbolName.ToUpper())
+                if (values[0].ToUpper() == firstSymbolName.ToUpper() && values[1].ToUpper() == secondSymbolName.ToUpper())
                 {
                     return values[2];
                 }

@@ -38,7 +38,7 @@ namespace UserInput
             buttonOk.DialogResult = DialogResult.OK;
             buttonCancel.DialogResult = DialogResult.Cancel;
 
-            label.SetBounds(9, 12, 372, 13);
+            label.SetBounds(9, 12, 372, 18);
             input.SetBounds(12, 32, 372, inputHeight);
             buttonOk.SetBounds(228, inputHeight + 46, 75, 23);
             buttonCancel.SetBounds(309, inputHeight + 46, 75, 23);
