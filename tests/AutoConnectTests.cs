@@ -35,6 +35,10 @@ namespace Quavavan.Tests
             "ATTRIB tag=* text=a2 at=40,-2,0 height=0.5",
         }.Concat(more).ToArray();
 
+        // the nested block of ports moved and turned a quarter inside the controller: <AUTO-P1> at 4,0 and <P2> at 6,0
+        static string[] Turned(bool turned, string[] drawing) =>
+            drawing.Select(l => turned ? l.Replace("NXC_Ports at=0,0,0", "NXC_Ports at=5,0,0 rot=1.5707963267948966") : l).ToArray();
+
         static string Att(Database db, string handle, string tag) =>
             Cad.Objects(db).OfType<BlockReference>().First(b => b.Handle.ToString() == handle).AttributeCollection.Cast<ObjectId>()
                .Select(id => (AttributeReference)id.GetObject(OpenMode.ForRead)).First(a => a.Tag == tag).TextString;
@@ -67,17 +71,19 @@ namespace Quavavan.Tests
             }
         }
 
-        [Fact]
-        public void Only_free_ports_are_offered_and_a_plain_port_numbers_nothing()
+        [Theory]
+        [InlineData(false, "0,1,0", 0, -1)]
+        [InlineData(true, "4,0,0", 6, 0)]
+        public void Only_free_ports_are_offered_and_a_plain_port_numbers_nothing(bool turned, string p1, double x2, double y2)
         {
             List<string> offered = null;
-            using (var cad = new Cad(Drawing("LINE layer=MileZo from=0,1,0 to=-10,0,0")))
+            using (var cad = new Cad(Turned(turned, Drawing("LINE layer=MileZo from=" + p1 + " to=-10,0,0"))))
             using (new Dialogs(f => { offered = Items(f, "Items"); Dialogs.Fill("OK", "Items", "P2")(f); }))
             {
                 cad.Run("Hubbell_StandardConnection_LV", "A0", "A1", "");
                 var db = cad.Saved();
                 Assert.Equal(new[] { "P2" }, offered);
-                Assert.Single(Arcs(db));
+                Assert.True(Arcs(db).Single().StartPoint.DistanceTo(new Autodesk.AutoCAD.Geometry.Point3d(x2, y2, 0)) < 0.01);
                 Assert.Equal("a1", Att(db, "A1", "*"));
             }
         }
@@ -151,13 +157,15 @@ namespace Quavavan.Tests
             }
         }
 
-        static readonly string[] Chain = { "INSERT block=Dev-Hubbell__Sw at=20,-20,0 handle=A3", "ATTRIB tag=* text=a3 at=20,-22,0 height=0.5",
-            "LINE layer=MileZo from=0,1,0 to=20,0,0", "LINE layer=MileZo from=20,0,0 to=40,0,0", "LINE layer=MileZo from=0,-1,0 to=20,-20,0" };
+        static string[] Chain(string p1, string p2) => new[] { "INSERT block=Dev-Hubbell__Sw at=20,-20,0 handle=A3", "ATTRIB tag=* text=a3 at=20,-22,0 height=0.5",
+            "LINE layer=MileZo from=" + p1 + " to=20,0,0", "LINE layer=MileZo from=20,0,0 to=40,0,0", "LINE layer=MileZo from=" + p2 + " to=20,-20,0" };
 
-        [Fact]
-        public void Device_table_writes_each_ports_chain_beside_the_drawing_with_an_index_when_the_file_exists()
+        [Theory]
+        [InlineData(false, "0,1,0", "0,-1,0")]
+        [InlineData(true, "4,0,0", "6,0,0")]
+        public void Device_table_writes_each_ports_chain_beside_the_drawing_with_an_index_when_the_file_exists(bool turned, string p1, string p2)
         {
-            using (var cad = new Cad(Drawing(Chain)))
+            using (var cad = new Cad(Turned(turned, Drawing(Chain(p1, p2)))))
             using (var d = new Dialogs(Dialogs.Press(DialogResult.No), Dialogs.Press(DialogResult.No)))
             {
                 cad.Run("Hubbell_DeviceTable", "A1", "A0");

@@ -122,13 +122,14 @@ namespace AutoConnect
                 allConnections = new List<Curve>();
 
             BlockTableRecord dynamicBtr = null;
+            BlockReference dynamicBr = null;
             foreach (ObjectId oid in btr)
             {
                 if (oid.ObjectClass.Name != "AcDbBlockReference")
                 {
                     continue;
                 }
-                var dynamicBr = trans.GetObject(oid, OpenMode.ForRead) as BlockReference;
+                dynamicBr = trans.GetObject(oid, OpenMode.ForRead) as BlockReference;
                 if (dynamicBr.IsDynamicBlock)
                 {
                     return new List<Port>();  // no ports showing for the dynamic block because it is on multiple fronts.  We need to select from the dialog
@@ -151,7 +152,7 @@ namespace AutoConnect
                 Point3d pt = Point3d.Origin;
                 var mtext = trans.GetObject(oid, OpenMode.ForRead) as MText;
                 text = mtext.Contents;
-                pt = mtext.Location;
+                pt = mtext.Location.TransformBy(dynamicBr.BlockTransform);
 
                 if (text.ToUpper().StartsWith("<") && text.EndsWith(">") && mtext.Layer.ToUpper() == "VP")
                 {
@@ -188,13 +189,14 @@ namespace AutoConnect
                 allConnections = new List<Curve>();
 
             BlockTableRecord dynamicBtr = null;
+            BlockReference dynamicBr = null;
             foreach (ObjectId oid in btr)
             {
                 if (oid.ObjectClass.Name != "AcDbBlockReference")
                 {
                     continue;
                 }
-                var dynamicBr = trans.GetObject(oid, OpenMode.ForRead) as BlockReference;
+                dynamicBr = trans.GetObject(oid, OpenMode.ForRead) as BlockReference;
                 if (dynamicBr.IsDynamicBlock)
                 {
                     return true;  // no ports showing for the dynamic block because it is on multiple fronts.  We need to select from the dialog
@@ -218,7 +220,7 @@ namespace AutoConnect
                 Point3d pt = Point3d.Origin;
                 var mtext = trans.GetObject(oid, OpenMode.ForRead) as MText;
                 text = mtext.Contents;
-                pt = mtext.Location;
+                pt = mtext.Location.TransformBy(dynamicBr.BlockTransform);
 
                 if (text.ToUpper().StartsWith("<") && text.EndsWith(">") && mtext.Layer.ToUpper() == "VP")
                 {
