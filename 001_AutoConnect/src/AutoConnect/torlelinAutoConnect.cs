@@ -853,6 +853,7 @@ namespace AutoConnect
             newArc = new Arc(centerPr, normalPr, tempCirclArc.Radius,
               tempCirclArc.StartAngle + ang, tempCirclArc.EndAngle + ang);
 
+            newArc.SetDatabaseDefaults();
             newArc.LayerId = layerId;
 
             if (ltypeId != ObjectId.Null)
@@ -861,8 +862,6 @@ namespace AutoConnect
 
             if (!(colorIndex < 0))
                 newArc.ColorIndex = colorIndex;
-
-            newArc.SetDatabaseDefaults();
 
             tempCirclArc.Dispose();
 

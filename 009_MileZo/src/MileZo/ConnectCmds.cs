@@ -320,11 +320,11 @@ namespace MileZo
             double refAngle = referenceVector.AngleOnPlane(pln);
             rtnArc = new Arc(c, n, ca.Radius, ca.StartAngle + refAngle, ca.EndAngle + refAngle);
 
+            rtnArc.SetDatabaseDefaults();
             rtnArc.LayerId = layerId;
             if (ltypeId != ObjectId.Null) rtnArc.LinetypeId = ltypeId;
             rtnArc.LinetypeScale = ltScale;
             if(colorIndex >= 0) rtnArc.ColorIndex = colorIndex;
-            rtnArc.SetDatabaseDefaults();
             ca.Dispose();
             return rtnArc;
         }
