@@ -85,6 +85,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Erase() => Erase(true);
         public virtual void Erase(bool erasing) { IsErased = erasing; }
         public void Dispose() { }
+        public object Clone() => CloneData(null);
 
         /// <summary>A copy of this object's own data, not yet in a database.</summary>
         internal virtual DBObject CloneData(Cloner cloner)

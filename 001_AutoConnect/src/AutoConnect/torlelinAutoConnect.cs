@@ -989,12 +989,13 @@ namespace AutoConnect
                     doc.Editor.WriteMessage("\n " + ex.Message);
                 }
 
-                trans.Commit();
-
                 if (acLineTypTbl.Has(lineType.ToUpper()))
                 {
-                    return acLineTypTbl[lineType.ToUpper()];
+                    ObjectId lineTypeId = acLineTypTbl[lineType.ToUpper()];
+                    trans.Commit();
+                    return lineTypeId;
                 }
+                trans.Commit();
             }
 
             return ObjectId.Null;
@@ -1020,7 +1021,7 @@ namespace AutoConnect
                     if (curve == null) { continue; }
                     if (curve.Layer.ToUpper() != "MILEZO") { continue; }
 
-                    curves.Add(curve);
+                    curves.Add((Curve)curve.Clone());
                 }
             }
 
