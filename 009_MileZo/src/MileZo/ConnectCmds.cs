@@ -349,9 +349,9 @@ namespace MileZo
                 {
                     db.LoadLineTypeFile(sLineTypName, "acad.lin");
                 }
-                lTrans.Commit();
                 if(acLineTypeTbl.Has(sLineTypName)) LineTeId = acLineTypeTbl[sLineTypName];
                 else LineTeId = acLineTypeTbl["Continuous"];
+                lTrans.Commit();
             }
             return LineTeId;
         }
