@@ -215,7 +215,7 @@ namespace Quavavan.Tests
             {
                 Directory.CreateDirectory("C:\\Quavavan_Software\\");
                 File.WriteAllLines(Path.Combine("C:\\Quavavan_Software\\", "MountingHeightPartsRules.txt"),
-                    new[] { "PART:WSP-1", "DIAMETER:48", "DEFAULT:0.25", "RULE:8-12:1.5", "RULE:12-20:1.25" });
+                    new[] { "PART:OS1", "DIAMETER:48", "DEFAULT:1", "RULE:12-20:1.25", "PART:WSP-1", "DIAMETER:48", "DEFAULT:0.25", "RULE:8-12:1.5" });
                 File.WriteAllLines("01-Quavavan__Sensors__WSP-1.dwg", Symbol("WSP-1", block: "*Model_Space"));
                 using (new Dialogs(Dialogs.Fill("OK", "TextBox", feet)))
                     cad.Run("Quavavan_PaletteCommand", "01-Quavavan__Sensors__WSP-1.dwg", "Empty", "Empty", "Empty", "YellowJacket", "5,5", "");

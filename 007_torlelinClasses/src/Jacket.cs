@@ -57,12 +57,12 @@ namespace BelneNia
         {
             List<Jacket> jrules = new List<Jacket>();
             string[] lines = File.ReadAllLines(file);
-            if (lines == null || lines.Count() < 4) return jrules;
+            if (lines == null || lines.Count() < 3) return jrules;
             for (int i = 0; i < lines.Length; i++)
             {
                 if (lines[i].ToUpper().StartsWith("PART:"))
                 {
-                    if (i + 4 >= lines.Length) break;
+                    if (i + 2 >= lines.Length) break;
                     Jacket jr = new Jacket(lines[i], lines[++i], lines[++i]);
                     while (i + 1 < lines.Length && lines[i + 1].ToUpper().StartsWith("RULE:"))
                     {
