@@ -77,11 +77,13 @@ namespace Quavavan.Tests
         [Fact]
         public void WaxOff_and_WaxOnAll_set_every_symbol_and_keep_Nw()
         {
-            using (var cad = new Cad(Drawing(Symbol("OS1"), ModelSpace(Insert("100", "Quavavan__Sensors__OS1", "All").Concat(Insert("101", "Quavavan__Sensors__OS1", "RangeNw")).ToArray()))))
+            // 102: a symbol without a Symbol state keeps its state
+            using (var cad = new Cad(Drawing(Symbol("OS1"), new[] { "BLOCK name=Quavavan__Sensors__X", "VISIBILITY name=vRange states=All,Range" },
+                ModelSpace(Insert("100", "Quavavan__Sensors__OS1", "All").Concat(Insert("101", "Quavavan__Sensors__OS1", "RangeNw")).Concat(Insert("102", "Quavavan__Sensors__X", "All")).ToArray()))))
             {
                 cad.Run("Quavavan_WaxOff");
                 var db = cad.Saved();
-                Assert.Equal(new[] { "Symbol", "SymbolNw" }, new[] { State(db, "100"), State(db, "101") });
+                Assert.Equal(new[] { "Symbol", "SymbolNw", "All" }, new[] { State(db, "100"), State(db, "101"), State(db, "102") });
                 cad.Run("Quavavan_WaxOnAll");
                 db = cad.Saved();
                 Assert.Equal(new[] { "All", "AllNw" }, new[] { State(db, "100"), State(db, "101") });

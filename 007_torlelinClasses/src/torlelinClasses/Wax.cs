@@ -214,7 +214,7 @@ namespace BelneNia
                         break;
                     }
                 }
-                if (val != null)
+                if (val != null && val.ToString() == value + suffix)
                 {
                     blkRef.UpgradeOpen();
                     dbrProperty.Value = val;
