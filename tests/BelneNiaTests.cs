@@ -171,13 +171,17 @@ namespace Quavavan.Tests
             }
         }
 
-        [Fact]
-        public void PaletteCommand_inserts_the_symbol_drawing_on_layer_HBA_and_puts_the_layer_back()
+        [Theory]
+        [InlineData("")]
+        [InlineData("C:\\Quavavan_Software\\")]   // a path with backslashes, as the palette gives it
+        public void PaletteCommand_inserts_the_symbol_drawing_on_layer_HBA_and_puts_the_layer_back(string folder)
         {
             using (var cad = new Cad(ModelSpace()))
             {
-                File.WriteAllLines("00-Quavavan__Sensors__OS1.dwg", Symbol("OS1", block: "*Model_Space"));
-                var output = cad.Run("Quavavan_PaletteCommand", "00-Quavavan__Sensors__OS1.dwg", "Empty", "Empty", "Empty", "Empty", "50,60", "Z");
+                string file = Path.Combine(folder, "00-Quavavan__Sensors__OS1.dwg");
+                if (folder != "") Directory.CreateDirectory(folder);
+                File.WriteAllLines(file, Symbol("OS1", block: "*Model_Space"));
+                var output = cad.Run("Quavavan_PaletteCommand", file, "Empty", "Empty", "Empty", "Empty", "50,60", "Z");
                 var db = cad.Saved();
                 var br = Cad.Objects(db).OfType<BlockReference>().Single();
                 Assert.Equal(new object[] { "00-Quavavan__Sensors__OS1", 50.0, 60.0, "HBA", "All" }, new object[] { br.Name, br.Position.X, br.Position.Y, br.Layer, State(db, br.Handle.ToString()) });

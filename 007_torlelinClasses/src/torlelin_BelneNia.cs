@@ -162,7 +162,7 @@ namespace BelneNia
             Application.SetSystemVariable("WIPEOUTFRAME", 0);
             clayer = Application.GetSystemVariable("CLAYER");
             Styles.Styles.SetLayer("HBA", 1);
-            Application.DocumentManager.MdiActiveDocument.SendStringToExecute("(Quavavan_InsertBlock \"" + (contType ?? "").Replace("\"", "\\\"") + "\") ", false, false, false);
+            Application.DocumentManager.MdiActiveDocument.SendStringToExecute("(Quavavan_InsertBlock \"" + (contType ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\") ", false, false, false);
         }
 
         [LispFunction("Quavavan_InsertBlock")]
