@@ -53,7 +53,8 @@ namespace Quavavan.Tests
         public void BringToFront_moves_symbols_and_legends_to_the_top()
         {
             using (var cad = new Cad(Drawing(Symbol("OS1"), new[] { "BLOCK name=Symbol_Legend", "LINE from=0,0,0 to=1,1,0" },
-                ModelSpace("INSERT handle=100 block=Quavavan__Sensors__OS1", "INSERT handle=101 block=Symbol_Legend", "LINE handle=102 from=0,0,0 to=5,5,0", "INSERT handle=103 block=Symbol_OS1"))))
+                ModelSpace("INSERT handle=100 block=Quavavan__Sensors__OS1", "INSERT handle=101 block=Symbol_Legend", "LINE handle=102 from=0,0,0 to=5,5,0", "INSERT handle=103 block=Symbol_OS1"),
+                new[] { "BLOCK name=*Paper_Space", "INSERT handle=200 block=Quavavan__Sensors__OS1" })))
             {
                 cad.Run("Quavavan_BringToFront");
                 Assert.Equal(new[] { "102", "103", "100", "101" }, Cad.Objects(cad.Saved()).Select(o => o.Handle.ToString()));

@@ -25,7 +25,7 @@ namespace BelneNia
         public static void Quavavan_BringToFront()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
-            TypedValue[] tvs = new TypedValue[1] { new TypedValue((int)DxfCode.Start, "INSERT") };
+            TypedValue[] tvs = new TypedValue[2] { new TypedValue((int)DxfCode.Start, "INSERT"), new TypedValue((int)DxfCode.LayoutName, "Model") };
             SelectionFilter selectionFilter = new SelectionFilter(tvs);
             PromptSelectionResult promptSelectionResult = doc.Editor.SelectAll(selectionFilter);
             if (promptSelectionResult.Status != PromptStatus.OK || promptSelectionResult.Value == null) return;

@@ -120,7 +120,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum DxfCode
     {
         Invalid = -9999, Start = 0, Text = 1, XTextString = 3, BlockName = 2, LayerName = 8, Int16 = 70, Real = 40,
-        ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataInteger16 = 1070,
+        LayoutName = 410, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataInteger16 = 1070,
     }
 
     public class Xrecord : DBObject

@@ -91,7 +91,8 @@ namespace Autodesk.AutoCAD.EditorInput
             foreach (var v in values)
             {
                 string wanted = Convert.ToString(v.Value, CultureInfo.InvariantCulture);
-                string actual = v.TypeCode == 0 ? e.Class.DxfName : v.TypeCode == 8 ? e.Layer : v.TypeCode == 2 ? (e as BlockReference)?.Name : null;
+                string actual = v.TypeCode == 0 ? e.Class.DxfName : v.TypeCode == 8 ? e.Layer : v.TypeCode == 2 ? (e as BlockReference)?.Name
+                    : v.TypeCode == 410 ? (e.Owner == e.Db.ModelSpace ? "Model" : "Layout1") : null;
                 if (actual != null && !wanted.Split(',').Any(w => Wild(w.Trim(), actual))) return false;
             }
             return true;
@@ -176,9 +177,11 @@ namespace Autodesk.AutoCAD.EditorInput
         }
 
         // ---------- selections computed from the drawing ----------
-        IEnumerable<Entity> Candidates(SelectionFilter filter) => Space.Entities.Where(e => !e.IsErased && (filter == null || filter.Matches(e))).ToList();
+        IEnumerable<Entity> Candidates(SelectionFilter filter, BlockTableRecord space = null) => (space ?? Space).Entities.Where(e => !e.IsErased && (filter == null || filter.Matches(e))).ToList();
         public PromptSelectionResult SelectAll() => SelectAll(null);
-        public PromptSelectionResult SelectAll(SelectionFilter filter) => new PromptSelectionResult(new SelectionSet(Candidates(filter).Select(e => e.ObjectId)));
+        /// <summary>Outside the block editor, the objects of model space and of paper space.</summary>
+        public PromptSelectionResult SelectAll(SelectionFilter filter) => new PromptSelectionResult(new SelectionSet(Candidates(filter)
+            .Concat(EditedBlock == null ? Candidates(filter, (BlockTableRecord)Db.Blocks.Find(BlockTableRecord.PaperSpace)) : new Entity[0]).Select(e => e.ObjectId)));
         public PromptSelectionResult SelectLast()
         {
             var last = Db.LastEntity;

@@ -466,6 +466,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void MoveToBottom(ObjectIdCollection ids) => Move(ids, false);
         void Move(ObjectIdCollection ids, bool top)
         {
+            if (ids.Any(id => !Block.Entities.Any(e => e.ObjectId == id))) throw new AcException(ErrorStatus.InvalidInput, "not in the table's block");
             var moved = Block.Entities.Where(e => ids.Contains(e.ObjectId)).ToList();
             var rest = Block.Entities.Where(e => !ids.Contains(e.ObjectId)).ToList();
             Block.Entities = top ? rest.Concat(moved).ToList() : moved.Concat(rest).ToList();
