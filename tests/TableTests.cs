@@ -35,6 +35,7 @@ namespace Quavavan.Tests
                 var texts = objects.OfType<DBText>().Select(t => $"{t.TextString} {t.AlignmentPoint.X} {t.AlignmentPoint.Y}");
                 Assert.Equal(new[] { "- 40 -4.75", "P1 0.001 -4.75", "P2 15 -6.25", "SW 20 -4.75", "SW 40 -6.25", "Title 25 -1" }, texts.OrderBy(t => t, StringComparer.Ordinal));
                 Assert.Equal(3, objects.OfType<MText>().Count());
+                Assert.All(objects.OfType<MText>(), m => Assert.True(m.GeometricExtents.MinPoint.X >= 0, m.Contents + " leaves the table"));
 
                 var lines = objects.OfType<Line>().ToList();
                 var across = lines.Where(l => l.StartPoint.Y == l.EndPoint.Y).Select(l => $"{l.StartPoint.Y} {l.Length} {l.ColorIndex}");

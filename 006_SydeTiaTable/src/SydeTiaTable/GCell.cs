@@ -105,7 +105,8 @@ namespace SydeTiaTable
                 t.Width = mergeWidth * 0.9;
             else
                 t.Width = Column.Width * 0.9;
-            t.Attachment = AttachmentPoint.MiddleCenter;
+            t.Attachment = Column.HorizontalMode == TextHorizontalMode.TextLeft ? AttachmentPoint.MiddleLeft
+                : Column.HorizontalMode == TextHorizontalMode.TextRight ? AttachmentPoint.MiddleRight : AttachmentPoint.MiddleCenter;
 
             t.Location = GetTextPoint();
 
