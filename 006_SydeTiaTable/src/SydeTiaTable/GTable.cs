@@ -183,7 +183,7 @@ namespace SydeTiaTable
             {
                 c.Settings = Settings;
                 c.TopLeftPoint = nextPoint;
-                nextPoint = new Point3d(nextPoint.X + c.Width, 0, 0);
+                nextPoint = new Point3d(nextPoint.X + c.Width, nextPoint.Y, 0);
             }
 
 

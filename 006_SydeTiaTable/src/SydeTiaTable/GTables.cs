@@ -32,7 +32,7 @@ namespace SydeTiaTable
 
                 lastWidth = t.TotalWidth;
                 lastHeight = t.TotalHeight;
-                spacing = t.Columns.Average(c => c.Width); //average with for now
+                spacing = t.Columns.Select(c => c.Width).DefaultIfEmpty().Average(); //average with for now
             }
         }
     }
