@@ -1274,7 +1274,7 @@ namespace AutoConnect
         {
             if (text.Length - 1 > numberOfChar)
             {
-                return text.Substring(0, numberOfChar - 1) + " ";
+                return text + " ";
             }
 
             while (text.Length < numberOfChar)
