@@ -13,15 +13,15 @@ namespace BelneNia
         public ObjectId btrId { get; set; }
         public static string GetName(string blockName)
         {
-            string sym = blockName.TrimStart("Quavavan__".ToCharArray());
+            string sym = blockName.StartsWith("Quavavan__") ? blockName.Substring("Quavavan__".Length) : blockName;
             int pos = sym.IndexOf("__");
             string symName = "";
-            if (sym.Count() > pos + 1) symName = "Symbol_" + sym.Substring(pos + 2);
+            if (pos >= 0 && sym.Count() > pos + 1) symName = "Symbol_" + sym.Substring(pos + 2);
             return symName;
         }
         public static string GetTabName(string blockName)
         {
-            string sym = blockName.TrimStart("Quavavan__".ToCharArray());
+            string sym = blockName.StartsWith("Quavavan__") ? blockName.Substring("Quavavan__".Length) : blockName;
             int pos = sym.IndexOf("__");
             string symName = "";
             if (pos <= 0) return symName;
