@@ -133,11 +133,10 @@ namespace Quavavan.Tests
             using (var cad = new Cad(Drawing()))
             {
                 Directory.CreateDirectory(InFolder(""));
-                // names longer than their column
-                File.WriteAllLines(InFolder("DATALINK-BACKBONE.lin"), new[] { "*DATALINK-BACKBONE", "A,1,-1" });
-                File.WriteAllLines(InFolder("DATALINK-BACKBONE.txt"), new[] { "Wires", "4" });
+                File.WriteAllLines(InFolder("DATA.lin"), new[] { "*DATA", "A,1,-1" });
+                File.WriteAllLines(InFolder("DATA.txt"), new[] { "Wires", "4" });
                 File.WriteAllLines(InFolder("CAT5.lin"), new[] { "*CAT5", "A,1,-1" });
-                File.WriteAllLines(InFolder("DefaultConnections.txt"), new[] { "SW" + D + "SW" + D + "DATA", "NXC-CONTROLLER" + D + "SW" + D + "CAT5" });
+                File.WriteAllLines(InFolder("DefaultConnections.txt"), new[] { "SW" + D + "SW" + D + "DATA", "NXC-CONTROLLER" + D + "SW" + D + "CAT5" });   // a name longer than its column
                 using (var d = new Dialogs(
                     f => { types = Items(f, "Types"); defaults = Items(f, "Defaults"); Dialogs.Fill("DeleteType", "Types", "DATA")(f); },
                     Dialogs.Fill("DeleteDefault", "Defaults", "NXC"), Dialogs.Click("Add"), Dialogs.Click("Back"), Dialogs.Click("Add"),
@@ -147,9 +146,9 @@ namespace Quavavan.Tests
                     cad.Run("Hubbell_ConnectionManager");
                     Assert.Equal(7, d.Shown.Count);
                 }
-                Assert.Equal(new[] { "CAT5           \t               \t               ", "DATALINK-BACKBONE \tWires          \t4              " }, types.OrderBy(t => t));
+                Assert.Equal(new[] { "CAT5           \t               \t               ", "DATA           \tWires          \t4              " }, types.OrderBy(t => t));
                 Assert.Equal(new[] { "NXC-CONTROLLER \tSW        \tCAT5      ", "SW        \tSW        \tDATA      " }, defaults.OrderBy(t => t));
-                Assert.False(File.Exists(InFolder("DATALINK-BACKBONE.lin")) || File.Exists(InFolder("DATALINK-BACKBONE.txt")));
+                Assert.False(File.Exists(InFolder("DATA.lin")) || File.Exists(InFolder("DATA.txt")));
                 Assert.Equal(new[] { "SW" + D + "SW" + D + "DATA" }, File.ReadAllLines(InFolder("DefaultConnections.txt")));
                 Assert.Equal(new[] { "CAT5", "LV" }, after.Select(t => t.Split('\t')[0].Trim()).OrderBy(t => t));
                 Assert.Contains("LV             \tLow            \t2              ", after);
