@@ -11,47 +11,53 @@ namespace Hubbell
         public static string ConnectionManagerDialog(List<string> types, List<string> defaults)
         {
             string response = "";
-            Form form = NewForm("Connection Manager", 420);
-            AddLabel(form, "Connection types (name, layer, colour):", 12);
-            ListBox typeList = AddList(form, "Types", types, 30);
-            AddLabel(form, "Default connections (first, second, type):", 190);
-            ListBox defaultList = AddList(form, "Defaults", defaults, 208);
-            AddButton(form, "Add", "Add type", 12, () => response = "ADD_LINETYPE_TO_CONNECTION_MANAGER");
-            AddButton(form, "DeleteType", "Delete type", 132, () => response = "DELETE_LINETYPE_FROM_CONNECTION_MANAGER;" + typeList.SelectedItem);
-            AddButton(form, "DeleteDefault", "Delete default", 252, () => response = "DELETE_DEFAULT_CONNECTION_FROM_CONNECTION_MANAGER;" + defaultList.SelectedItem);
-            AddButton(form, "Close", "Close", 372, () => response = "");
-            form.ShowDialog();
-            return response;
+            using (Form form = NewForm("Connection Manager", 420))
+            {
+                AddLabel(form, "Connection types (name, layer, colour):", 12);
+                ListBox typeList = AddList(form, "Types", types, 30);
+                AddLabel(form, "Default connections (first, second, type):", 190);
+                ListBox defaultList = AddList(form, "Defaults", defaults, 208);
+                AddButton(form, "Add", "Add type", 12, () => response = "ADD_LINETYPE_TO_CONNECTION_MANAGER");
+                AddButton(form, "DeleteType", "Delete type", 132, () => response = "DELETE_LINETYPE_FROM_CONNECTION_MANAGER;" + typeList.SelectedItem);
+                AddButton(form, "DeleteDefault", "Delete default", 252, () => response = "DELETE_DEFAULT_CONNECTION_FROM_CONNECTION_MANAGER;" + defaultList.SelectedItem);
+                AddButton(form, "Close", "Close", 372, () => response = "");
+                form.ShowDialog();
+                return response;
+            }
         }
 
         public static string AddConnectionToConnectonManager()
         {
             string response = "";
-            Form form = NewForm("Add Connection Type", 180);
-            AddLabel(form, "Name:", 12);
-            TextBox name = AddText(form, "ConnectionName", 30);
-            AddLabel(form, "Layer:", 58);
-            TextBox layer = AddText(form, "Layer", 76);
-            AddLabel(form, "Colour:", 104);
-            TextBox colour = AddText(form, "Colour", 122);
-            AddButton(form, "Add", "Add", 252, () => response = "ADD_CONNECTION_TO_CONNECTION_MANAGER;" + name.Text + ";" + layer.Text + ";" + colour.Text);
-            AddButton(form, "Back", "Back", 372, () => response = "BACK_TO_CONNECTION_MANAGER");
-            form.ShowDialog();
-            return response;
+            using (Form form = NewForm("Add Connection Type", 180))
+            {
+                AddLabel(form, "Name:", 12);
+                TextBox name = AddText(form, "ConnectionName", 30);
+                AddLabel(form, "Layer:", 58);
+                TextBox layer = AddText(form, "Layer", 76);
+                AddLabel(form, "Colour:", 104);
+                TextBox colour = AddText(form, "Colour", 122);
+                AddButton(form, "Add", "Add", 252, () => response = "ADD_CONNECTION_TO_CONNECTION_MANAGER;" + name.Text + ";" + layer.Text + ";" + colour.Text);
+                AddButton(form, "Back", "Back", 372, () => response = "BACK_TO_CONNECTION_MANAGER");
+                form.ShowDialog();
+                return response;
+            }
         }
 
         public static string ConnectionSelector(string firstName, string secondName, List<string> types)
         {
             string response = "";
-            Form form = NewForm("Connection Selector", 250);
-            AddLabel(form, "Connect " + firstName + " to " + secondName + " with:", 12);
-            ListBox typeList = AddList(form, "Types", types, 30);
-            CheckBox setAsDefault = new CheckBox() { Name = "SetAsDefault", Text = "Save as the default connection", AutoSize = true, Location = new Point(12, 186) };
-            form.Controls.Add(setAsDefault);
-            AddButton(form, "Connect", "Connect", 212, () => response = typeList.SelectedItem == null ? "" : typeList.SelectedItem + ";" + setAsDefault.Checked);
-            AddButton(form, "Manager", "Connection Manager", 332, () => response = "RESTART_CONNECTION_SELECTOR");
-            form.ShowDialog();
-            return response;
+            using (Form form = NewForm("Connection Selector", 250))
+            {
+                AddLabel(form, "Connect " + firstName + " to " + secondName + " with:", 12);
+                ListBox typeList = AddList(form, "Types", types, 30);
+                CheckBox setAsDefault = new CheckBox() { Name = "SetAsDefault", Text = "Save as the default connection", AutoSize = true, Location = new Point(12, 186) };
+                form.Controls.Add(setAsDefault);
+                AddButton(form, "Connect", "Connect", 212, () => response = typeList.SelectedItem == null ? "" : typeList.SelectedItem + ";" + setAsDefault.Checked);
+                AddButton(form, "Manager", "Connection Manager", 332, () => response = "RESTART_CONNECTION_SELECTOR");
+                form.ShowDialog();
+                return response;
+            }
         }
 
         private static Form NewForm(string title, int height)
@@ -75,6 +81,7 @@ namespace Hubbell
         {
             ListBox list = new ListBox() { Name = name, Font = new Font(FontFamily.GenericMonospace, 9), Bounds = new Rectangle(12, y, 460, 150) };
             list.Items.AddRange(items.ToArray());
+            list.Disposed += (sender, e) => list.Font.Dispose();
             form.Controls.Add(list);
             return list;
         }
