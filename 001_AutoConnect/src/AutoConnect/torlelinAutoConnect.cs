@@ -325,6 +325,7 @@ namespace AutoConnect
             Database db = doc.Database;
 
             List<Module> allModules = GetAllModules(db);
+            if (allModules.Count < 1) return;
 
             int currentNumber = allModules.First().Number;
             using (Transaction trans0 = db.TransactionManager.StartTransaction())
@@ -464,16 +465,18 @@ namespace AutoConnect
                 layerId = lt["0"];
             }
 
+            ObjectId layerPrev = doc.Database.Clayer;
             try
             {
-                ObjectId layerPrev = doc.Database.Clayer;
                 doc.Database.Clayer = layerId;
 
                 doc.Editor.Command("_.insert", blockName, "\\", "1", "1", "");
-
-                doc.Database.Clayer = layerPrev;
             }
             catch { }
+            finally
+            {
+                doc.Database.Clayer = layerPrev;
+            }
         }
 
         private static Tuple<Symbol, Curve> FindNextConnectedSymbol(Curve currentCurve, Symbol currentSymbol, List<Curve> allConnections, List<Symbol> allSymbols)
