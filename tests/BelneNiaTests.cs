@@ -53,7 +53,8 @@ namespace Quavavan.Tests
         public void BringToFront_moves_symbols_and_legends_to_the_top()
         {
             using (var cad = new Cad(Drawing(Symbol("OS1"), new[] { "BLOCK name=Symbol_Legend", "LINE from=0,0,0 to=1,1,0" },
-                ModelSpace("INSERT handle=100 block=Quavavan__Sensors__OS1", "INSERT handle=101 block=Symbol_Legend", "LINE handle=102 from=0,0,0 to=5,5,0", "INSERT handle=103 block=Symbol_OS1"))))
+                ModelSpace("INSERT handle=100 block=Quavavan__Sensors__OS1", "INSERT handle=101 block=Symbol_Legend", "LINE handle=102 from=0,0,0 to=5,5,0", "INSERT handle=103 block=Symbol_OS1"),
+                new[] { "BLOCK name=*Paper_Space", "INSERT handle=200 block=Quavavan__Sensors__OS1" })))
             {
                 cad.Run("Quavavan_BringToFront");
                 Assert.Equal(new[] { "102", "103", "100", "101" }, Cad.Objects(cad.Saved()).Select(o => o.Handle.ToString()));
@@ -77,11 +78,13 @@ namespace Quavavan.Tests
         [Fact]
         public void WaxOff_and_WaxOnAll_set_every_symbol_and_keep_Nw()
         {
-            using (var cad = new Cad(Drawing(Symbol("OS1"), ModelSpace(Insert("100", "Quavavan__Sensors__OS1", "All").Concat(Insert("101", "Quavavan__Sensors__OS1", "RangeNw")).ToArray()))))
+            // 102: a symbol without a Symbol state keeps its state
+            using (var cad = new Cad(Drawing(Symbol("OS1"), new[] { "BLOCK name=Quavavan__Sensors__X", "VISIBILITY name=vRange states=All,Range" },
+                ModelSpace(Insert("100", "Quavavan__Sensors__OS1", "All").Concat(Insert("101", "Quavavan__Sensors__OS1", "RangeNw")).Concat(Insert("102", "Quavavan__Sensors__X", "All")).ToArray()))))
             {
                 cad.Run("Quavavan_WaxOff");
                 var db = cad.Saved();
-                Assert.Equal(new[] { "Symbol", "SymbolNw" }, new[] { State(db, "100"), State(db, "101") });
+                Assert.Equal(new[] { "Symbol", "SymbolNw", "All" }, new[] { State(db, "100"), State(db, "101"), State(db, "102") });
                 cad.Run("Quavavan_WaxOnAll");
                 db = cad.Saved();
                 Assert.Equal(new[] { "All", "AllNw" }, new[] { State(db, "100"), State(db, "101") });
@@ -169,13 +172,17 @@ namespace Quavavan.Tests
             }
         }
 
-        [Fact]
-        public void PaletteCommand_inserts_the_symbol_drawing_on_layer_HBA_and_puts_the_layer_back()
+        [Theory]
+        [InlineData("")]
+        [InlineData("C:\\Quavavan_Software\\")]   // a path with backslashes, as the palette gives it
+        public void PaletteCommand_inserts_the_symbol_drawing_on_layer_HBA_and_puts_the_layer_back(string folder)
         {
             using (var cad = new Cad(ModelSpace()))
             {
-                File.WriteAllLines("00-Quavavan__Sensors__OS1.dwg", Symbol("OS1", block: "*Model_Space"));
-                var output = cad.Run("Quavavan_PaletteCommand", "00-Quavavan__Sensors__OS1.dwg", "Empty", "Empty", "Empty", "Empty", "50,60", "Z");
+                string file = Path.Combine(folder, "00-Quavavan__Sensors__OS1.dwg");
+                if (folder != "") Directory.CreateDirectory(folder);
+                File.WriteAllLines(file, Symbol("OS1", block: "*Model_Space"));
+                var output = cad.Run("Quavavan_PaletteCommand", file, "Empty", "Empty", "Empty", "Empty", "50,60", "Z");
                 var db = cad.Saved();
                 var br = Cad.Objects(db).OfType<BlockReference>().Single();
                 Assert.Equal(new object[] { "00-Quavavan__Sensors__OS1", 50.0, 60.0, "HBA", "All" }, new object[] { br.Name, br.Position.X, br.Position.Y, br.Layer, State(db, br.Handle.ToString()) });
@@ -215,7 +222,7 @@ namespace Quavavan.Tests
             {
                 Directory.CreateDirectory("C:\\Quavavan_Software\\");
                 File.WriteAllLines(Path.Combine("C:\\Quavavan_Software\\", "MountingHeightPartsRules.txt"),
-                    new[] { "PART:WSP-1", "DIAMETER:48", "DEFAULT:0.25", "RULE:8-12:1.5", "RULE:12-20:1.25" });
+                    new[] { "PART:OS1", "DIAMETER:48", "DEFAULT:1", "RULE:12-20:1.25", "PART:WSP-1", "DIAMETER:48", "DEFAULT:0.25", "RULE:8-12:1.5" });
                 File.WriteAllLines("01-Quavavan__Sensors__WSP-1.dwg", Symbol("WSP-1", block: "*Model_Space"));
                 using (new Dialogs(Dialogs.Fill("OK", "TextBox", feet)))
                     cad.Run("Quavavan_PaletteCommand", "01-Quavavan__Sensors__WSP-1.dwg", "Empty", "Empty", "Empty", "YellowJacket", "5,5", "");

@@ -25,7 +25,7 @@ namespace BelneNia
         public static void Quavavan_BringToFront()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
-            TypedValue[] tvs = new TypedValue[1] { new TypedValue((int)DxfCode.Start, "INSERT") };
+            TypedValue[] tvs = new TypedValue[2] { new TypedValue((int)DxfCode.Start, "INSERT"), new TypedValue((int)DxfCode.LayoutName, "Model") };
             SelectionFilter selectionFilter = new SelectionFilter(tvs);
             PromptSelectionResult promptSelectionResult = doc.Editor.SelectAll(selectionFilter);
             if (promptSelectionResult.Status != PromptStatus.OK || promptSelectionResult.Value == null) return;
@@ -162,7 +162,7 @@ namespace BelneNia
             Application.SetSystemVariable("WIPEOUTFRAME", 0);
             clayer = Application.GetSystemVariable("CLAYER");
             Styles.Styles.SetLayer("HBA", 1);
-            Application.DocumentManager.MdiActiveDocument.SendStringToExecute("(Quavavan_InsertBlock \"" + (contType ?? "").Replace("\"", "\\\"") + "\") ", false, false, false);
+            Application.DocumentManager.MdiActiveDocument.SendStringToExecute("(Quavavan_InsertBlock \"" + (contType ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\") ", false, false, false);
         }
 
         [LispFunction("Quavavan_InsertBlock")]

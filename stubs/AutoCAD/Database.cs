@@ -85,6 +85,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Erase() => Erase(true);
         public virtual void Erase(bool erasing) { IsErased = erasing; }
         public void Dispose() { }
+        public object Clone() => CloneData(null);
 
         /// <summary>A copy of this object's own data, not yet in a database.</summary>
         internal virtual DBObject CloneData(Cloner cloner)
@@ -119,7 +120,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public enum DxfCode
     {
         Invalid = -9999, Start = 0, Text = 1, XTextString = 3, BlockName = 2, LayerName = 8, Int16 = 70, Real = 40,
-        ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataInteger16 = 1070,
+        LayoutName = 410, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, ExtendedDataInteger16 = 1070,
     }
 
     public class Xrecord : DBObject

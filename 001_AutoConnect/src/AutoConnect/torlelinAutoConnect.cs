@@ -325,6 +325,7 @@ namespace AutoConnect
             Database db = doc.Database;
 
             List<Module> allModules = GetAllModules(db);
+            if (allModules.Count < 1) return;
 
             int currentNumber = allModules.First().Number;
             using (Transaction trans0 = db.TransactionManager.StartTransaction())
@@ -464,16 +465,18 @@ namespace AutoConnect
                 layerId = lt["0"];
             }
 
+            ObjectId layerPrev = doc.Database.Clayer;
             try
             {
-                ObjectId layerPrev = doc.Database.Clayer;
                 doc.Database.Clayer = layerId;
 
                 doc.Editor.Command("_.insert", blockName, "\\", "1", "1", "");
-
-                doc.Database.Clayer = layerPrev;
             }
             catch { }
+            finally
+            {
+                doc.Database.Clayer = layerPrev;
+            }
         }
 
         private static Tuple<Symbol, Curve> FindNextConnectedSymbol(Curve currentCurve, Symbol currentSymbol, List<Curve> allConnections, List<Symbol> allSymbols)
@@ -853,6 +856,7 @@ namespace AutoConnect
             newArc = new Arc(centerPr, normalPr, tempCirclArc.Radius,
               tempCirclArc.StartAngle + ang, tempCirclArc.EndAngle + ang);
 
+            newArc.SetDatabaseDefaults();
             newArc.LayerId = layerId;
 
             if (ltypeId != ObjectId.Null)
@@ -861,8 +865,6 @@ namespace AutoConnect
 
             if (!(colorIndex < 0))
                 newArc.ColorIndex = colorIndex;
-
-            newArc.SetDatabaseDefaults();
 
             tempCirclArc.Dispose();
 
@@ -990,12 +992,13 @@ namespace AutoConnect
                     doc.Editor.WriteMessage("\n " + ex.Message);
                 }
 
-                trans.Commit();
-
                 if (acLineTypTbl.Has(lineType.ToUpper()))
                 {
-                    return acLineTypTbl[lineType.ToUpper()];
+                    ObjectId lineTypeId = acLineTypTbl[lineType.ToUpper()];
+                    trans.Commit();
+                    return lineTypeId;
                 }
+                trans.Commit();
             }
 
             return ObjectId.Null;
@@ -1021,7 +1024,7 @@ namespace AutoConnect
                     if (curve == null) { continue; }
                     if (curve.Layer.ToUpper() != "MILEZO") { continue; }
 
-                    curves.Add(curve);
+                    curves.Add((Curve)curve.Clone());
                 }
             }
 
@@ -1274,7 +1277,7 @@ namespace AutoConnect
         {
             if (text.Length - 1 > numberOfChar)
             {
-                return text.Substring(0, numberOfChar - 1) + " ";
+                return text + " ";
             }
 
             while (text.Length < numberOfChar)
