@@ -18,13 +18,15 @@ namespace Quavavan.Tests
             "BLOCK name=Quavavan__Sensors__OS2", "VISIBILITY name=vRange states=All,Symbol", "INSERT block=Symbol_OS1 at=0,0,0",
             "ATTDEF tag=# prompt=\"Type: \" at=4,0,0 height=2",
             "BLOCK name=Quavavan__Lighting__OS2", "INSERT block=Symbol_OS1 at=0,0,0", "ATTDEF tag=# prompt=\"Type: \" at=4,0,0 height=2",
+            "BLOCK name=Plain", "CIRCLE center=0,0,0 radius=1", "BLOCK name=Group", "INSERT block=Quavavan__Lighting__OS2 at=5,5,0",
             "BLOCK name=*Model_Space",
             "INSERT handle=100 block=Quavavan__Sensors__OS1 at=0,0,0 layer=HBA vis=Range scale=2",
             "ATTRIB handle=101 tag=# text=A at=8,0,0 height=4", room ? "ATTRIB handle=106 tag=Room text=R1 at=0,8,0 height=4" : "",
             "INSERT handle=102 block=Quavavan__Sensors__OS2 at=50,0,0 rot=1",
             "ATTRIB handle=103 tag=# text=B at=54,0,0 height=2",
             "INSERT handle=104 block=Quavavan__Lighting__OS2 at=90,0,0",
-            "ATTRIB handle=105 tag=# text=C at=94,0,0 height=2",
+            "ATTRIB handle=105 tag=# text=C at=94,0,0 height=2", "ATTRIB handle=107 tag=# text=C at=94,3,0 height=2", // two of one tag
+            "INSERT handle=108 block=Plain at=0,50,0", "INSERT handle=109 block=Symbol_OS1 at=0,60,0",
         };
 
         static BlockReference[] Refs(Database db, string block) =>
@@ -48,6 +50,24 @@ namespace Quavavan.Tests
                 Assert.All(made, r => Assert.Equal(2, r.ScaleFactors.X, 6));
                 Assert.All(made, r => Assert.Equal("Range", r.DynamicBlockReferencePropertyCollection[0].Value));
                 Assert.Empty(Refs(db, "Quavavan__Sensors__OS2").Concat(Refs(db, "Quavavan__Lighting__OS2")));
+                // a reference in another block stays in it
+                Assert.Equal("Quavavan__Sensors__OS1", Cad.Objects(db, "Group").OfType<BlockReference>().Single().Name);
+            }
+        }
+
+        [Theory]
+        [InlineData(DialogResult.Yes)]
+        [InlineData(DialogResult.No)]
+        public void A_destination_without_a_base_name_replaces_only_its_own_references(DialogResult press)
+        {
+            using (var cad = new Cad(Drawing()))
+            using (var d = new Dialogs(Dialogs.Press(DialogResult.Yes), Dialogs.Press(press))) // the counts differ: the user goes on
+            {
+                cad.Run("Quavavan_FindReplaceSymbol", "100", "108", "108 109");
+                var db = cad.Saved();
+                Assert.Equal(new[] { 0.0, 50.0 }, Refs(db, "Quavavan__Sensors__OS1").Select(r => r.Position.Y).OrderBy(y => y));
+                Assert.Single(Refs(db, "Symbol_OS1"));
+                Assert.Single(Cad.Objects(db, "Quavavan__Sensors__OS2").OfType<BlockReference>());
             }
         }
 

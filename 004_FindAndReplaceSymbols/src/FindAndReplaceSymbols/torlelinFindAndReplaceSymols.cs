@@ -91,6 +91,7 @@ namespace FindAndReplaceSymbols
             if (curBlk == null) return idCollection;
 
             string baseName = GetBaseName(curBlk.Name);
+            if (baseName == "") return GetRefererncesOf(trans, curBlk);
             List<ObjectIdCollection> blockIdCollections = new List<ObjectIdCollection>();
             BlockTable blkTable = trans.GetObject(doc.Database.BlockTableId, OpenMode.ForRead) as BlockTable;
             ///get all the blocks who have baseName
@@ -140,7 +141,7 @@ namespace FindAndReplaceSymbols
                 {
                     idCollection.Add(br.Id);
                 }
-                else if (GetBaseName(sDestBlock.Name) == GetBaseName(sBlock.Name))
+                else if (GetBaseName(sDestBlock.Name) != "" && GetBaseName(sDestBlock.Name) == GetBaseName(sBlock.Name))
                 {
                     idCollection.Add(br.Id);
                 }
@@ -180,7 +181,8 @@ namespace FindAndReplaceSymbols
             {
                 BlockReference newBlkRef = new BlockReference(destinationBlock.Position, sourceBlock.BtrId);
                 newBlkRef.Rotation = destinationBlock.Rotation;
-                ms.AppendEntity(newBlkRef);
+                BlockTableRecord owner = trans.GetObject(destinationBlock.OwnerId, OpenMode.ForWrite) as BlockTableRecord;
+                owner.AppendEntity(newBlkRef);
                 trans.AddNewlyCreatedDBObject(newBlkRef, true);
 
                 //Get attributes from Source Block
@@ -284,6 +286,7 @@ namespace FindAndReplaceSymbols
         public string Name { get; set; }
         public ObjectId BtrId { get; set; }
         public ObjectId BrId { get; set; }
+        public ObjectId OwnerId { get; set; }
         public Dictionary<string, string> Attributes { get; set; }
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
@@ -295,6 +298,7 @@ namespace FindAndReplaceSymbols
         {
             Attributes = new Dictionary<string, string>();
             BrId = br.Id;
+            OwnerId = br.OwnerId;
             Position = br.Position;
             Rotation = br.Rotation;
             BlockTableRecord btr = null;
@@ -315,7 +319,7 @@ namespace FindAndReplaceSymbols
             foreach (ObjectId objId in br.AttributeCollection)
             {
                 AttributeReference attRef = trans.GetObject(objId, OpenMode.ForRead) as AttributeReference;
-                Attributes.Add(attRef.Tag.ToUpper(), attRef.TextString);
+                Attributes[attRef.Tag.ToUpper()] = attRef.TextString;
             }
 
             LayerId = br.LayerId;
