@@ -11,10 +11,10 @@ namespace Quavavan.Tests
     {
         const string Blocks = @"C:\Quavavan_Software\OnelinePalettes\Blocks\";
 
-        // room controller RC and smart port SP (ports 1A, 2A up, 1B down), each with its devices
+        // room controller RC and smart port SP (ports 1A, 2A up, 1B down), each with its devices; the sensor has two attributes of one tag
         static readonly string[] TwoControllers =
         {
-            Insert("RC", 0, 0), Insert("OS", 10, 10), Insert("SW", 10, -10), Insert("REL", -10, 0), Insert("DIM", 0, 10),
+            Insert("RC", 0, 0), Insert("OS", 10, 10), "ATTRIB tag=X text=A at=10,10,0", "ATTRIB tag=X text=B at=10,11,0", Insert("SW", 10, -10), Insert("REL", -10, 0), Insert("DIM", 0, 10),
             Insert("SP", 50, 0), Insert("SW", 60, 10), Insert("SW", 60, 20), Insert("OS", 60, -10),
             Line(0, 0, 10, 10), Line(10, -10, 0, 0), Line(0, 0, -10, 0), Line(0, 0, 0, 10),
             Line(48, 1, 60, 10), Line(52, 1, 60, 20), Line(60, -10, 48, -1),
@@ -27,24 +27,25 @@ namespace Quavavan.Tests
         static Cad Open(params string[] modelSpace)
         {
             var lines = new List<string>();
-            foreach (var s in new[] { "RC RMCONTROLLER OL_RC", "OS OCCSENSOR OL_DEV", "SW SWITCH OL_DEV", "REL NXEMRELAY OL_RELAY",
+            foreach (var s in new[] { "RC RMCONTROLLER OL_RC", "OS OCCSENSOR OL_DEV", "SW SWITCH OL_DEV", "REL NXEMRELAY OL_RELAY", "MRL NXEMRELAY OL_NONE",
                                       "DIM DIMMER OL_DEV", "MIS SWITCH OL_NONE", "PC PHOTOCELL OL_DEV", "SP NXSMARTPORT OL_SP" })
             {
                 var p = s.Split(' ');
                 lines.AddRange(new[] { "BLOCK name=X-QUAVAVAN__" + p[0], "CIRCLE center=0,0,0 radius=1",
                     "ATTDEF tag=GROUP const=1 text=" + p[1], "ATTDEF tag=ONELINEBLOCK const=1 text=" + p[2] });
             }
-            // the smart port's symbol (the last) holds the block of its port texts
-            lines.AddRange(new[] { "INSERT block=SPPORTS", "BLOCK name=SPPORTS", "MTEXT text=<PORT1A> at=-2,1,0",
-                "MTEXT text=<PORT2A> at=2,1,0", "MTEXT text=<PORT1B> at=-2,-1,0", "BLOCK name=*Model_Space" });
+            // the smart port's symbol (the last) holds the block of its port texts, inserted 1 to the right
+            lines.AddRange(new[] { "INSERT block=SPPORTS at=1,0,0", "BLOCK name=SPPORTS", "MTEXT text=<PORT1A> at=-3,1,0",
+                "MTEXT text=<PORT2A> at=1,1,0", "MTEXT text=<PORT10A> at=3,1,0", "MTEXT text=<PORT1B> at=-3,-1,0", "BLOCK name=*Model_Space" });
             var cad = new Cad(lines.Concat(modelSpace).ToArray());
             Directory.CreateDirectory(Path.Combine(Blocks, "Devices"));
             Write(Path.Combine(Blocks, "01_OL_RC.dwg"), "VISIBILITY name=Vis states=RC0,RC1,RC2,RC3", "PLINE points=0,0;4,0;4,-2;0,-2 closed=1",
                 "TEXT text=<CON1> at=1,-2,0", "TEXT text=<CON2> at=3,-2,0");
             Write(Path.Combine(Blocks, "OL_SP.dwg"), "PLINE points=-3,-1;3,-1;3,1;-3,1 closed=1",
-                "MTEXT text=<PORT1A> at=-2,1,0", "MTEXT text=<PORT2A> at=2,1,0", "MTEXT text=<PORT1B> at=-2,-1,0", "TEXT text=<CON1> at=2,-1,0");
+                "MTEXT text=<PORT1A> at=-2,1,0", "MTEXT text=<PORT2A> at=2,1,0", "MTEXT text=<PORT10A> at=4,1,0", "MTEXT text=<PORT1B> at=-2,-1,0",
+                "TEXT text=<CON1> at=2,-1,0");
             Write(Path.Combine(Blocks, "Devices", "OL_DEV.dwg"), "PLINE points=0,0;2,0;2,-1;0,-1 closed=1", "TEXT text=<CON> at=0,-0.5,0");
-            Write(Path.Combine(Blocks, "OL_RELAY.dwg"), "VISIBILITY name=Vis states=R1,R2", "PLINE points=0,0;1,0;1,-1;0,-1 closed=1");
+            Write(Path.Combine(Blocks, "OL_RELAY.dwg"), "VISIBILITY name=Vis states=R1,R2", "PLINE points=0,0;1,0;1,-3;0,-3 closed=1");
             string connections = @"C:\ProgramData\SydeTia\QuavavanSoftware\Connections\";
             Directory.CreateDirectory(connections);
             File.WriteAllLines(Path.Combine(connections, "CAT5.lin"), new[] { "*CAT5,CAT5 cable", "A,.5,-.2" });
@@ -113,6 +114,7 @@ namespace Quavavan.Tests
                 Near(rc + new Vector3d(3, -2, 0), lines[1].StartPoint);
                 Near(sw + new Vector3d(0, -0.5, 0), lines[1].EndPoint);
                 Assert.True(rc.Y - 2 > os.Y && os.Y - 1 > sw.Y);
+                Near(rc + new Vector3d(0, -3, 0), os); // 1 under the controller and the top half of its relay
             }
         }
 
@@ -132,6 +134,26 @@ namespace Quavavan.Tests
                 Near(sp + new Vector3d(-2, -1, 0), lines[5].StartPoint);
                 Near(on1B + new Vector3d(0, -0.5, 0), lines[5].EndPoint);
                 Assert.True(on1A.Y > on2A.Y && on2A.Y > sp.Y + 1 && on1B.Y < sp.Y - 1);
+            }
+        }
+
+        [Fact]
+        public void Smart_port_ten_counts_after_port_two()
+        {
+            using (var cad = Open(Insert("SP", 0, 0), Insert("OS", 10, 10), Insert("OS", 20, 10), Line(2, 1, 10, 10), Line(4, 1, 20, 10)))
+            {
+                var inserts = Run(cad).OfType<BlockReference>().ToList();
+                Assert.True(inserts[1].Position.Y > inserts[2].Position.Y);
+            }
+        }
+
+        [Fact]
+        public void Without_the_linetype_folder_the_connections_are_continuous()
+        {
+            using (var cad = Open(Insert("RC", 0, 0), Insert("OS", 10, -10), Line(0, 0, 10, -10)))
+            {
+                Directory.Delete(@"C:\ProgramData\SydeTia\QuavavanSoftware\Connections\", true);
+                Assert.Equal("Continuous", Run(cad).OfType<Polyline>().Single(p => p.ColorIndex == 7).Linetype);
             }
         }
 
@@ -195,10 +217,12 @@ namespace Quavavan.Tests
             }
         }
 
-        [Fact]
-        public void A_device_whose_oneline_block_is_missing_is_left_out_with_a_warning()
+        [Theory]
+        [InlineData("MIS")]
+        [InlineData("MRL")] // a relay
+        public void A_device_whose_oneline_block_is_missing_is_left_out_with_a_warning(string device)
         {
-            using (var cad = Open(Insert("RC", 0, 0), Insert("MIS", 10, 10), Insert("OS", 10, -10), Line(0, 0, 10, 10), Line(0, 0, 10, -10)))
+            using (var cad = Open(Insert("RC", 0, 0), Insert(device, 10, 10), Insert("OS", 10, -10), Line(0, 0, 10, 10), Line(0, 0, 10, -10)))
             using (var d = new Dialogs())
             {
                 cad.Run("Quavavan_OnelineDrawing");

@@ -44,7 +44,7 @@ namespace SymbolMan
             //just take the original point and let autocad
             //do the checking instead of figuring out the whole
             //angle thing.  Saves time.
-            return segment.IsOn(point, new Autodesk.AutoCAD.Geometry.Tolerance(1, 1));
+            return segment.IsOn(point, new Autodesk.AutoCAD.Geometry.Tolerance(tolerance, tolerance));
         }
 
         public static double Width(this Extents3d ext)

@@ -73,6 +73,7 @@ namespace SymbolMan
             if (string.IsNullOrEmpty(groupName) || groupName.ToUpper() != "NXSMARTPORT") return new List<Port>();
 
             BlockTableRecord blockdef = null;
+            Matrix3d blockTransform = br.BlockTransform;
             foreach (ObjectId id in btr)
             {
                 if (id.ObjectClass.Name != "AcDbBlockReference") continue;
@@ -84,6 +85,7 @@ namespace SymbolMan
                 }
 
                 blockdef = (BlockTableRecord)trans.GetObject(newBr.BlockTableRecord, OpenMode.ForRead);
+                blockTransform = br.BlockTransform * newBr.BlockTransform;
             }
 
             if (blockdef == null) return new List<Port>();
@@ -99,7 +101,7 @@ namespace SymbolMan
                     MText mtext = (MText)trans.GetObject(id, OpenMode.ForRead);
 
                     text = mtext.Contents;
-                    textPoint = mtext.Location.TransformBy(br.BlockTransform);
+                    textPoint = mtext.Location.TransformBy(blockTransform);
 
                     if (text.ToUpper().StartsWith("<PORT") && text.EndsWith(">"))
                     {
@@ -145,11 +147,11 @@ namespace SymbolMan
 
                 if (attRef.IsMTextAttribute)
                 {
-                    attributes.Add(attRef.Tag, attRef.MTextAttribute.Contents.ToUpper());
+                    attributes[attRef.Tag] = attRef.MTextAttribute.Contents.ToUpper();
                 }
                 else
                 {
-                    attributes.Add(attRef.Tag, attRef.DBText.TextString.ToUpper());
+                    attributes[attRef.Tag] = attRef.DBText.TextString.ToUpper();
                 }
             }
 

@@ -241,7 +241,7 @@ namespace OnelineDrawing
                         {
                             string slot = value.Substring("<CON".Length).TrimEnd('>');
                             int index = slot.ToInt();
-                            if (index == 0) { break; }
+                            if (index == 0) { continue; }
                             if (!ports.Any(p => p.Name == index.ToString()))
                                 ports.Add(new Port(index.ToString(), index, location.TransformBy(br.BlockTransform)));
                         }

@@ -134,8 +134,9 @@ namespace OnelineDrawing
                     }
                 }
             }
-            usedUpperPorts = usedUpperPorts.OrderBy(p => p.Name).ToList();
-            usedLowerPorts = usedLowerPorts.OrderBy(p => p.Name).ToList();
+            // by port number: PORT2A before PORT10A
+            usedUpperPorts = usedUpperPorts.OrderBy(p => p.Name.Length).ThenBy(p => p.Name).ToList();
+            usedLowerPorts = usedLowerPorts.OrderBy(p => p.Name.Length).ThenBy(p => p.Name).ToList();
 
             return new List<List<Port>>() { usedUpperPorts , usedLowerPorts };
         }
@@ -409,6 +410,8 @@ namespace OnelineDrawing
         static void LoadAllCustomLinetypes(Database db)
         {
             var folder = new DirectoryInfo(@"C:\ProgramData\SydeTia\QuavavanSoftware\Connections\");
+            if (!folder.Exists)
+                return;
 
             foreach (var file in folder.GetFiles("*.lin"))
             {

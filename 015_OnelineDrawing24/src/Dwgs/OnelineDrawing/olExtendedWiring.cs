@@ -16,6 +16,8 @@ namespace OnelineDrawing
                 return false;
             var point3d = GetGroupPoint(olRmCtrler);
             var extended = OnelineBlk.AddToDwg(db, point3d, connections[0].SymbolAtEnd);
+            if (extended == null)
+                return false;
             if (connections.Count < 2)
             {
                 extended.Extents = GetTheTopHalfOfTheExtents(extended.Extents);
@@ -33,7 +35,7 @@ namespace OnelineDrawing
 
         static Extents2d GetTheTopHalfOfTheExtents(Extents2d extents)
         {
-            return new Extents2d(new Point2d(extents.MinPoint.X, extents.MinPoint.Y + extents.Width() * .5 ),
+            return new Extents2d(new Point2d(extents.MinPoint.X, extents.MinPoint.Y + (extents.MaxPoint.Y - extents.MinPoint.Y) * .5 ),
                                  extents.MaxPoint);
         }
     }
