@@ -75,13 +75,15 @@ namespace Quavavan.Tests
             using (var cad = Start())
             {
                 File.WriteAllText(Path.Combine("lib", "Legend.dwg"), "QUAVAVAN DRAWING");
-                string output = Build(cad, Master(cad, Charts.Concat(Symbols).ToArray(), "OS1", "WSP-2", "X_YJM150"));
-                Assert.EndsWith("Loaded catalog Quavavan.atc\nTool palettes: Sensors (2 tools)", output);
-                Assert.EndsWith("Loaded catalog Quavavan.atc\nTool palettes: Sensors (2 tools)", cad.Run("Quavavan_ToolPalette")); // part 007 finds it
+                string master = Master(cad, Charts.Concat(Symbols).ToArray(), "OS1", "WSP-2", "X_YJM150");
+                File.WriteAllText(Path.Combine(ChartFolder, "OS.dwg"), "QUAVAVAN DRAWING"); // a drawing with a short name is a tool too
+                string output = Build(cad, master);
+                Assert.EndsWith("Loaded catalog Quavavan.atc\nTool palettes: Sensors (3 tools)", output);
+                Assert.EndsWith("Loaded catalog Quavavan.atc\nTool palettes: Sensors (3 tools)", cad.Run("Quavavan_ToolPalette")); // part 007 finds it
                 Assert.Equal(Path.GetFullPath("test.dwg"), Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Name);
                 Assert.True(File.Exists(Path.Combine(torlelinFenlaNix.coreProgramFolder.FullName, "Legend.dwg")));
                 // three symbols a pass: the drawing is reopened for the third
-                var files = Directory.GetFiles(ChartFolder, "*.dwg").Select(Path.GetFileName).OrderBy(f => f).ToArray();
+                var files = Directory.GetFiles(ChartFolder, "*-*.dwg").Select(Path.GetFileName).OrderBy(f => f).ToArray();
                 Assert.Equal(new[] { "00-Quavavan__Sensors__OS1.dwg", "01-Quavavan__Sensors__WSP-2.dwg", "02-Quavavan__Sensors__X_YJM150.dwg" }, files);
 
                 var db = new Database(false, true);
@@ -142,6 +144,22 @@ namespace Quavavan.Tests
                     Assert.Equal("Quavavan Automation: You must select the MasterSymbolTables drawing.\nProgram Canceled", d.Shown.Last());
                 }
                 Assert.False(torlelinFenlaNix.coreProgramFolder.Exists);
+            }
+        }
+
+        [Fact]
+        public void BuildPalette_stops_when_a_file_cannot_be_copied()
+        {
+            using (var cad = Start())
+            {
+                string master = Master(cad, Charts.Concat(Symbols).ToArray());
+                File.WriteAllText(Path.Combine("lib", "Notes.txt"), "");
+                Directory.CreateDirectory(Path.Combine(torlelinFenlaNix.coreProgramFolder.FullName, "Notes.txt", "Notes.txt")); // in the way
+                using (var d = new Dialogs(Dialogs.OpenFile(master)))
+                {
+                    Assert.DoesNotContain("Tool palettes", cad.Run("Quavavan_BuildPalette"));
+                    Assert.Equal("Quavavan: Could not copy Notes.txt from the network location.\nProgram Canceled", d.Shown.Last());
+                }
             }
         }
 

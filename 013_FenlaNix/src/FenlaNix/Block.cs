@@ -34,30 +34,28 @@ namespace FenlaNix
             Document doc =  Application.DocumentManager.MdiActiveDocument;
             int goodExport = -1;
 
-            using (Database masterSymDb = doc.Database) 
+            Database masterSymDb = doc.Database;
+            using (Transaction trans = masterSymDb.TransactionManager.StartTransaction())
             {
-                using (Transaction trans = masterSymDb.TransactionManager.StartTransaction())
-                {
-                    int x = SetCharts(trans, doc);
-                    if (x < 0)
-                        return -1;
-                
-                    SymbolChart symChart = GetNextChart(symCharts);
-                    if (symChart == null)
-                        return -1;
+                int x = SetCharts(trans, doc);
+                if (x < 0)
+                    return -1;
+            
+                SymbolChart symChart = GetNextChart(symCharts);
+                if (symChart == null)
+                    return -1;
 
-                    if (torlelinFenlaNix.symbolIndex >= symChart.Symbols.Count)
-                        torlelinFenlaNix.symbolIndex = 0;
+                if (torlelinFenlaNix.symbolIndex >= symChart.Symbols.Count)
+                    torlelinFenlaNix.symbolIndex = 0;
 
-                    WBlockAndImageSymbols(trans, masterSymDb, symChart, blocksFolder);
-                    if (torlelinFenlaNix.moreSymbols)
-                        torlelinFenlaNix.chartIndex--;
+                WBlockAndImageSymbols(trans, masterSymDb, symChart, blocksFolder);
+                if (torlelinFenlaNix.moreSymbols)
+                    torlelinFenlaNix.chartIndex--;
 
-                    if (torlelinFenlaNix.chartIndex > symCharts.Count)
-                        goodExport = 0;
-                    else
-                        goodExport = 1;
-                }
+                if (torlelinFenlaNix.chartIndex > symCharts.Count)
+                    goodExport = 0;
+                else
+                    goodExport = 1;
             }
 
             return goodExport;
@@ -352,7 +350,7 @@ namespace FenlaNix
 
         static double GetMultiplier(string symBlkName)
         {
-            if (symBlkName.Substring(symBlkName.Length - 7, 4).ToUpper() == "_YJM")
+            if (symBlkName.Length >= 7 && symBlkName.Substring(symBlkName.Length - 7, 4).ToUpper() == "_YJM")
             {
                 string mult = symBlkName.Substring(symBlkName.Length - 3);
                 double multVal = 0;

@@ -157,6 +157,7 @@ namespace FenlaNix
             {
                 case "CONST":
                     string[] items = value.Split(new char[] { ':' });
+                    if (items.Length < 2) break;
                     property = new KeyValuePair<string, string>("CONST:" + items[0], items[1]);
                     break;
                 default:

@@ -83,7 +83,10 @@ namespace FenlaNix
             }
             DirectoryInfo directory = 
                 new DirectoryInfo(masterTemp.Directory.FullName.TrimEnd(new char[] { '\\' }) + Path.DirectorySeparatorChar);
-            SetFolders(directory);
+            if (!SetFolders(directory))
+            {
+                return;
+            }
             if (System.IO.Directory.Exists(Path.Combine(directory.FullName, "Onelines")))
             {
                 DirectoryCopy(Path.Combine(directory.FullName, "Onelines"), onelineFolder.FullName, true);

@@ -131,7 +131,7 @@ namespace FenlaNix
                     continue;
 
                 string fileName = Path.GetFileNameWithoutExtension(file.Name);                
-                if (fileName.Substring(fileName.Length - 7, 4).ToUpper() == "_YJM")
+                if (fileName.Length >= 7 && fileName.Substring(fileName.Length - 7, 4).ToUpper() == "_YJM")
                     continue;
 
                 string name = fileName;
@@ -140,7 +140,7 @@ namespace FenlaNix
                 {
                     name = name.Substring(doubleUnderscore + 2);
                 }
-                string image = fileName.Substring(3) + ".bmp";
+                string image = fileName.Substring(Math.Min(3, fileName.Length)) + ".bmp";
                 tool = new Tool();
                 tool.Name = name;
                 tool.DwgFile = file.FullName;

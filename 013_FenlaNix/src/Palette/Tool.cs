@@ -42,8 +42,8 @@ namespace FenlaNix
             writeImage(writer, "16", cTool.ImageFile16, true);
             writeImage(writer, "32", cTool.ImageFile32, false);
             writeImage(writer, "32", cTool.ImageFile32, true);
-            writeImage(writer, "64", cTool.ImageFile32, false);
-            writeImage(writer, "64", cTool.ImageFile32, true);
+            writeImage(writer, "64", cTool.ImageFile64, false);
+            writeImage(writer, "64", cTool.ImageFile64, true);
                         
             writer.WriteEndElement();
             writer.WriteElementString("Description", cTool.Description);

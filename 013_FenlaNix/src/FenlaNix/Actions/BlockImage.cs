@@ -15,8 +15,10 @@ namespace FenlaNix
             if (imageFile.Exists) return;
             System.Windows.Media.ImageSource ims = CMLContentSearchPreviews.GetBlockTRThumbnail(btr);
             BitmapSource bs = (ims as BitmapSource);
-            Image resImage = ImageSourceToGDI(bs);
-            resImage.Save(imageFile.FullName);
+            using (Image resImage = ImageSourceToGDI(bs))
+            {
+                resImage.Save(imageFile.FullName);
+            }
         }
 
         private static System.Drawing.Image ImageSourceToGDI(BitmapSource src)
