@@ -53,8 +53,8 @@ namespace Quavavan.Tests
                     Assert.Equal("Quavavan: Done", dialogs.Shown.Last());
                 }
                 var saved = cad.Saved();
-                // the gap after the text is its width (2 characters of height 6 in the stand-in's estimate) and 3 more
-                Assert.Equal("LTYPE name=Quavavan_LV desc=\"--- LV ---- LV ---- LV ----\" length=57 pattern=\"15,-3,[\\\"LV\\\",Quavavan_Custom_Linetype_Text]," + (-(2 * 6 * 0.8 + 3)).ToString("R") + ",15\"",
+                // the gap after the text is its width (2 characters of height 6 in the stand-in's estimate) and 3 more; the length is the dashes' sum
+                Assert.Equal("LTYPE name=Quavavan_LV desc=\"--- LV ---- LV ---- LV ----\" length=" + (15 + 3 + (2 * 6 * 0.8 + 3) + 15).ToString("R") + " pattern=\"15,-3,[\\\"LV\\\",Quavavan_Custom_Linetype_Text]," + (-(2 * 6 * 0.8 + 3)).ToString("R") + ",15\"",
                     SavedLinetype("Quavavan_LV"));
                 Assert.Empty(Cad.Objects(saved).OfType<DBText>());
             }

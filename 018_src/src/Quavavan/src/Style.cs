@@ -236,7 +236,7 @@ namespace Styles
 
                 linetypeTableRecord.AsciiDescription = "--- " + lineType + " ---- " + lineType + " ---- " + lineType + " ----";
 
-                linetypeTableRecord.PatternLength = 57;            // Overall length of the pattern
+                linetypeTableRecord.PatternLength = 15 + 3 + (textWidth + 3) + 15;            // Overall length of the pattern
                 linetypeTableRecord.NumDashes = 4;                 // The number of linetype pattern elements
 
                 linetypeTableRecord.SetDashLengthAt(0, 15);              // Length of 1st element
@@ -325,6 +325,10 @@ namespace Styles
                     textStyleId = textStyleTable.Add(textStyle);
                     trans.AddNewlyCreatedDBObject(textStyle, true);
                     textStyleTable.DowngradeOpen();
+                }
+                else
+                {
+                    textStyleId = textStyleTable[textStyleName];
                 }
                 trans.Commit();
             }
