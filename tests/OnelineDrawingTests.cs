@@ -147,13 +147,18 @@ namespace Quavavan.Tests
             }
         }
 
-        [Fact]
-        public void Without_the_linetype_folder_the_connections_are_continuous()
+        [Theory]
+        [InlineData(@"C:\ProgramData\SydeTia\QuavavanSoftware\Connections\", new string[0])] // the connections are continuous
+        [InlineData(Blocks, new[] { "Quavavan: Could not find OL_RC" })]
+        public void A_missing_folder_does_not_stop_the_drawing(string folder, string[] warnings)
         {
             using (var cad = Open(Insert("RC", 0, 0), Insert("OS", 10, -10), Line(0, 0, 10, -10)))
+            using (var d = new Dialogs())
             {
-                Directory.Delete(@"C:\ProgramData\SydeTia\QuavavanSoftware\Connections\", true);
-                Assert.Equal("Continuous", Run(cad).OfType<Polyline>().Single(p => p.ColorIndex == 7).Linetype);
+                Directory.Delete(folder, true);
+                Assert.Contains("One-line drawing saved", cad.Run("Quavavan_OnelineDrawing"));
+                Assert.Equal(warnings, d.Shown);
+                Assert.All(Oneline().OfType<Polyline>().Where(p => p.ColorIndex == 7), p => Assert.Equal("Continuous", p.Linetype));
             }
         }
 

@@ -132,6 +132,7 @@ namespace OnelineDrawing
         internal static string FindFileRecursive(string rootPath, string filename)
         {
             DirectoryInfo di = new DirectoryInfo(rootPath);
+            if (!di.Exists) { return ""; }
             FileInfo[] fis = di.GetFiles("*.dwg");
             foreach (FileInfo fi in fis)
             {
