@@ -73,19 +73,18 @@ namespace SymbolMan
             if (string.IsNullOrEmpty(groupName) || groupName.ToUpper() != "NXSMARTPORT") return new List<Port>();
 
             BlockTableRecord blockdef = null;
-            Matrix3d blockTransform = br.BlockTransform;
+            BlockReference newBr = null;
             foreach (ObjectId id in btr)
             {
                 if (id.ObjectClass.Name != "AcDbBlockReference") continue;
 
-                BlockReference newBr = (BlockReference)trans.GetObject(id, OpenMode.ForRead);
+                newBr = (BlockReference)trans.GetObject(id, OpenMode.ForRead);
                 if (newBr.IsDynamicBlock)
                 {
                     return new List<Port>();
                 }
 
                 blockdef = (BlockTableRecord)trans.GetObject(newBr.BlockTableRecord, OpenMode.ForRead);
-                blockTransform = br.BlockTransform * newBr.BlockTransform;
             }
 
             if (blockdef == null) return new List<Port>();
@@ -101,7 +100,7 @@ namespace SymbolMan
                     MText mtext = (MText)trans.GetObject(id, OpenMode.ForRead);
 
                     text = mtext.Contents;
-                    textPoint = mtext.Location.TransformBy(blockTransform);
+                    textPoint = mtext.Location.TransformBy(newBr.BlockTransform).TransformBy(br.BlockTransform);
 
                     if (text.ToUpper().StartsWith("<PORT") && text.EndsWith(">"))
                     {
