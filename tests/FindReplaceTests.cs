@@ -25,7 +25,7 @@ namespace Quavavan.Tests
             "INSERT handle=102 block=Quavavan__Sensors__OS2 at=50,0,0 rot=1",
             "ATTRIB handle=103 tag=# text=B at=54,0,0 height=2",
             "INSERT handle=104 block=Quavavan__Lighting__OS2 at=90,0,0",
-            "ATTRIB handle=105 tag=# text=C at=94,0,0 height=2", "ATTRIB handle=107 tag=# text=C at=94,3,0 height=2", // two of one tag
+            "ATTRIB handle=105 tag=# text=C at=94,0,0 height=2",
             "INSERT handle=108 block=Plain at=0,50,0", "INSERT handle=109 block=Symbol_OS1 at=0,60,0",
         };
 

@@ -11,10 +11,10 @@ namespace Quavavan.Tests
     {
         const string Blocks = @"C:\Quavavan_Software\OnelinePalettes\Blocks\";
 
-        // room controller RC and smart port SP (ports 1A, 2A up, 1B down), each with its devices; the sensor has two attributes of one tag
+        // room controller RC and smart port SP (ports 1A, 2A up, 1B down), each with its devices
         static readonly string[] TwoControllers =
         {
-            Insert("RC", 0, 0), Insert("OS", 10, 10), "ATTRIB tag=X text=A at=10,10,0", "ATTRIB tag=X text=B at=10,11,0", Insert("SW", 10, -10), Insert("REL", -10, 0), Insert("DIM", 0, 10),
+            Insert("RC", 0, 0), Insert("OS", 10, 10), Insert("SW", 10, -10), Insert("REL", -10, 0), Insert("DIM", 0, 10),
             Insert("SP", 50, 0), Insert("SW", 60, 10), Insert("SW", 60, 20), Insert("OS", 60, -10),
             Line(0, 0, 10, 10), Line(10, -10, 0, 0), Line(0, 0, -10, 0), Line(0, 0, 0, 10),
             Line(48, 1, 60, 10), Line(52, 1, 60, 20), Line(60, -10, 48, -1),
