@@ -73,11 +73,12 @@ namespace SymbolMan
             if (string.IsNullOrEmpty(groupName) || groupName.ToUpper() != "NXSMARTPORT") return new List<Port>();
 
             BlockTableRecord blockdef = null;
+            BlockReference newBr = null;
             foreach (ObjectId id in btr)
             {
                 if (id.ObjectClass.Name != "AcDbBlockReference") continue;
 
-                BlockReference newBr = (BlockReference)trans.GetObject(id, OpenMode.ForRead);
+                newBr = (BlockReference)trans.GetObject(id, OpenMode.ForRead);
                 if (newBr.IsDynamicBlock)
                 {
                     return new List<Port>();
@@ -99,7 +100,7 @@ namespace SymbolMan
                     MText mtext = (MText)trans.GetObject(id, OpenMode.ForRead);
 
                     text = mtext.Contents;
-                    textPoint = mtext.Location.TransformBy(br.BlockTransform);
+                    textPoint = mtext.Location.TransformBy(newBr.BlockTransform).TransformBy(br.BlockTransform);
 
                     if (text.ToUpper().StartsWith("<PORT") && text.EndsWith(">"))
                     {
@@ -145,11 +146,11 @@ namespace SymbolMan
 
                 if (attRef.IsMTextAttribute)
                 {
-                    attributes.Add(attRef.Tag, attRef.MTextAttribute.Contents.ToUpper());
+                    attributes[attRef.Tag] = attRef.MTextAttribute.Contents.ToUpper();
                 }
                 else
                 {
-                    attributes.Add(attRef.Tag, attRef.DBText.TextString.ToUpper());
+                    attributes[attRef.Tag] = attRef.DBText.TextString.ToUpper();
                 }
             }
 

@@ -132,6 +132,7 @@ namespace OnelineDrawing
         internal static string FindFileRecursive(string rootPath, string filename)
         {
             DirectoryInfo di = new DirectoryInfo(rootPath);
+            if (!di.Exists) { return ""; }
             FileInfo[] fis = di.GetFiles("*.dwg");
             foreach (FileInfo fi in fis)
             {
@@ -241,7 +242,7 @@ namespace OnelineDrawing
                         {
                             string slot = value.Substring("<CON".Length).TrimEnd('>');
                             int index = slot.ToInt();
-                            if (index == 0) { break; }
+                            if (index == 0) { continue; }
                             if (!ports.Any(p => p.Name == index.ToString()))
                                 ports.Add(new Port(index.ToString(), index, location.TransformBy(br.BlockTransform)));
                         }
