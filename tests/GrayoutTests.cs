@@ -6,13 +6,15 @@ namespace Quavavan.Tests
 {
     public class GrayoutTests
     {
-        [Fact]
-        public void MelleLor_grays_out_everything_but_the_symbols()
+        [Theory]
+        [InlineData("")]
+        [InlineData(" locked=1")]   // a locked layer's entities are grayed out too
+        public void MelleLor_grays_out_everything_but_the_symbols(string layerA)
         {
-            using (var cad = new Cad("QUAVAVAN DRAWING", "LAYER name=A color=1",
+            using (var cad = new Cad("QUAVAVAN DRAWING", "LAYER name=A color=1" + layerA,
                 "BLOCK name=Symbol_OS1", "CIRCLE center=0,0,0 radius=3 color=5",
                 "BLOCK name=Quavavan__Sensors__OS1", "INSERT block=Symbol_OS1 at=0,0,0 color=4",
-                "BLOCK name=Title", "LINE from=0,0,0 to=1,1,0 color=2 lweight=50", "ATTDEF tag=T prompt=T at=0,0,0 height=1 color=3",
+                "BLOCK name=Title", "LINE from=0,0,0 to=1,1,0 color=2 lweight=50 layer=A", "ATTDEF tag=T prompt=T at=0,0,0 height=1 color=3",
                 "BLOCK name=*Model_Space",
                 "INSERT handle=100 block=Quavavan__Sensors__OS1 at=100,100,0 layer=A color=2",
                 "INSERT handle=102 block=Title at=10,10,0 layer=A color=2", "ATTRIB handle=103 tag=T text=X at=10,10,0 height=1 color=6 layer=A",

@@ -297,8 +297,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (id.IsErased) throw new AcException(ErrorStatus.WasErased, "object " + id.Handle + " was erased");
             return id.Object;
         }
-        public DBObject GetObject(ObjectId id, OpenMode mode) => Open(id);
-        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => openErased ? id.Object : Open(id);
+        public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
+        /// <summary>An entity on a locked layer opens for write only when forced.</summary>
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer)
+        {
+            var obj = openErased ? id.Object : Open(id);
+            if (mode == OpenMode.ForWrite && !forceOpenOnLockedLayer && obj is Entity e && (e.Context?.Layers.Find(e.Layer) as LayerTableRecord)?.IsLocked == true)
+                throw new AcException(ErrorStatus.OnLockedLayer, "object " + id.Handle + " is on a locked layer");
+            return obj;
+        }
         public void AddNewlyCreatedDBObject(DBObject obj, bool add) { if (!add) obj.IsErased = true; }
         public void Commit() { }
         public void Dispose() { }

@@ -37,7 +37,7 @@ namespace Autodesk.AutoCAD.Runtime
     public enum ErrorStatus
     {
         OK = 0, InvalidInput, NullObjectId, WasErased, KeyNotFound, DuplicateKey, FileNotFound, UndefinedLineType,
-        InvalidExtents, NotApplicable, DwgNeedsRecovery,
+        InvalidExtents, NotApplicable, DwgNeedsRecovery, OnLockedLayer,
     }
 
     public class Exception : System.Exception

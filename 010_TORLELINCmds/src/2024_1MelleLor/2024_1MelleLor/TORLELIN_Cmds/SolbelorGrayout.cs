@@ -62,19 +62,19 @@ namespace MelleLor
                     btr.UpgradeOpen();
                     foreach (ObjectId entId in btr)
                     {
-                        Entity ent = (Entity)trans.GetObject(entId, OpenMode.ForWrite);
+                        Entity ent = (Entity)trans.GetObject(entId, OpenMode.ForWrite, false, true);
                         ent.Color = Color.FromColorIndex(ColorMethod.ByBlock, 0); // Set entities to "ByBlock"
                         ent.LineWeight = LineWeight.ByLayer;
                         if (entId.ObjectClass.Name == "AcDbBlockReference")
                         {
-                            BlockReference bref = (BlockReference)trans.GetObject(entId, OpenMode.ForWrite);
+                            BlockReference bref = (BlockReference)trans.GetObject(entId, OpenMode.ForWrite, false, true);
                             if (isSymbolBlock(GetBlockName(trans, bref)))
                             {
                                 continue;
                             }
                             foreach (ObjectId attribRefId in bref.AttributeCollection)
                             {
-                                AttributeReference attribRef = (AttributeReference)trans.GetObject(attribRefId, OpenMode.ForWrite);
+                                AttributeReference attribRef = (AttributeReference)trans.GetObject(attribRefId, OpenMode.ForWrite, false, true);
                                 attribRef.Color = Color.FromColorIndex(ColorMethod.ByBlock, 0); // Set entities to "ByBlock"
                                 attribRef.LineWeight = LineWeight.ByLayer;
                             }
@@ -99,14 +99,14 @@ namespace MelleLor
                 {
                     if (entId.ObjectClass.Name == "AcDbBlockReference")
                     {
-                        BlockReference bref = (BlockReference)trans.GetObject(entId, OpenMode.ForWrite);
+                        BlockReference bref = (BlockReference)trans.GetObject(entId, OpenMode.ForWrite, false, true);
                         if (isSymbolBlock(GetBlockName(trans, bref)))
                         {
                             continue;
                         }
                     }
 
-                    Entity ent = (Entity)trans.GetObject(entId, OpenMode.ForWrite);
+                    Entity ent = (Entity)trans.GetObject(entId, OpenMode.ForWrite, false, true);
                     ent.LayerId = layerId;
                 }
                 btr.DowngradeOpen();
@@ -162,20 +162,20 @@ namespace MelleLor
                 {
                     if (entId.ObjectClass.Name == "AcDbBlockReference")
                     {
-                        BlockReference bref = (BlockReference)trans.GetObject(entId, OpenMode.ForWrite);
+                        BlockReference bref = (BlockReference)trans.GetObject(entId, OpenMode.ForWrite, false, true);
                         if (isSymbolBlock(GetBlockName(trans, bref)))
                         {
                             continue;
                         }
                         foreach (ObjectId attribRefId in bref.AttributeCollection)
                         {
-                            AttributeReference attribRef = (AttributeReference)trans.GetObject(attribRefId, OpenMode.ForWrite);
+                            AttributeReference attribRef = (AttributeReference)trans.GetObject(attribRefId, OpenMode.ForWrite, false, true);
                             attribRef.Color = Color.FromColorIndex(ColorMethod.ByBlock, 0); // Set entities to "ByBlock"
                             attribRef.LineWeight = LineWeight.ByLayer;
                         }
                     }
 
-                    Entity ent = (Entity)trans.GetObject(entId, OpenMode.ForWrite);
+                    Entity ent = (Entity)trans.GetObject(entId, OpenMode.ForWrite, false, true);
                     ent.Color = Color.FromColorIndex(ColorMethod.ByLayer, 256); // Set entities to "ByLayer"
                     ent.LineWeight = LineWeight.ByLayer; // Set entities to "ByLayer"
                 }
