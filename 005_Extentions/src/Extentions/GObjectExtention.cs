@@ -76,8 +76,9 @@ namespace SydeTiaExtension
             if (dBObject.XData == null) return "";
             if (dBObject.XData.AsArray().Length < 2) return "";
 
-
-            return (string)dBObject.XData.AsArray()[1].Value;
+            TypedValue[] values = dBObject.XData.AsArray();
+            int i = Array.FindIndex(values, v => v.TypeCode == (int)DxfCode.ExtendedDataRegAppName && string.Equals((string)v.Value, appName, StringComparison.OrdinalIgnoreCase));
+            return i < 0 || i + 1 >= values.Length ? "" : Convert.ToString(values[i + 1].Value);
         }
 
         public static bool IsName(this ObjectId value, DxfObject dxfObject)
@@ -100,43 +101,43 @@ namespace SydeTiaExtension
 
             if (txt.Bounds.HasValue && txt.Visible)
             {
-                var dbtxt = new DBText();
-
-                dbtxt.Normal = Vector3d.ZAxis;
-                dbtxt.Position = Point3d.Origin;
-                dbtxt.TextString = txt.Contents;
-                dbtxt.TextStyleId = txt.TextStyleId;
-                dbtxt.LineWeight = txt.LineWeight;
-                dbtxt.Thickness = dbtxt.Thickness;
-                dbtxt.HorizontalMode = TextHorizontalMode.TextLeft;
-                dbtxt.VerticalMode = TextVerticalMode.TextBase;
-                dbtxt.WidthFactor = 1;
-                dbtxt.Height = txt.Height;
-                dbtxt.IsMirroredInX = dbtxt.IsMirroredInX;
-                dbtxt.IsMirroredInY = dbtxt.IsMirroredInY;
-                dbtxt.Oblique = 0;
-
-                if (dbtxt.Bounds.HasValue)
+                using (var dbtxt = new DBText())
                 {
-                    var max = dbtxt.Bounds.Value.MaxPoint;
+                    dbtxt.Normal = Vector3d.ZAxis;
+                    dbtxt.Position = Point3d.Origin;
+                    dbtxt.TextString = txt.Contents;
+                    dbtxt.TextStyleId = txt.TextStyleId;
+                    dbtxt.LineWeight = txt.LineWeight;
+                    dbtxt.Thickness = dbtxt.Thickness;
+                    dbtxt.HorizontalMode = TextHorizontalMode.TextLeft;
+                    dbtxt.VerticalMode = TextVerticalMode.TextBase;
+                    dbtxt.WidthFactor = 1;
+                    dbtxt.Height = txt.Height;
+                    dbtxt.IsMirroredInX = dbtxt.IsMirroredInX;
+                    dbtxt.IsMirroredInY = dbtxt.IsMirroredInY;
+                    dbtxt.Oblique = 0;
 
-                    var points = new Point2d[4]
+                    if (dbtxt.Bounds.HasValue)
                     {
-                        new Point2d(0 - extra, 0 - extra),
-                        new Point2d(0 - extra, max.Y + extra),
-                        new Point2d(max.X + extra, max.Y + extra),
-                        new Point2d(max.X + extra, 0 - extra)
-                    };
+                        var max = dbtxt.Bounds.Value.MaxPoint;
 
-                    var pl = new Plane(txt.Location, txt.Normal);
+                        var points = new Point2d[4]
+                        {
+                            new Point2d(0 - extra, 0 - extra),
+                            new Point2d(0 - extra, max.Y + extra),
+                            new Point2d(max.X + extra, max.Y + extra),
+                            new Point2d(max.X + extra, 0 - extra)
+                        };
 
-                    foreach (var pt in points)
-                    {
-                        pts.Add(pl.EvaluatePoint(pt.RotateBy(txt.Rotation, Point2d.Origin)));
+                        var pl = new Plane(txt.Location, txt.Normal);
+
+                        foreach (var pt in points)
+                        {
+                            pts.Add(pl.EvaluatePoint(pt.RotateBy(txt.Rotation, Point2d.Origin)));
+                        }
+
                     }
-
                 }
-                
             }
             // fail silently
         }
@@ -146,43 +147,43 @@ namespace SydeTiaExtension
 
             if (txt.Bounds.HasValue && txt.Visible)
             {
-                var dbtxt = new DBText();
-
-                dbtxt.Normal = Vector3d.ZAxis;
-                dbtxt.Position = Point3d.Origin;
-                dbtxt.TextString = txt.TextString;
-                dbtxt.TextStyleId = txt.TextStyleId;
-                dbtxt.LineWeight = txt.LineWeight;
-                dbtxt.Thickness = dbtxt.Thickness;
-                dbtxt.HorizontalMode = txt.HorizontalMode;
-                dbtxt.VerticalMode = txt.VerticalMode;
-                dbtxt.WidthFactor = txt.WidthFactor;
-                dbtxt.Height = txt.Height;
-                dbtxt.IsMirroredInX = dbtxt.IsMirroredInX;
-                dbtxt.IsMirroredInY = dbtxt.IsMirroredInY;
-                dbtxt.Oblique = txt.Oblique;
-
-                if (dbtxt.Bounds.HasValue)
+                using (var dbtxt = new DBText())
                 {
-                    var max = dbtxt.Bounds.Value.MaxPoint;
+                    dbtxt.Normal = Vector3d.ZAxis;
+                    dbtxt.Position = Point3d.Origin;
+                    dbtxt.TextString = txt.TextString;
+                    dbtxt.TextStyleId = txt.TextStyleId;
+                    dbtxt.LineWeight = txt.LineWeight;
+                    dbtxt.Thickness = txt.Thickness;
+                    dbtxt.HorizontalMode = txt.HorizontalMode;
+                    dbtxt.VerticalMode = txt.VerticalMode;
+                    dbtxt.WidthFactor = txt.WidthFactor;
+                    dbtxt.Height = txt.Height;
+                    dbtxt.IsMirroredInX = txt.IsMirroredInX;
+                    dbtxt.IsMirroredInY = txt.IsMirroredInY;
+                    dbtxt.Oblique = txt.Oblique;
 
-                    var points = new Point2d[4]
+                    if (dbtxt.Bounds.HasValue)
                     {
-                        new Point2d(0 - extra, 0 - extra),
-                        new Point2d(0 - extra, max.Y + extra),
-                        new Point2d(max.X + extra, max.Y + extra),
-                        new Point2d(max.X + extra, 0 - extra)
-                    };
+                        var max = dbtxt.Bounds.Value.MaxPoint;
 
-                    var pl = new Plane(txt.Position, txt.Normal);
+                        var points = new Point2d[4]
+                        {
+                            new Point2d(0 - extra, 0 - extra),
+                            new Point2d(0 - extra, max.Y + extra),
+                            new Point2d(max.X + extra, max.Y + extra),
+                            new Point2d(max.X + extra, 0 - extra)
+                        };
 
-                    foreach (var pt in points)
-                    {
-                        pts.Add(pl.EvaluatePoint(pt.RotateBy(txt.Rotation, Point2d.Origin)));
+                        var pl = new Plane(txt.Position, txt.Normal);
+
+                        foreach (var pt in points)
+                        {
+                            pts.Add(pl.EvaluatePoint(pt.RotateBy(txt.Rotation, Point2d.Origin)));
+                        }
+
                     }
-
                 }
-
             }
             // fail silently
         }
