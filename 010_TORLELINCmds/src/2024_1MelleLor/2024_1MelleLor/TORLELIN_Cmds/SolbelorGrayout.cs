@@ -63,8 +63,6 @@ namespace MelleLor
                     foreach (ObjectId entId in btr)
                     {
                         Entity ent = (Entity)trans.GetObject(entId, OpenMode.ForWrite, false, true);
-                        ent.Color = Color.FromColorIndex(ColorMethod.ByBlock, 0); // Set entities to "ByBlock"
-                        ent.LineWeight = LineWeight.ByLayer;
                         if (entId.ObjectClass.Name == "AcDbBlockReference")
                         {
                             BlockReference bref = (BlockReference)trans.GetObject(entId, OpenMode.ForWrite, false, true);
@@ -79,6 +77,8 @@ namespace MelleLor
                                 attribRef.LineWeight = LineWeight.ByLayer;
                             }
                         }
+                        ent.Color = Color.FromColorIndex(ColorMethod.ByBlock, 0); // Set entities to "ByBlock"
+                        ent.LineWeight = LineWeight.ByLayer;
                     }
                     btr.DowngradeOpen();
                 }
