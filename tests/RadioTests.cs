@@ -11,7 +11,7 @@ namespace Quavavan.Tests
         /// <summary>A radio block (named Radio + suffix) with its Radio attribute, and two references of it at x = 0 and x = distance.</summary>
         static string[] Drawing(string radio, string suffix, double distance, string userr3 = "0", string rangeScale = "1", string refScale = "1") => new[]
         {
-            "QUAVAVAN DRAWING", "HEADER userr3=" + userr3,
+            "QUAVAVAN DRAWING", "HEADER userr3=" + userr3, "LAYER name=R",
             "BLOCK name=Symbol_RS", "CIRCLE center=0,0,0 radius=2",
             "BLOCK name=OutRadio_RS", "CIRCLE center=0,0,0 radius=50",
             "BLOCK name=InRadio_RS", "CIRCLE center=0,0,0 radius=20",
@@ -22,7 +22,7 @@ namespace Quavavan.Tests
             "INSERT block=Symbol_RS at=0,0,0", $"ATTDEF tag=Radio text=\"{radio}\" const=1 at=0,0,0 height=0.01",
             "ATTDEF tag=# prompt=\"Type: \" at=4,0,0 height=2",
             "BLOCK name=*Model_Space",
-            $"INSERT handle=100 block={Radio}{suffix} at=0,0,0 vis=Symbol scale={refScale}", "ATTRIB handle=101 tag=# text=A at=4,0,0 height=2",
+            $"INSERT handle=100 block={Radio}{suffix} at=0,0,0 vis=Symbol scale={refScale} rot=0.5 layer=R", "ATTRIB handle=101 tag=# text=A at=4,0,0 height=2",
             $"INSERT handle=102 block={Radio}{suffix} at={distance},0,0 vis=InsideRadio scale={refScale}", "ATTRIB handle=103 tag=# text=B at=64,0,0 height=2",
             "INSERT handle=104 block=Sign at=500,0,0 vis=Symbol", "ATTRIB handle=105 tag=# text=S at=500,0,0 height=1",
         };
@@ -43,6 +43,7 @@ namespace Quavavan.Tests
                 Assert.Equal(new[] { Radio + "_Outside", Radio + "_Outside" }, refs.Select(r => r.Name));
                 Assert.Equal(new[] { 0.0, 60.0 }, refs.Select(r => r.Position.X));
                 Assert.Equal(new[] { "Symbol", "InsideRadio" }, refs.Select(State));
+                Assert.Equal(new[] { ("R", 0.5), ("0", 0.0) }, refs.Select(r => (r.Layer, r.Rotation)));
                 Assert.Equal(new[] { "A", "B" }, refs.Select(r => ((AttributeReference)r.AttributeCollection.Single().GetObject(OpenMode.ForRead)).TextString));
                 Assert.All(refs, r => Assert.Equal(2, r.ScaleFactors.X, 6));
                 var ranges = Cad.Objects(db, Radio + "_Outside").OfType<BlockReference>().ToDictionary(r => r.Name);

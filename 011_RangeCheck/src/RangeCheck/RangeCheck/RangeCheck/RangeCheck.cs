@@ -56,7 +56,7 @@ namespace DranoRix
                         BlockReference br = (BlockReference)tran.GetObject(brId, OpenMode.ForRead);
                         if (br.AttributeCollection == null || br.AttributeCollection.Count < 1)
                         {
-                            break;
+                            continue;
                         }
                         SetVisibility(br, value);
                     }
@@ -164,8 +164,14 @@ namespace DranoRix
             Point3d location = Point3d.Origin;
             Dictionary<string, string> attValues = new Dictionary<string, string>();
             string vis = "All";
+            ObjectId ownerId = ObjectId.Null;
+            ObjectId layerId = ObjectId.Null;
+            double rotation = 0.0;
             using (BlockReference br = (BlockReference)trans.GetObject(oldBrId, OpenMode.ForWrite))
             {
+                ownerId = br.OwnerId;
+                layerId = br.LayerId;
+                rotation = br.Rotation;
                 location = br.Position;
                 attValues = GetAttributeValues(trans, br);
                 vis = GetVisibilityState(br);
@@ -173,7 +179,9 @@ namespace DranoRix
             }
             using (BlockReference newbr = new BlockReference(location, btrId))
             {
-                newbId = ms.AppendEntity(newbr);
+                newbr.LayerId = layerId;
+                newbr.Rotation = rotation;
+                newbId = ((BlockTableRecord)trans.GetObject(ownerId, OpenMode.ForWrite)).AppendEntity(newbr);
                 trans.AddNewlyCreatedDBObject(newbr, true);
                 AddAttributeRefernces(trans, btrId, newbr);
                 SetAttributeValues(trans, newbr, attValues);
@@ -238,6 +246,7 @@ namespace DranoRix
                     {
                         break;
                     }
+                    data = null;
                 }
 
                 if (data != null)
