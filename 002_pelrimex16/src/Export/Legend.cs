@@ -50,14 +50,14 @@ namespace Export
                 LayerTable lt = (LayerTable)transaction.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
                 blockId = lt["0"];
             }
+            var previousLayerId = doc.Database.Clayer;
             try
             {
-                var previousLayerId = doc.Database.Clayer;
                 doc.Database.Clayer = blockId;
                 doc.Editor.Command("_.insert", legendBlockName, @"\", "1", "1", @"\");
-                doc.Database.Clayer = previousLayerId;
             }
             catch { }
+            doc.Database.Clayer = previousLayerId;
             ToggleSymbolDescriptions(doc.Database, true);
         }
 

@@ -16,22 +16,24 @@ namespace Export
         {
             SharedStringIndex = 0;
 
-            SpreadsheetDocument ssDocument = SpreadsheetDocument.Create(file.FullName, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook);
-            WorkbookPart workbookpart = ssDocument.AddWorkbookPart();
-            workbookpart.Workbook = new DocumentFormat.OpenXml.Spreadsheet.Workbook();
-            SharedStringTablePart ShareStringPart = ssDocument.WorkbookPart.AddNewPart<SharedStringTablePart>();
-            ShareStringPart.SharedStringTable = new SharedStringTable();
-            Sheets sheets = ssDocument.WorkbookPart.Workbook.AppendChild<Sheets>(new Sheets());
-
-            for (int i=0; i< tabs.Count ; i++)
+            using (SpreadsheetDocument ssDocument = SpreadsheetDocument.Create(file.FullName, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
             {
-                Tab tab = tabs[i];
-                string TabName = tab.name;
-                List<List<string>> theList = tab.content;
-                AddTab(ssDocument, workbookpart, ShareStringPart, sheets, TabName, theList);
+                WorkbookPart workbookpart = ssDocument.AddWorkbookPart();
+                workbookpart.Workbook = new DocumentFormat.OpenXml.Spreadsheet.Workbook();
+                SharedStringTablePart ShareStringPart = ssDocument.WorkbookPart.AddNewPart<SharedStringTablePart>();
+                ShareStringPart.SharedStringTable = new SharedStringTable();
+                Sheets sheets = ssDocument.WorkbookPart.Workbook.AppendChild<Sheets>(new Sheets());
+
+                for (int i=0; i< tabs.Count ; i++)
+                {
+                    Tab tab = tabs[i];
+                    string TabName = tab.name;
+                    List<List<string>> theList = tab.content;
+                    AddTab(ssDocument, workbookpart, ShareStringPart, sheets, TabName, theList);
+                }
+                workbookpart.Workbook.Save();
+                ssDocument.Close();
             }
-            workbookpart.Workbook.Save();
-            ssDocument.Close();
             return true;
         }
 
