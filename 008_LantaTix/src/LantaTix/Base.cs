@@ -22,23 +22,23 @@ namespace LantaTix
                 try
                 {
                     Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n\n" + ex.StackTrace + "\n\n" + ex.Message);
-
-                    //Added to show error message
-                    System.Windows.Forms.MessageBox.Show(ex.Message, client, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
-
-                    var msgTxt = new List<string>();
-                    msgTxt.Add("---------------------------------------------");
-                    msgTxt.Add(DateTime.Now.ToString("yy-MM-dd HH:mm:ss"));
-                    msgTxt.Add($"Funciton Name: {functionName}");
-                    msgTxt.Add($"Exception Message: {ex.Message}");
-                    msgTxt.Add("Exception StackTrace: ");
-                    msgTxt.Add(ex.StackTrace);
-                    AppendToFile(msgTxt);
                 }
                 catch
                 {
 
                 }
+
+                //Added to show error message
+                System.Windows.Forms.MessageBox.Show(ex.Message, client, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+
+                var msgTxt = new List<string>();
+                msgTxt.Add("---------------------------------------------");
+                msgTxt.Add(DateTime.Now.ToString("yy-MM-dd HH:mm:ss"));
+                msgTxt.Add($"Funciton Name: {functionName}");
+                msgTxt.Add($"Exception Message: {ex.Message}");
+                msgTxt.Add("Exception StackTrace: ");
+                msgTxt.Add(ex.StackTrace);
+                AppendToFile(msgTxt);
             }
             catch{ }
 		}
