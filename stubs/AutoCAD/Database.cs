@@ -76,7 +76,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId ObjectId => Db == null ? ObjectId.Null : new ObjectId(this);
         public ObjectId Id => ObjectId;
         public Database Database => Db;
-        public ObjectId OwnerId => Owner == null ? ObjectId.Null : Owner.ObjectId;
+        public ObjectId OwnerId => Owner?.ObjectId ?? ObjectId.Null;
         public Handle Handle => new Handle(HandleValue);
         public bool IsErased { get; internal set; }
         public ResultBuffer XData { get; set; }

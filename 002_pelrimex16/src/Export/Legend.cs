@@ -57,7 +57,10 @@ namespace Export
                 doc.Editor.Command("_.insert", legendBlockName, @"\", "1", "1", @"\");
             }
             catch { }
-            doc.Database.Clayer = previousLayerId;
+            finally
+            {
+                doc.Database.Clayer = previousLayerId;
+            }
             ToggleSymbolDescriptions(doc.Database, true);
         }
 

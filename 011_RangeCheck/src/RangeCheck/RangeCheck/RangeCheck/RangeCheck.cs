@@ -246,10 +246,9 @@ namespace DranoRix
                     {
                         break;
                     }
-                    data = null;
                 }
 
-                if (data != null)
+                if (data != null && data.ToString() == value)
                 {
                     blkRef.UpgradeOpen();
                     prop.Value = data;
