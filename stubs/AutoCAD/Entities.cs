@@ -74,14 +74,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public int ColorIndex { get => ColorValue ?? 256; set => ColorValue = (short)value; }
         public Color Color { get => Color.FromColorIndex(ColorMethod.ByAci, (short)ColorIndex); set => ColorValue = value.ColorIndex; }
 
-        /// <summary>Sets the layer, linetype, linetype scale and colour to the database's current ones (what the entity had is lost);
-        /// fills a text's style when it has none.</summary>
+        /// <summary>Fills what the entity does not have yet from the database's current settings.</summary>
         public void SetDatabaseDefaults() => SetDatabaseDefaults(HostApplicationServices.WorkingDatabase);
         public void SetDatabaseDefaults(Database db)
         {
-            LayerName = db?.ClayerName ?? "0";
-            LinetypeName = "ByLayer"; LinetypeScale = 1;
-            ColorValue = 256;
+            if (LayerName == null) LayerName = db?.ClayerName ?? "0";
+            if (LinetypeName == null) LinetypeName = "ByLayer";
+            if (ColorValue == null) ColorValue = 256;
             if (this is DBText text && text.StyleName == null) text.StyleName = db?.TextstyleName;
             if (this is MText mtext && mtext.StyleName == null) mtext.StyleName = db?.TextstyleName;
         }
