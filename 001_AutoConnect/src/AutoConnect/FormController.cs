@@ -26,7 +26,7 @@ namespace Hubbell
             }
         }
 
-        public static string AddConnectionToConnectonManager()
+        public static string AddConnectionToConnectionManager()
         {
             string response = "";
             using (Form form = NewForm("Add Connection Type", 180))

@@ -6,7 +6,7 @@ namespace AutoConnect
     {
         public ObjectId BlockReferenceId { get; set; }
         public string ModuleNumber { get; set; }
-        public string Locaiton { get; set; }
+        public string Location { get; set; }
         public string SerialNumber { get; set; }
 
         // the module number as an integer; 0 when it is not a number

@@ -15,7 +15,7 @@ namespace AutoConnect
         public string Name { get; set; }
         public string BlockName { get; set; }
         public ObjectId BlockId { get; set; }
-        public ObjectId BlockReferneceId { get; set; }
+        public ObjectId BlockReferenceId { get; set; }
         public Point3d Position { get; set; }
         public Port SelectedPort { get; set; }
         public List<Port> Ports { get; set; } = new List<Port>();
@@ -28,7 +28,7 @@ namespace AutoConnect
         }
         public bool IsSame(Symbol symbol)
         {
-            if (this.BlockReferneceId != symbol.BlockReferneceId)
+            if (this.BlockReferenceId != symbol.BlockReferenceId)
                 return false;
             return true;
         }
@@ -40,7 +40,7 @@ namespace AutoConnect
             this.Extents = br.GeometricExtents;
 
             this.BlockId = btr.Id;
-            this.BlockReferneceId = br.Id;
+            this.BlockReferenceId = br.Id;
         }
         public static Symbol GetSymbolWithPortsForTable(Document doc, ObjectId oid, List<Curve> allConnections)
         {
@@ -69,9 +69,9 @@ namespace AutoConnect
                 symbol.Extents = br.GeometricExtents;
 
                 symbol.BlockId = btr.Id;
-                symbol.BlockReferneceId = br.Id;
+                symbol.BlockReferenceId = br.Id;
 
-                symbol.Ports = GetPortsPortForTable(trans, btr, br, allConnections);
+                symbol.Ports = GetPortsForTable(trans, btr, br, allConnections);
             }
 
             return symbol;
@@ -103,7 +103,7 @@ namespace AutoConnect
                 symbol.Extents = br.GeometricExtents;
 
                 symbol.BlockId = btr.Id;
-                symbol.BlockReferneceId = br.Id;
+                symbol.BlockReferenceId = br.Id;
 
    
                 var cancelOut = SelectPortIfRequired(trans, btr, br, allConnections, ref symbol);
@@ -116,7 +116,7 @@ namespace AutoConnect
 
             return symbol;
         }
-        private static List<Port> GetPortsPortForTable(Transaction trans, BlockTableRecord btr, BlockReference br, List<Curve> allConnections)
+        private static List<Port> GetPortsForTable(Transaction trans, BlockTableRecord btr, BlockReference br, List<Curve> allConnections)
         {
             if (allConnections == null)
                 allConnections = new List<Curve>();

@@ -27,7 +27,7 @@ namespace AutoConnect
     public class torlelinAutoConnect : LantaTix.Base
     {
         internal static String ConnectionFolder = @"C:\ProgramData\SydeTia\HubbellSoftware\Connections\";
-        internal static String Delimeter = "<----<>---->";
+        internal static String Delimiter = "<----<>---->";
 
         #region Connection Commands
         [CommandMethod("Hubbell_StandardConnection_LNV")]
@@ -166,11 +166,11 @@ namespace AutoConnect
         }
 
         [CommandMethod("Hubbell_ConnectionManager")]
-        public static void Hubbell_ConnecitonManager()
+        public static void Hubbell_ConnectionManager()
         {
             try
             {
-                _Hubbell_ConnecitonManager();
+                _Hubbell_ConnectionManager();
             }
             catch (Exception ex)
             {
@@ -178,7 +178,7 @@ namespace AutoConnect
             }
         }
 
-        public static void _Hubbell_ConnecitonManager()
+        public static void _Hubbell_ConnectionManager()
         {
             Document doc = CAD_APP.DocumentManager.MdiActiveDocument;
             if (!PreCheck(doc)) { return; }
@@ -250,7 +250,7 @@ namespace AutoConnect
                     String portLine = port.Name == null ? "" : port.Name;
                     foreach (Symbol symbol in port.ConnectSymbols)
                     {
-                        BlockReference blkRef = trans.GetObject(symbol.BlockReferneceId, OpenMode.ForRead) as BlockReference;
+                        BlockReference blkRef = trans.GetObject(symbol.BlockReferenceId, OpenMode.ForRead) as BlockReference;
                         string value = blkRef.AttGetValue(trans, "*");
 
                         portLine += "," + symbol.Name + " : " + value;
@@ -378,7 +378,7 @@ namespace AutoConnect
             List<string> csvFormat = new List<string>();
             foreach (Module module in allModules)
             {
-                csvFormat.Add($"{module.ModuleNumber},{module.Locaiton},{module.SerialNumber}");
+                csvFormat.Add($"{module.ModuleNumber},{module.Location},{module.SerialNumber}");
             }
 
             FileInfo excelFile = doc.FullNameWithNewExt(".csv");
@@ -406,7 +406,7 @@ namespace AutoConnect
                     Module module = new Module();
                     module.BlockReferenceId = blkRef.Id;
                     module.ModuleNumber = blkRef.AttGetValue(trans, "AUTONUMBER_MODULE_NUMBER");
-                    module.Locaiton = blkRef.AttGetValue(trans, "LOCATION");
+                    module.Location = blkRef.AttGetValue(trans, "LOCATION");
                     module.SerialNumber = blkRef.AttGetValue(trans, "SERIAL_NUMBER");
 
                     modules.Add(module);
@@ -605,7 +605,7 @@ namespace AutoConnect
             string response = FormController.ConnectionManagerDialog(types, defaults);
             if (response.ToUpper().StartsWith("ADD_LINETYPE_TO_CONNECTION_MANAGER"))
             {
-                string add_connection_response = FormController.AddConnectionToConnectonManager();
+                string add_connection_response = FormController.AddConnectionToConnectionManager();
                 if (add_connection_response.ToUpper().StartsWith("BACK_TO_CONNECTION_MANAGER"))
                 {
                     ConnectionManager(doc);
@@ -663,13 +663,13 @@ namespace AutoConnect
         #region Standard Connection
         private static bool MakeStandardConnection(Document doc, Symbol symbolOne, Symbol symbolTwo, string connectionType, string colorStr, string layerName, int symbolIndex)
         {
-            ObjectId linetTypeId = GetConnectionLineId(doc, connectionType, layerName, colorStr);
-            if (linetTypeId == ObjectId.Null) { return false; }
+            ObjectId lineTypeId = GetConnectionLineId(doc, connectionType, layerName, colorStr);
+            if (lineTypeId == ObjectId.Null) { return false; }
 
             ObjectId layerId = GetConnectionLayerId(doc, layerName, colorStr);
             if (layerId == ObjectId.Null) { return false; }
 
-            ConnectSymbols(doc.Database, symbolOne.Position, symbolTwo.Position, linetTypeId, layerId, colorStr);
+            ConnectSymbols(doc.Database, symbolOne.Position, symbolTwo.Position, lineTypeId, layerId, colorStr);
 
             symbolOne.NextSymbol = symbolTwo;
             symbolTwo.PreviousSymbol = symbolOne;
@@ -694,7 +694,7 @@ namespace AutoConnect
         {
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
-                using (BlockReference blockRef = trans.GetObject(symbol.BlockReferneceId, OpenMode.ForWrite) as BlockReference)
+                using (BlockReference blockRef = trans.GetObject(symbol.BlockReferenceId, OpenMode.ForWrite) as BlockReference)
                 {
                     foreach (ObjectId attId in blockRef.AttributeCollection)
                     {
@@ -753,17 +753,17 @@ namespace AutoConnect
                 return false;
             }
 
-            ObjectId linetTypeId = GetConnectionLineId(doc, connectionType);
-            List<string> metaData = ConnectionTypes_GetMata(connectionType);
+            ObjectId lineTypeId = GetConnectionLineId(doc, connectionType);
+            List<string> metaData = ConnectionTypes_GetMeta(connectionType);
 
             string layername = metaData[0];
             string colorName = metaData[1];
 
             ObjectId layerId = GetConnectionLayerId(doc, layername, colorName);
 
-            if (linetTypeId == ObjectId.Null) { return false; }
+            if (lineTypeId == ObjectId.Null) { return false; }
 
-            ConnectSymbols(doc.Database, symbolOne.Position, symbolTwo.Position, linetTypeId, layerId, colorName);
+            ConnectSymbols(doc.Database, symbolOne.Position, symbolTwo.Position, lineTypeId, layerId, colorName);
 
             if (setAsDefault)
             {
@@ -976,7 +976,7 @@ namespace AutoConnect
             using (Transaction trans = doc.Database.TransactionManager.StartTransaction())
             {
                 LinetypeTable acLineTypTbl = (LinetypeTable)trans.GetObject(doc.Database.LinetypeTableId, OpenMode.ForRead);
-                if (acLineTypTbl.Has(lineType.ToUpper()) && ConnectionType_GileExist(lineType))
+                if (acLineTypTbl.Has(lineType.ToUpper()) && ConnectionType_FileExist(lineType))
                 {
                     return acLineTypTbl[lineType.ToUpper()];
                 }
@@ -1098,10 +1098,10 @@ namespace AutoConnect
                     }
                 }
 
-                List<String> connectinLines = new List<string>();
-                connectinLines.Add($@"{name}{Delimeter}{layer}{Delimeter}{color}");
+                List<String> connectionLines = new List<string>();
+                connectionLines.Add($@"{name}{Delimiter}{layer}{Delimiter}{color}");
 
-                List<string> rowText = SetTabs(connectinLines, 15);
+                List<string> rowText = SetTabs(connectionLines, 15);
                 if (rowText == null || rowText.Count < 1) { continue; }
 
                 types.Add(rowText.FirstOrDefault());
@@ -1110,7 +1110,7 @@ namespace AutoConnect
             return types;
         }
 
-        private static List<string> ConnectionTypes_GetMata(string name)
+        private static List<string> ConnectionTypes_GetMeta(string name)
         {
             name = name.ToUpper();
             DirectoryInfo folder = new DirectoryInfo(ConnectionFolder);
@@ -1147,7 +1147,7 @@ namespace AutoConnect
             return true;
         }
 
-        private static bool ConnectionType_GileExist(string name)
+        private static bool ConnectionType_FileExist(string name)
         {
             return File.Exists(Path.Combine(ConnectionFolder, name.ToUpper() + ".lin"));
         }
@@ -1184,7 +1184,7 @@ namespace AutoConnect
         {
             FileInfo file = new FileInfo(Path.Combine(ConnectionFolder, "DefaultConnections.txt"));
             List<string> lines = new List<string>();
-            lines.Add($@"{one.Name}{Delimeter}{two.Name}{Delimeter}{lineType}");
+            lines.Add($@"{one.Name}{Delimiter}{two.Name}{Delimiter}{lineType}");
 
 
             File.AppendAllLines(file.FullName, lines.ToArray());
@@ -1196,7 +1196,7 @@ namespace AutoConnect
             string[] values = connection.Split('\t');
             if (values == null || values.Count() < 3) { return false; }
 
-            string lineToDelete = values[0].TrimEnd(' ') + Delimeter + values[1].TrimEnd(' ') + Delimeter + values[2].TrimEnd(' ');
+            string lineToDelete = values[0].TrimEnd(' ') + Delimiter + values[1].TrimEnd(' ') + Delimiter + values[2].TrimEnd(' ');
 
 
             FileInfo file = new FileInfo(Path.Combine(ConnectionFolder, "DefaultConnections.txt"));
@@ -1225,7 +1225,7 @@ namespace AutoConnect
 
             foreach (string line in lines)
             {
-                string[] values = Regex.Split(line, Delimeter);
+                string[] values = Regex.Split(line, Delimiter);
                 if (values.Count() < 3) continue;
 
                 if (values[0].ToUpper() == firstSymbolName.ToUpper() && values[1].ToUpper() == secondSymbolName.ToUpper())
@@ -1257,7 +1257,7 @@ namespace AutoConnect
             foreach (string connection in lines)
             {
 
-                string[] values = Regex.Split(connection, Delimeter);
+                string[] values = Regex.Split(connection, Delimiter);
                 if (values == null || values.Count() < 2) { continue; }
                 else if (values.Count() == 2)
                 {
