@@ -121,27 +121,27 @@ namespace AutoConnect
             if (allConnections == null)
                 allConnections = new List<Curve>();
 
-            BlockTableRecord dynamicBtr = null;
-            BlockReference dynamicBr = null;
+            BlockTableRecord nestedBtr = null;
+            BlockReference nestedBr = null;
             foreach (ObjectId oid in btr)
             {
                 if (oid.ObjectClass.Name != "AcDbBlockReference")
                 {
                     continue;
                 }
-                dynamicBr = trans.GetObject(oid, OpenMode.ForRead) as BlockReference;
-                if (dynamicBr.IsDynamicBlock)
+                nestedBr = trans.GetObject(oid, OpenMode.ForRead) as BlockReference;
+                if (nestedBr.IsDynamicBlock)
                 {
                     return new List<Port>();  // no ports showing for the dynamic block because it is on multiple fronts.  We need to select from the dialog
                 }
-                dynamicBtr = trans.GetObject(dynamicBr.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
+                nestedBtr = trans.GetObject(nestedBr.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
             }
 
-            if (dynamicBtr == null)
+            if (nestedBtr == null)
                 return new List<Port>();
 
             List<Port> ports = new List<Port>();
-            foreach (ObjectId oid in dynamicBtr)
+            foreach (ObjectId oid in nestedBtr)
             {
                 if (oid.ObjectClass.Name != "AcDbMText")
                 {
@@ -152,7 +152,7 @@ namespace AutoConnect
                 Point3d pt = Point3d.Origin;
                 var mtext = trans.GetObject(oid, OpenMode.ForRead) as MText;
                 text = mtext.Contents;
-                pt = mtext.Location.TransformBy(dynamicBr.BlockTransform);
+                pt = mtext.Location.TransformBy(nestedBr.BlockTransform);
 
                 if (text.ToUpper().StartsWith("<") && text.EndsWith(">") && mtext.Layer.ToUpper() == "VP")
                 {
@@ -188,28 +188,28 @@ namespace AutoConnect
             if (allConnections == null)
                 allConnections = new List<Curve>();
 
-            BlockTableRecord dynamicBtr = null;
-            BlockReference dynamicBr = null;
+            BlockTableRecord nestedBtr = null;
+            BlockReference nestedBr = null;
             foreach (ObjectId oid in btr)
             {
                 if (oid.ObjectClass.Name != "AcDbBlockReference")
                 {
                     continue;
                 }
-                dynamicBr = trans.GetObject(oid, OpenMode.ForRead) as BlockReference;
-                if (dynamicBr.IsDynamicBlock)
+                nestedBr = trans.GetObject(oid, OpenMode.ForRead) as BlockReference;
+                if (nestedBr.IsDynamicBlock)
                 {
                     return true;  // no ports showing for the dynamic block because it is on multiple fronts.  We need to select from the dialog
                 }
-                dynamicBtr = trans.GetObject(dynamicBr.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
+                nestedBtr = trans.GetObject(nestedBr.BlockTableRecord, OpenMode.ForRead) as BlockTableRecord;
             }
 
-            if (dynamicBtr == null)
+            if (nestedBtr == null)
                 return false;
 
 
             List<Port> ports = new List<Port>();
-            foreach (ObjectId oid in dynamicBtr)
+            foreach (ObjectId oid in nestedBtr)
             {
                 if (oid.ObjectClass.Name != "AcDbMText")
                 {
@@ -220,7 +220,7 @@ namespace AutoConnect
                 Point3d pt = Point3d.Origin;
                 var mtext = trans.GetObject(oid, OpenMode.ForRead) as MText;
                 text = mtext.Contents;
-                pt = mtext.Location.TransformBy(dynamicBr.BlockTransform);
+                pt = mtext.Location.TransformBy(nestedBr.BlockTransform);
 
                 if (text.ToUpper().StartsWith("<") && text.EndsWith(">") && mtext.Layer.ToUpper() == "VP")
                 {
