@@ -161,7 +161,7 @@ namespace AutoConnect
                     if (text.StartsWith("AUTO-"))
                     {
                         autoPopulate = true;
-                        text = text.Substring("AUTO-".Count());
+                        text = text.Substring("AUTO-".Length);
                     }
 
                     Port port = new Port()
@@ -229,7 +229,7 @@ namespace AutoConnect
                     if (text.StartsWith("AUTO-"))
                     {
                         autoPopulate = true;
-                        text = text.Substring("AUTO-".Count());
+                        text = text.Substring("AUTO-".Length);
                     }
                     if (GetConnectedCurve(pt.TransformBy(br.BlockTransform), allConnections) == null)
                     {

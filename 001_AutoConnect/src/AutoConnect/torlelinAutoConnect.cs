@@ -328,16 +328,6 @@ namespace AutoConnect
             if (allModules.Count < 1) return;
 
             int currentNumber = allModules.First().Number;
-            using (Transaction trans0 = db.TransactionManager.StartTransaction())
-            {
-                trans0.Commit();
-            }
-
-            using (Transaction trans1 = db.TransactionManager.StartTransaction())
-            {
-                trans1.Commit();
-            }
-
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
                 foreach (Module module in allModules)
@@ -781,7 +771,7 @@ namespace AutoConnect
                 BlockTableRecord btr = (BlockTableRecord)trans.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead); //Open default block for read
 
                 btr.UpgradeOpen(); //Open block for write
-                int colorIndex = 0; ;
+                int colorIndex = 0;
                 if (colorStr.ToUpper() == "BYLAYER")
                 {
                     colorIndex = 256;
