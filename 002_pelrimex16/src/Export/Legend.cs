@@ -227,8 +227,8 @@ namespace Export
                 trans.AddNewlyCreatedDBObject(regAppTableRecord, true);
             }
             Autodesk.AutoCAD.DatabaseServices.ResultBuffer rb = new Autodesk.AutoCAD.DatabaseServices.ResultBuffer(
-               new Autodesk.AutoCAD.DatabaseServices.TypedValue(1001, regAppName),
-               new Autodesk.AutoCAD.DatabaseServices.TypedValue(1070, 100)
+               new Autodesk.AutoCAD.DatabaseServices.TypedValue((int)DxfCode.ExtendedDataRegAppName, regAppName),
+               new Autodesk.AutoCAD.DatabaseServices.TypedValue((int)DxfCode.ExtendedDataInteger16, 100)
            );
             text.XData = rb;
         }
@@ -245,8 +245,8 @@ namespace Export
                 trans.AddNewlyCreatedDBObject(regAppTableRecord, true);
             }
             Autodesk.AutoCAD.DatabaseServices.ResultBuffer rb = new Autodesk.AutoCAD.DatabaseServices.ResultBuffer(
-               new Autodesk.AutoCAD.DatabaseServices.TypedValue(1001, regAppName),
-               new Autodesk.AutoCAD.DatabaseServices.TypedValue(1070, 100)
+               new Autodesk.AutoCAD.DatabaseServices.TypedValue((int)DxfCode.ExtendedDataRegAppName, regAppName),
+               new Autodesk.AutoCAD.DatabaseServices.TypedValue((int)DxfCode.ExtendedDataInteger16, 100)
            );
             text.XData = rb;
         }
@@ -500,7 +500,7 @@ namespace Export
 
             ObjectIdCollection ids = new ObjectIdCollection();
             ids.Add(wOutId);
-            DrawOrderTable DrawOrderTbl = (DrawOrderTable)trans.GetObject(btr.DrawOrderTableId, OpenMode.ForWrite) as DrawOrderTable;
+            DrawOrderTable DrawOrderTbl = (DrawOrderTable)trans.GetObject(btr.DrawOrderTableId, OpenMode.ForWrite);
             DrawOrderTbl.MoveToBottom(ids);
         }
 
