@@ -624,25 +624,25 @@ namespace Export
         {
             var objReader = new StreamReader(notesFile.FullName);
             string line;
-            List<List<string>> linesScripter = new List<List<string>>();
-            List<string> scripterLines = new List<string>();
+            List<List<string>> notesLines = new List<List<string>>();
+            List<string> noteLines = new List<string>();
 
             while ((line = objReader.ReadLine()) != null)
             {
                 if (line.StartsWith("-- "))
                 {
-                    if (scripterLines.Count > 0)
-                        linesScripter.Add(scripterLines);
-                    scripterLines = new List<string>();
+                    if (noteLines.Count > 0)
+                        notesLines.Add(noteLines);
+                    noteLines = new List<string>();
                 }
                 if (!string.IsNullOrWhiteSpace(line))
-                    scripterLines.Add(line);
+                    noteLines.Add(line);
             }
-            linesScripter.Add(scripterLines);
+            notesLines.Add(noteLines);
             objReader.Close();
 
             List<Note> notes = new List<Note>();
-            foreach (List<string> lines in linesScripter)
+            foreach (List<string> lines in notesLines)
                 notes.Add(new Note(lines));
 
             return notes;

@@ -47,11 +47,11 @@ namespace Export
         static private List<string> GetFamilies(string line)
         {
             List<string> families = new List<string>();
-            SetFaimilies(line, families);
+            SetFamilies(line, families);
             return families;
         }
 
-        static private void SetFaimilies(string line, List<string> families)
+        static private void SetFamilies(string line, List<string> families)
         {
             line = line.TrimStart("-- ".ToCharArray());
             int hasIndex = line.IndexOf("-- ");
@@ -62,7 +62,7 @@ namespace Export
             else
             {
                 families.Add(line.Substring(0, hasIndex - 1));
-                SetFaimilies(line.Substring(hasIndex), families);
+                SetFamilies(line.Substring(hasIndex), families);
             }
         }
 

@@ -36,7 +36,7 @@ namespace Export
                     if (!SymbolBlock(btr.Name))
                         continue;
 
-                    ObjectIdCollection refIds = GetRefererncesOf(trans, btr);
+                    ObjectIdCollection refIds = GetReferencesOf(trans, btr);
 
                     if (refIds.Count == 0)
                         continue;
@@ -88,7 +88,7 @@ namespace Export
         }
 
         //Returns block references of a block table record
-        static private ObjectIdCollection GetRefererncesOf(Transaction trans, BlockTableRecord btr)
+        static private ObjectIdCollection GetReferencesOf(Transaction trans, BlockTableRecord btr)
         {
             ObjectIdCollection refIds = btr.GetBlockReferenceIds(true, true);
 
