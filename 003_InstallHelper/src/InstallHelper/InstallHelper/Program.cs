@@ -41,13 +41,13 @@ namespace InstallHelper
                         return;
                     }
 
-                    DeleteCustomMenuesFromSupportPaths(args[1]);
+                    DeleteCustomMenusFromSupportPaths(args[1]);
 
                     break;
             }
         }
 
-        public static void DeleteCustomMenuesFromSupportPaths(string client)
+        public static void DeleteCustomMenusFromSupportPaths(string client)
         {
             string userDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             List<string> revPaths = new List<string>()
