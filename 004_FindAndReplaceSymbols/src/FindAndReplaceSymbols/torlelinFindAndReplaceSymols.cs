@@ -66,7 +66,7 @@ namespace FindAndReplaceSymbols
                 }
                 else if (dialogResult == DialogResult.No)
                 {
-                    destinationIds = SelectDestinationRefernces(doc, trans, destinationBlock);
+                    destinationIds = SelectDestinationReferences(doc, trans, destinationBlock);
                 }
 
                 List<SelectedBlock> destinationBlocks = DeleteDestinationReferences(trans, destinationIds);
@@ -91,7 +91,7 @@ namespace FindAndReplaceSymbols
             if (curBlk == null) return idCollection;
 
             string baseName = GetBaseName(curBlk.Name);
-            if (baseName == "") return GetRefererncesOf(trans, curBlk);
+            if (baseName == "") return GetReferencesOf(trans, curBlk);
             List<ObjectIdCollection> blockIdCollections = new List<ObjectIdCollection>();
             BlockTable blkTable = trans.GetObject(doc.Database.BlockTableId, OpenMode.ForRead) as BlockTable;
             ///get all the blocks who have baseName
@@ -100,7 +100,7 @@ namespace FindAndReplaceSymbols
                 BlockTableRecord blk = trans.GetObject(id, OpenMode.ForRead) as BlockTableRecord;
                 if (GetBaseName(blk.Name).ToUpper() == baseName.ToUpper())
                 {
-                    blockIdCollections.Add(GetRefererncesOf(trans, blk));
+                    blockIdCollections.Add(GetReferencesOf(trans, blk));
                 }
             }
             foreach (ObjectIdCollection collect in blockIdCollections)
@@ -120,7 +120,7 @@ namespace FindAndReplaceSymbols
             return blockName.Substring(indexOfFirst + 2);
         }
 
-        private static ObjectIdCollection SelectDestinationRefernces(Document doc, Transaction trans, SelectedBlock sDestBlock)
+        private static ObjectIdCollection SelectDestinationReferences(Document doc, Transaction trans, SelectedBlock sDestBlock)
         {
             TypedValue[] typedValues = new TypedValue[] { new TypedValue((int)DxfCode.Start, "INSERT") };
             SelectionFilter filter = new SelectionFilter(typedValues);
@@ -148,7 +148,7 @@ namespace FindAndReplaceSymbols
             }
             return idCollection;
         }
-        internal static ObjectIdCollection GetRefererncesOf(Transaction trans, BlockTableRecord btr)
+        internal static ObjectIdCollection GetReferencesOf(Transaction trans, BlockTableRecord btr)
         {
             ObjectIdCollection refIds = btr.GetBlockReferenceIds(true, true);
             ObjectIdCollection anonIds = btr.GetAnonymousBlockIds();
@@ -162,18 +162,18 @@ namespace FindAndReplaceSymbols
         }
         private static List<SelectedBlock> DeleteDestinationReferences(Transaction trans, ObjectIdCollection destinationIds)
         {
-            List<SelectedBlock> arr = new List<SelectedBlock>();
-            if (destinationIds == null || destinationIds.Count < 1) return arr;
+            List<SelectedBlock> deletedBlocks = new List<SelectedBlock>();
+            if (destinationIds == null || destinationIds.Count < 1) return deletedBlocks;
 
             foreach (ObjectId objBr in destinationIds)
             {
                 BlockReference br = trans.GetObject(objBr, OpenMode.ForRead) as BlockReference;
-                arr.Add(new SelectedBlock(trans, br, false));
+                deletedBlocks.Add(new SelectedBlock(trans, br, false));
 
                 br.UpgradeOpen();
                 br.Erase();
             }
-            return arr;
+            return deletedBlocks;
         }
         private static void AddBlockReferences(Transaction trans, Database db, BlockTableRecord ms, SelectedBlock sourceBlock, List<SelectedBlock> destBlocks)
         {
@@ -268,9 +268,9 @@ namespace FindAndReplaceSymbols
             bool hasbeenScaled = Scaling.Scale.BtrHasBeenScaled(trans, btr);
             if (hasbeenScaled)
             {
-                Matrix3d tmpMatirx = Matrix3d.Scaling(doubleScale, br.Position);
+                Matrix3d tmpMatrix = Matrix3d.Scaling(doubleScale, br.Position);
                 br.UpgradeOpen();
-                br.TransformBy(tmpMatirx);
+                br.TransformBy(tmpMatrix);
                 br.DowngradeOpen();
             }
             else
@@ -312,7 +312,7 @@ namespace FindAndReplaceSymbols
             }
 
 
-            if (getRefIds) RefBlockIds = torlelinFindAndReplaceSymols.GetRefererncesOf(trans, btr);
+            if (getRefIds) RefBlockIds = torlelinFindAndReplaceSymols.GetReferencesOf(trans, btr);
             Name = btr.Name;
             BtrId = btr.Id;
 
