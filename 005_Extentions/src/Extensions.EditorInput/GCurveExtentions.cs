@@ -46,7 +46,7 @@ namespace SydeTiaExtension
 
             var angle = start.GetVectorTo(end).Angle;
 
-            var start2 = start.PolarPoint(angle + 3.14159265359, addDist);
+            var start2 = start.PolarPoint(angle + Math.PI, addDist);
             var end2 = end.PolarPoint(angle, addDist);
 
             segment = new LineSegment3d(start2, end2);

@@ -108,13 +108,10 @@ namespace SydeTiaExtension
                     dbtxt.TextString = txt.Contents;
                     dbtxt.TextStyleId = txt.TextStyleId;
                     dbtxt.LineWeight = txt.LineWeight;
-                    dbtxt.Thickness = dbtxt.Thickness;
                     dbtxt.HorizontalMode = TextHorizontalMode.TextLeft;
                     dbtxt.VerticalMode = TextVerticalMode.TextBase;
                     dbtxt.WidthFactor = 1;
                     dbtxt.Height = txt.Height;
-                    dbtxt.IsMirroredInX = dbtxt.IsMirroredInX;
-                    dbtxt.IsMirroredInY = dbtxt.IsMirroredInY;
                     dbtxt.Oblique = 0;
 
                     if (dbtxt.Bounds.HasValue)

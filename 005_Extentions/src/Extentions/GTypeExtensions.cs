@@ -10,7 +10,7 @@ namespace SydeTiaExtension
     {
         public static int RoundToNext(this double value, int interval)
         {
-            var val = (Math.Round(value / Convert.ToDouble(interval)) * Convert.ToDouble(interval));
+            var val = Math.Round(value / interval) * interval;
 
             if (val < value) val += interval;
 
@@ -19,7 +19,7 @@ namespace SydeTiaExtension
 
         public static int RoundToNext(this int value, int interval)
         {
-            var val = (Math.Round(Convert.ToDouble(value) / Convert.ToDouble(interval)) * Convert.ToDouble(interval));
+            var val = Math.Round((double)value / interval) * interval;
 
             if (val < value) val += interval;
 
