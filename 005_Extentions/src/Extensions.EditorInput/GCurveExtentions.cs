@@ -38,7 +38,7 @@ namespace SydeTiaExtension
             return true;
         }
 
-        public static bool PointOn(this LineSegment3d segment, Point3d point, double addDist, double tolerence)
+        public static bool PointOn(this LineSegment3d segment, Point3d point, double addDist, double tolerance)
         {
             
             var start = new Point2d(segment.StartPoint.X, segment.StartPoint.Y);
@@ -51,7 +51,7 @@ namespace SydeTiaExtension
 
             segment = new LineSegment3d(start2, end2);
 
-            return segment.IsOn(point, new Autodesk.AutoCAD.Geometry.Tolerance(tolerence, tolerence));
+            return segment.IsOn(point, new Autodesk.AutoCAD.Geometry.Tolerance(tolerance, tolerance));
 
         }
 
@@ -62,18 +62,18 @@ namespace SydeTiaExtension
             var result = false;
             for (var i = 0; i < pl.NumberOfVertices; i++)
             {
-                Curve3d segement = null;
+                Curve3d segment = null;
 
                 var type = pl.GetSegmentType(i);
 
                 if (type == SegmentType.Arc)
-                    segement = pl.GetArcSegmentAt(i);
+                    segment = pl.GetArcSegmentAt(i);
                 else if (type == SegmentType.Line)
-                    segement = pl.GetLineSegmentAt(i);
+                    segment = pl.GetLineSegmentAt(i);
 
-                if (segement != null)
+                if (segment != null)
                 {
-                    result = segement.IsOn(pt, new Autodesk.AutoCAD.Geometry.Tolerance(tolerance, tolerance));
+                    result = segment.IsOn(pt, new Autodesk.AutoCAD.Geometry.Tolerance(tolerance, tolerance));
                     if (result)
                     {
                         break;

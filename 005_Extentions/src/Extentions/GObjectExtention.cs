@@ -96,7 +96,7 @@ namespace SydeTiaExtension
             return Math.Abs(extents.MaxPoint.X - extents.MinPoint.X);
         }
 
-        public static void Boundry(this MText txt, Point3dCollection pts, double extra = 0)
+        public static void Boundary(this MText txt, Point3dCollection pts, double extra = 0)
         {
 
             if (txt.Bounds.HasValue && txt.Visible)
@@ -139,7 +139,7 @@ namespace SydeTiaExtension
             // fail silently
         }
 
-        public static void Boundry(this DBText txt, Point3dCollection pts, double extra = 0)
+        public static void Boundary(this DBText txt, Point3dCollection pts, double extra = 0)
         { 
 
             if (txt.Bounds.HasValue && txt.Visible)
