@@ -6,7 +6,7 @@ namespace SydeTiaTable
     public class GCell
     {
         internal GSettings Settings { get; set; }
-        internal Point3d TopLefPoint { get; set; }
+        internal Point3d TopLeftPoint { get; set; }
         internal GColumn Column { get; set; }
         internal GRow Row { get; set; }
         internal ObjectId BlockTableRecord { get; set; }
@@ -48,7 +48,7 @@ namespace SydeTiaTable
                     //while the next cell is merged, just start or count up the merge
                     if (!mergeStarted)
                     {
-                        mergeTopLeft = TopLefPoint;
+                        mergeTopLeft = TopLeftPoint;
                         mergeWidth = Column.Width;
                         mergeStarted = true;
                     }
@@ -71,7 +71,7 @@ namespace SydeTiaTable
             if (drawDataBorder)
             {
                 //this is the division between to cells, so it can be missing if they are merged
-                Line borderLine = LineToRightOfCell(TopLefPoint, Column.Width, Row.Height, Settings.LayerId, Settings.DataLineColor);
+                Line borderLine = LineToRightOfCell(TopLeftPoint, Column.Width, Row.Height, Settings.LayerId, Settings.DataLineColor);
                 btr.AppendEntity(borderLine);
                 trans.AddNewlyCreatedDBObject(borderLine, true);
             }
@@ -147,7 +147,7 @@ namespace SydeTiaTable
 
         private Point3d GetTextPoint()
         {
-            Point3d textPoint = new Point3d(TopLefPoint.X, TopLefPoint.Y - (Row.Height / 2), 0);
+            Point3d textPoint = new Point3d(TopLeftPoint.X, TopLeftPoint.Y - (Row.Height / 2), 0);
             if (mergeStarted)
                 textPoint = new Point3d(mergeTopLeft.X, mergeTopLeft.Y - (Row.Height / 2), 0);
 

@@ -33,10 +33,10 @@ namespace SydeTiaTable
         }
 
         #region Adders
-        public void AddToBtr(Database db, ObjectId BtrId, Point3d topLeftPiont)
+        public void AddToBtr(Database db, ObjectId BtrId, Point3d topLeftPoint)
         {
             BlockTableRecord = BtrId;
-            TopLeftPoint = topLeftPiont;
+            TopLeftPoint = topLeftPoint;
             CreateBtr(db);
         }
 
@@ -97,23 +97,23 @@ namespace SydeTiaTable
             lines.Add(borderLine);
 
             if (Settings.ShowTitleRow)
-                lines.Add(GetLline(TitleRow.TopLeftPoint, Settings.BorderLineColor));
+                lines.Add(GetLine(TitleRow.TopLeftPoint, Settings.BorderLineColor));
 
             if (Settings.ShowHeaderRow)
-                lines.Add(GetLline(HeaderRow.TopLeftPoint, Settings.BorderLineColor));
+                lines.Add(GetLine(HeaderRow.TopLeftPoint, Settings.BorderLineColor));
 
             bool isFirstRow = true;
             foreach (GRow row in DataRows)
             {
                 if (isFirstRow)
-                    lines.Add(GetLline(row.TopLeftPoint, Settings.BorderLineColor));
+                    lines.Add(GetLine(row.TopLeftPoint, Settings.BorderLineColor));
                 else
-                    lines.Add(GetLline(row.TopLeftPoint, Settings.DataLineColor));
+                    lines.Add(GetLine(row.TopLeftPoint, Settings.DataLineColor));
                 isFirstRow = false;
             }
 
 
-            lines.Add(GetLline(new Point3d(nextPoint.X, TopLeftPoint.Y - TotalHeight, 0), Settings.BorderLineColor));
+            lines.Add(GetLine(new Point3d(nextPoint.X, TopLeftPoint.Y - TotalHeight, 0), Settings.BorderLineColor));
 
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
@@ -129,7 +129,7 @@ namespace SydeTiaTable
             }
         }
 
-        internal Line GetLline(Point3d startPoint, int color)
+        internal Line GetLine(Point3d startPoint, int color)
         {
             Line borderLine = new Line(startPoint, new Point3d(startPoint.X + TotalWidth, startPoint.Y, 0));
             borderLine.LayerId = Settings.LayerId;
@@ -264,7 +264,7 @@ namespace SydeTiaTable
                 cell.Settings = Settings;
                 cell.Row = row;
                 cell.Column = Columns[i];
-                cell.TopLefPoint = nextPoint;
+                cell.TopLeftPoint = nextPoint;
                 nextPoint = new Point3d(nextPoint.X + cell.Column.Width, nextPoint.Y, 0);
                 i++;
             }
