@@ -55,23 +55,23 @@ namespace BelneNia
         }
         public static List<Jacket> GetJackets(string file)
         {
-            List<Jacket> jrules = new List<Jacket>();
+            List<Jacket> jackets = new List<Jacket>();
             string[] lines = File.ReadAllLines(file);
-            if (lines == null || lines.Count() < 3) return jrules;
+            if (lines == null || lines.Count() < 3) return jackets;
             for (int i = 0; i < lines.Length; i++)
             {
                 if (lines[i].ToUpper().StartsWith("PART:"))
                 {
                     if (i + 2 >= lines.Length) break;
-                    Jacket jr = new Jacket(lines[i], lines[++i], lines[++i]);
+                    Jacket jacket = new Jacket(lines[i], lines[++i], lines[++i]);
                     while (i + 1 < lines.Length && lines[i + 1].ToUpper().StartsWith("RULE:"))
                     {
-                        jr.Rules.Add(new JRule(lines[++i]));
+                        jacket.Rules.Add(new JRule(lines[++i]));
                     }
-                    jrules.Add(jr);
+                    jackets.Add(jacket);
                 }
             }
-            return jrules;
+            return jackets;
         }
     }
 }

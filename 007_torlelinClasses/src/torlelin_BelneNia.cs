@@ -109,7 +109,7 @@ namespace BelneNia
         }
 
         [CommandMethod("Quavavan_PaletteCommand")]
-        public static void Quavavan_SymbolBlocksSecond()
+        public static void Quavavan_PaletteCommand()
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
 
@@ -275,8 +275,7 @@ namespace BelneNia
         }
         private static void AppendToFile(string fileName, string blockName)
         {
-            bool tBoo = InFile(fileName, blockName);
-            if (!tBoo)
+            if (!InFile(fileName, blockName))
             {
                 StreamWriter sw = new StreamWriter(fileName, true);
                 sw.WriteLine(blockName);

@@ -18,10 +18,10 @@ namespace BelneNia
         private static List<string> GetFamilies(string line)
         {
             List<string> families = new List<string>();
-            SetFaimilies(line, families);
+            SetFamilies(line, families);
             return families;
         }
-        private static void SetFaimilies(string line, List<string> families)
+        private static void SetFamilies(string line, List<string> families)
         {
             line = line.TrimStart("-- ".ToCharArray());
             int pos = line.IndexOf("-- ");
@@ -31,7 +31,7 @@ namespace BelneNia
                 return;
             }
             families.Add(line.Substring(0, pos - 1));
-            SetFaimilies(line.Substring(pos), families);
+            SetFamilies(line.Substring(pos), families);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace BelneNia
             string sym = blockName.StartsWith("Quavavan__") ? blockName.Substring("Quavavan__".Length) : blockName;
             int pos = sym.IndexOf("__");
             string symName = "";
-            if (pos >= 0 && sym.Count() > pos + 1) symName = "Symbol_" + sym.Substring(pos + 2);
+            if (pos >= 0 && sym.Length > pos + 1) symName = "Symbol_" + sym.Substring(pos + 2);
             return symName;
         }
         public static string GetTabName(string blockName)
@@ -25,7 +25,7 @@ namespace BelneNia
             int pos = sym.IndexOf("__");
             string symName = "";
             if (pos <= 0) return symName;
-            if (sym.Count() >= pos) symName = sym.Substring(0, pos);
+            if (sym.Length >= pos) symName = sym.Substring(0, pos);
             return symName;
         }
         public static void countSymbol(ref List<Symbol> symbols, string symbolName)

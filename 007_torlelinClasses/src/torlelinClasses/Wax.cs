@@ -14,11 +14,11 @@ namespace BelneNia
     {
         public static void OnAll()
         {
-            var ed = AC.DocumentManager.MdiActiveDocument;
-            PromptSelectionResult res = ed.Editor.SelectAll(GetSelectionFilter());
+            var doc = AC.DocumentManager.MdiActiveDocument;
+            PromptSelectionResult res = doc.Editor.SelectAll(GetSelectionFilter());
 
             if (res.Status != PromptStatus.OK || res.Value == null || res.Value.Count < 1) return;
-            using (Transaction trans = ed.Database.TransactionManager.StartTransaction())
+            using (Transaction trans = doc.Database.TransactionManager.StartTransaction())
             {
                 foreach (SelectedObject soRef in res.Value)
                 {
@@ -30,8 +30,8 @@ namespace BelneNia
         }
         public static void Toggle()
         {
-            var ed = AC.DocumentManager.MdiActiveDocument;
-            Database db = ed.Database;
+            var doc = AC.DocumentManager.MdiActiveDocument;
+            Database db = doc.Database;
             string val = "";
             if (torlelinFensanorAutomation.IsIr)
             {
@@ -101,8 +101,8 @@ namespace BelneNia
         }
         public static void OffGiven(ObjectId brId)
         {
-            var ed = AC.DocumentManager.MdiActiveDocument;
-            Database db = ed.Database;
+            var doc = AC.DocumentManager.MdiActiveDocument;
+            Database db = doc.Database;
             using (Transaction trans = db.TransactionManager.StartTransaction())
             {
                 BlockReference dBlockRef = (BlockReference)trans.GetObject(brId, OpenMode.ForRead);
@@ -137,11 +137,11 @@ namespace BelneNia
         }
         public static void Off()
         {
-            var ed = AC.DocumentManager.MdiActiveDocument;
-            PromptSelectionResult res = ed.Editor.SelectAll(GetSelectionFilter());
+            var doc = AC.DocumentManager.MdiActiveDocument;
+            PromptSelectionResult res = doc.Editor.SelectAll(GetSelectionFilter());
 
             if (res.Status != PromptStatus.OK || res.Value == null || res.Value.Count < 1) return;
-            using (Transaction trans = ed.Database.TransactionManager.StartTransaction())
+            using (Transaction trans = doc.Database.TransactionManager.StartTransaction())
             {
                 foreach (SelectedObject soRef in res.Value)
                 {
