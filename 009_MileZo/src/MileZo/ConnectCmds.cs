@@ -46,32 +46,32 @@ namespace MileZo
         public static void Quavavan_ConnectThree()
         {
             Document doc = app.DocumentManager.MdiActiveDocument;
-            ObjectId ltYpeId = Styles.Styles.GetCustomLinetype(doc.Database, "LV");
-            DoConnection(ltYpeId, 4);
+            ObjectId linetypeId = Styles.Styles.GetCustomLinetype(doc.Database, "LV");
+            DoConnection(linetypeId, 4);
         }
 
         [CommandMethod("Quavavan_ConnectTwo")]
         public static void Quavavan_ConnectTwo()
         {
             Document doc = app.DocumentManager.MdiActiveDocument;
-            ObjectId ltYpeId = Styles.Styles.GetCustomLinetype(doc.Database, "NX Network");
-            DoConnection(ltYpeId, 6);
+            ObjectId linetypeId = Styles.Styles.GetCustomLinetype(doc.Database, "NX Network");
+            DoConnection(linetypeId, 6);
         }
 
         [CommandMethod("Quavavan_ConnectCurrent")]
         public static void Quavavan_ConnectCurrent()
         {
             Document doc = app.DocumentManager.MdiActiveDocument;
-            ObjectId ltYpeId = ObjectId.Null;
-            DoConnection(ltYpeId, -1);
+            ObjectId linetypeId = ObjectId.Null;
+            DoConnection(linetypeId, -1);
         }
 
         [CommandMethod("MileZo")]
         public static void MileZo()
         {
             Document doc = app.DocumentManager.MdiActiveDocument;
-            ObjectId ltYpeId = Styles.Styles.GetCustomLinetype(doc.Database, "CAT5");
-            DoConnection(ltYpeId, 3);
+            ObjectId linetypeId = Styles.Styles.GetCustomLinetype(doc.Database, "CAT5");
+            DoConnection(linetypeId, 3);
         }
 
         private static void DoConnection(ObjectId linetypeId, int colorIndex)
@@ -139,12 +139,12 @@ namespace MileZo
         {
             SelectionSet ss = Select.Object(Select.FilterType.EntGeneral, "Select the parent symbol");
             if(ss == null) return ObjectId.Null;
-            ObjectId symbolId = GetParrentId(ss);
+            ObjectId symbolId = GetParentId(ss);
             if (symbolId == ObjectId.Null) return ObjectId.Null;
             return symbolId;
         }
 
-        private static ObjectId GetParrentId(SelectionSet ss)
+        private static ObjectId GetParentId(SelectionSet ss)
         {
             ObjectIdCollection symbolIds = GetSymbolIds(ss);
             if(symbolIds.Count != 1)
@@ -334,9 +334,9 @@ namespace MileZo
             return new Point2d(pPt.X + dDist * Math.Cos(dAng), pPt.Y + dDist * Math.Sin(dAng));
         }
 
-        private static ObjectId LoadLinetype(string sLineTypName = "Continuous")
+        private static ObjectId LoadLinetype(string lineTypeName = "Continuous")
         {
-            ObjectId LineTeId = ObjectId.Null;
+            ObjectId lineTypeId = ObjectId.Null;
             Database db = HostApplicationServices.WorkingDatabase;
 
             // Load the Linetype
@@ -345,15 +345,15 @@ namespace MileZo
                 Autodesk.AutoCAD.DatabaseServices.LinetypeTable acLineTypeTbl;
                 acLineTypeTbl = lTrans.GetObject(db.LinetypeTableId, OpenMode.ForRead) as LinetypeTable;
 
-                if (acLineTypeTbl.Has(sLineTypName) == false)
+                if (acLineTypeTbl.Has(lineTypeName) == false)
                 {
-                    db.LoadLineTypeFile(sLineTypName, "acad.lin");
+                    db.LoadLineTypeFile(lineTypeName, "acad.lin");
                 }
-                if(acLineTypeTbl.Has(sLineTypName)) LineTeId = acLineTypeTbl[sLineTypName];
-                else LineTeId = acLineTypeTbl["Continuous"];
+                if(acLineTypeTbl.Has(lineTypeName)) lineTypeId = acLineTypeTbl[lineTypeName];
+                else lineTypeId = acLineTypeTbl["Continuous"];
                 lTrans.Commit();
             }
-            return LineTeId;
+            return lineTypeId;
         }
 
         internal static void ShowMessage(string msg)
