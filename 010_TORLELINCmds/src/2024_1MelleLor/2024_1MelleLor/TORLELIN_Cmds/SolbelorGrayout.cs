@@ -12,12 +12,12 @@ namespace MelleLor
     {
 
         [CommandMethod("MelleLor")]
-        public static void Quavavan_Gayout()
+        public static void Quavavan_Grayout()
         {
             ObjectId layerId = CreateGrayLayer();
             BtrEntitiesToByBlock();
-            MsEntititesToByLayer();
-            MsEntitisToGrayLayer(layerId);
+            MsEntitiesToByLayer();
+            MsEntitiesToGrayLayer(layerId);
         }
 
         private static void BtrEntitiesToByBlock()
@@ -86,7 +86,7 @@ namespace MelleLor
             }
         }
 
-        public static void MsEntitisToGrayLayer(ObjectId layerId)
+        public static void MsEntitiesToGrayLayer(ObjectId layerId)
         {
             Database db = HostApplicationServices.WorkingDatabase;
             using (Transaction trans = db.TransactionManager.StartTransaction())
@@ -149,7 +149,7 @@ namespace MelleLor
             return retId;
         }
 
-        private static void MsEntititesToByLayer()
+        private static void MsEntitiesToByLayer()
         {
             Database db = HostApplicationServices.WorkingDatabase;
             using (Transaction trans = db.TransactionManager.StartTransaction())
