@@ -124,7 +124,7 @@ namespace MelleLor
                 {
                     lt.UpgradeOpen();
                     string grayLayerName = "HBAGrayout";
-                    if (true == lt.Has(grayLayerName))
+                    if (lt.Has(grayLayerName))
                     {
                          return lt[grayLayerName];
                     }
@@ -138,7 +138,7 @@ namespace MelleLor
                         ltr.IsLocked = false;
                         ltr.IsPlottable = true;
                         ltr.LineWeight = LineWeight.LineWeight005;
-                        ltr.Color = Color.FromColorIndex(ColorMethod.ByAci, (short)9); // Lightest gray
+                        ltr.Color = Color.FromColorIndex(ColorMethod.ByAci, 9); // Lightest gray
                         retId = lt.Add(ltr);
                         trans.AddNewlyCreatedDBObject(ltr, true);
                     }
