@@ -92,7 +92,7 @@ namespace DranoRix
             }
             if (changedIds != null && changedIds.Count > 0)
             {
-                ScaleRages(doc, changedIds);
+                ScaleRanges(doc, changedIds);
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Editor.Command("Regen");
             }
         }
@@ -183,7 +183,7 @@ namespace DranoRix
                 newbr.Rotation = rotation;
                 newbId = ((BlockTableRecord)trans.GetObject(ownerId, OpenMode.ForWrite)).AppendEntity(newbr);
                 trans.AddNewlyCreatedDBObject(newbr, true);
-                AddAttributeRefernces(trans, btrId, newbr);
+                AddAttributeReferences(trans, btrId, newbr);
                 SetAttributeValues(trans, newbr, attValues);
                 SetVisibility(newbr, vis);
             }
@@ -286,7 +286,7 @@ namespace DranoRix
             return btrId;
         }
 
-        private static void AddAttributeRefernces(Transaction trans, ObjectId btrId, BlockReference br)
+        private static void AddAttributeReferences(Transaction trans, ObjectId btrId, BlockReference br)
         {
             BlockTableRecord btr = (BlockTableRecord)trans.GetObject(btrId, OpenMode.ForRead);
             foreach (ObjectId oid in btr)
@@ -482,7 +482,7 @@ namespace DranoRix
             return ids;
         }
 
-        private static void ScaleRages(Document doc, ObjectIdCollection oids)
+        private static void ScaleRanges(Document doc, ObjectIdCollection oids)
         {
             double scaleUserr3 = doc.Database.Userr3;
             if (scaleUserr3 == 0.0) scaleUserr3 = 1.0;
