@@ -38,7 +38,7 @@ namespace DranoRix
                 foreach (ObjectId oid in bt)
                 {
                     BlockTableRecord btr = (BlockTableRecord)tran.GetObject(oid, OpenMode.ForRead);
-                    if (btr.IsDynamicBlock == false)
+                    if (!btr.IsDynamicBlock)
                     {
                         continue;
                     }
@@ -47,7 +47,7 @@ namespace DranoRix
                     {
                         continue;
                     }
-                    if (IsRadio(tran, btr) == false)
+                    if (!IsRadio(tran, btr))
                     {
                         continue;
                     }
@@ -239,9 +239,9 @@ namespace DranoRix
 
                 object data = null;
 
-                for (int i = 0; i < ((object[])prop.GetAllowedValues()).Count(); i++)
+                for (int i = 0; i < prop.GetAllowedValues().Count(); i++)
                 {
-                    data = ((object[])prop.GetAllowedValues())[i];
+                    data = prop.GetAllowedValues()[i];
                     if (data.ToString() == value)
                     {
                         break;
@@ -371,7 +371,7 @@ namespace DranoRix
             foreach (ObjectId oid in bt)
             {
                 BlockTableRecord btr = (BlockTableRecord)trans.GetObject(oid, OpenMode.ForRead);
-                if (btr.IsDynamicBlock == false)
+                if (!btr.IsDynamicBlock)
                 {
                     continue;
                 }
