@@ -57,7 +57,7 @@ namespace MelviTo
             {
                 BlockReference block = (BlockReference)acTrans.GetObject(LastEntity.Value[0].ObjectId, OpenMode.ForRead);
 
-                if (Scale.QuavavanBlock(acTrans, block) == false)
+                if (!Scale.QuavavanBlock(acTrans, block))
                     return;
 
                 BlockTableRecord bt_record = (BlockTableRecord)acTrans.GetObject(block.BlockTableRecord, OpenMode.ForRead);
