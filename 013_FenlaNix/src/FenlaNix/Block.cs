@@ -320,7 +320,7 @@ namespace FenlaNix
                     if (objId.ObjectClass.Name == "AcDbAttributeDefinition")
                     {
                         isDynBlock = true;
-                        AttributeDefinition attDef = (AttributeDefinition)trans.GetObject(objId, OpenMode.ForRead); ;
+                        AttributeDefinition attDef = (AttributeDefinition)trans.GetObject(objId, OpenMode.ForRead);
                         AttributeDefinition attdef = GetAttDef(trans, subSymBtr, attDef);
                         blockBtr.AppendEntity(attdef);
                         trans.AddNewlyCreatedDBObject(attdef, true);
@@ -507,8 +507,7 @@ namespace FenlaNix
 
                 // Take clone and center in at 0,0
                 Vector3d vect = new Vector3d(cntPnt.X * -1, cntPnt.Y * -1, 0);
-                Matrix3d trans_x_matrix = new Matrix3d();
-                trans_x_matrix = Matrix3d.Displacement(vect);
+                Matrix3d trans_x_matrix = Matrix3d.Displacement(vect);
 
                 foreach (ObjectId id in btr)
                 {

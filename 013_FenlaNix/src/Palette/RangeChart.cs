@@ -120,7 +120,7 @@ namespace FenlaNix
                 {
                     Entity ent = (Entity)DBObject;
                     ent.UpgradeOpen();
-                    ent.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByBlock, (short)0);
+                    ent.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByBlock, 0);
                     ent.DowngradeOpen();
                 }
                     

@@ -44,7 +44,7 @@ namespace FenlaNix
                 if (selectedObject.ObjectId.ObjectClass.Name != "AcDbBlockReference")
                 {
                     continue;
-                };
+                }
 
                 using (BlockReference blockReference = (BlockReference)trans.GetObject(selectedObject.ObjectId, OpenMode.ForRead))
                 {
@@ -54,7 +54,7 @@ namespace FenlaNix
                     else if (blockReference.Name.ToUpper() == irName.ToUpper()) States.IrSS = MakeSelectionSet(blockReference.Id);
                     else if (blockReference.Name.ToUpper() == outsideName.ToUpper()) States.OutsideRadioSS = MakeSelectionSet(blockReference.Id);
                     else if (blockReference.Name.ToUpper() == insideName.ToUpper()) States.InsideRadioSS = MakeSelectionSet(blockReference.Id);
-                };
+                }
             }
             psr.Value.Dispose();
 
