@@ -261,7 +261,7 @@ namespace FenlaNix
                         //*******************************************************       
 
                         //Add custom Attributes
-                        bool convert = ConvertAttributeDefenitionsToAttribures(trans, symBlock, symBtrId);
+                        bool convert = ConvertAttributeDefinitionsToAttributes(trans, symBlock, symBtrId);
                         if (!convert)
                             ConvertTextObjectToAttributes(trans, symBlock, symBtrId);
                         AddConstantAttribute(trans, symBlock, "Description", symChart.Symbols[torlelinFenlaNix.symbolIndex].Description);
@@ -310,16 +310,16 @@ namespace FenlaNix
             }
         }
 
-        static bool ConvertAttributeDefenitionsToAttribures(Transaction trans, BlockTableRecord blockBtr, ObjectId subSymBtrId)
+        static bool ConvertAttributeDefinitionsToAttributes(Transaction trans, BlockTableRecord blockBtr, ObjectId subSymBtrId)
         {
-            bool isDynBlock = false;
+            bool hasAttributeDefinitions = false;
             using (BlockTableRecord subSymBtr = (BlockTableRecord)trans.GetObject(subSymBtrId, OpenMode.ForRead))
             {                
                 foreach (ObjectId objId in subSymBtr)
                 {                    
                     if (objId.ObjectClass.Name == "AcDbAttributeDefinition")
                     {
-                        isDynBlock = true;
+                        hasAttributeDefinitions = true;
                         AttributeDefinition attDef = (AttributeDefinition)trans.GetObject(objId, OpenMode.ForRead);
                         AttributeDefinition attdef = GetAttDef(trans, subSymBtr, attDef);
                         blockBtr.AppendEntity(attdef);
@@ -329,7 +329,7 @@ namespace FenlaNix
                     }
                 }                
             }
-            return isDynBlock;
+            return hasAttributeDefinitions;
         }   
         
         static double GetRadiusOfFirstCircleFound(Transaction trans, DBObjectCollection oids)

@@ -12,7 +12,7 @@ namespace FenlaNix
         public string Name { get; set; }
         public double Width { get; set; }
         public double Height { get; set; }
-        public double TextBoxWidh { get; set; }
+        public double TextBoxWidth { get; set; }
         public double TitleHeight { get; set; }
         public Point3d Location { get; set; }
         public Header(string headerText, Point3d alignPoint)
@@ -21,7 +21,7 @@ namespace FenlaNix
             Name = GetName(headerText);
             Width = GetWidth(GetSize(headerText));
             Height = GetHeight(GetSize(headerText));
-            TextBoxWidh = GetTextBoxWidth(headerText);
+            TextBoxWidth = GetTextBoxWidth(headerText);
             TitleHeight = GetTitleHeight(headerText);
             Location = alignPoint;
         }

@@ -168,7 +168,7 @@ namespace FenlaNix
         }
         private static void SetObjectCollectionFromBox(
             Transaction trans, Point3d TopLeftPoint, double width, double height, 
-            ref DBObjectCollection symbol, ref DBObjectCollection wipdout, ref Point3d centerPnt, ref Point3d rangePnt)
+            ref DBObjectCollection symbol, ref DBObjectCollection wipeouts, ref Point3d centerPnt, ref Point3d rangePnt)
         {
             Point3d point1 = new Point3d(TopLeftPoint.X, TopLeftPoint.Y - height, 0);
             Point3d point2 = new Point3d(TopLeftPoint.X + width, TopLeftPoint.Y, 0);
@@ -184,7 +184,7 @@ namespace FenlaNix
                     continue;
                 }
                 if (item.Id.ObjectClass.Name == "AcDbWipeout")
-                    wipdout.Add(item);
+                    wipeouts.Add(item);
                 else
                 {
                     if (item.Id.ObjectClass.Name == "AcDbText")

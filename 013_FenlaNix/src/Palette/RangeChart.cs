@@ -70,16 +70,16 @@ namespace FenlaNix
             SelectionSet ss = Select.AllObjects(lowerLeft, upperRight, false, Select.FilterType.text);
             if (ss == null || ss.Count < 1) return "";
 
-            DBText DBText = null;
+            DBText text = null;
             foreach (SelectedObject objId in ss)
             {
-                DBText = (DBText)trans.GetObject(objId.ObjectId, OpenMode.ForRead);
-                if (DBText == null) continue;
+                text = (DBText)trans.GetObject(objId.ObjectId, OpenMode.ForRead);
+                if (text == null) continue;
                 else break;
             }
-            if (DBText == null) return "";
+            if (text == null) return "";
 
-            return DBText.TextString;
+            return text.TextString;
         }
 
         private static List<Point3d> GetTopLeftPoints( Header header)
@@ -115,17 +115,17 @@ namespace FenlaNix
 
             foreach (SelectedObject objId in ss)
             {
-                DBObject DBObject = trans.GetObject(objId.ObjectId, OpenMode.ForRead);
+                DBObject obj = trans.GetObject(objId.ObjectId, OpenMode.ForRead);
                 if ( colorByBlock)
                 {
-                    Entity ent = (Entity)DBObject;
+                    Entity ent = (Entity)obj;
                     ent.UpgradeOpen();
                     ent.Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByBlock, 0);
                     ent.DowngradeOpen();
                 }
                     
-                if (DBObject == null) continue;
-                range.Add(DBObject);
+                if (obj == null) continue;
+                range.Add(obj);
             }
 
             return;

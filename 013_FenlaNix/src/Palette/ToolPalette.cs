@@ -60,9 +60,9 @@ namespace FenlaNix
 
         }
 
-        public static void WriteTabs(XmlWriter writer, ToolPalette @this, DirectoryInfo folder)
+        public static void WriteTabs(XmlWriter writer, ToolPalette palette, DirectoryInfo folder)
         {
-            foreach (var cTab in @this.Tabs)
+            foreach (var cTab in palette.Tabs)
             {
                 writer.WriteStartElement("Palette");
                 writer.WriteAttributeString("Revision", "20.0.1");
