@@ -56,8 +56,8 @@ namespace ZipLibrary
             var tempFolderInfo = new DirectoryInfo(@"c:\ProgramData\SydeTia\Quavavan\Temp\");
             tempFolderInfo.Create();
             // Make the filename
-            DateTime testDay = DateTime.Now;
-            string tempDateTimeString = string.Format("{0}{1}{2}", testDay.Year.ToString().Substring(2), testDay.Month.ToString("00"), testDay.Day.ToString("00"));
+            DateTime today = DateTime.Now;
+            string tempDateTimeString = string.Format("{0}{1}{2}", today.Year.ToString().Substring(2), today.Month.ToString("00"), today.Day.ToString("00"));
             var fileInQuestionInfo =
                 new FileInfo(Path.Combine(tempFolderInfo.FullName, $"ToolPalettes{tempDateTimeString}.zip"));
             // delete it if it already exists
@@ -90,13 +90,13 @@ namespace ZipLibrary
             // Make sure its a zip file
             if (selectedFileInfo.Extension.ToUpper() != ".ZIP")
             {
-                ShowExlamMessage("You must select a ZIP file.\nProgram Canceled");
+                ShowExclamationMessage("You must select a ZIP file.\nProgram Canceled");
                 return null;
             }
             // Check the filename
             if (!selectedFileInfo.Name.ToUpper().StartsWith("TOOLPALETTES"))
             {
-                ShowExlamMessage("You must select a ToolPalettes file.\nProgram Canceled");
+                ShowExclamationMessage("You must select a ToolPalettes file.\nProgram Canceled");
                 return null;
             }
             return selectedFileInfo;
@@ -114,7 +114,7 @@ namespace ZipLibrary
             // Check the name first
             if (selectedFileInfo.Name.ToUpper() != "MASTERSYMBOLTABLES.DWG")
             {
-                ShowExlamMessage("You must select the MasterSymbolTables drawing.\nProgram Canceled");
+                ShowExclamationMessage("You must select the MasterSymbolTables drawing.\nProgram Canceled");
                 return null;
             }
             return selectedFileInfo;
@@ -130,7 +130,7 @@ namespace ZipLibrary
                 di.Delete();
             }
         }
-        internal static void ShowExlamMessage(string msg)
+        internal static void ShowExclamationMessage(string msg)
         {
             System.Windows.Forms.MessageBox.Show(msg,"Automation",MessageBoxButtons.OK,MessageBoxIcon.Exclamation);
         }
