@@ -15,19 +15,19 @@ namespace OnelineDrawing
         public Symbol SymbolDevice { get; set; }
         public ObjectId BrId { get; set; }
         public Point3d Location { get; set; }
-        public List<string> VisibiltyStates { get; set; }
+        public List<string> VisibilityStates { get; set; }
         public List<Port> Ports { get; set; }
         public Extents2d Extents { get; set; }
 
         public OnelineBlk()
         {
-            VisibiltyStates = new List<string>();
+            VisibilityStates = new List<string>();
             Ports = new List<Port>();
             Extents = new Extents2d();
         }
 
 
-        public void SetVisiblity(Database side, string visibilityState)
+        public void SetVisibility(Database side, string visibilityState)
         {
             using (Transaction tr = side.TransactionManager.StartTransaction())
             {
@@ -77,7 +77,7 @@ namespace OnelineDrawing
                 BrId = objId,
                 Location = insertPoint,
                 SymbolDevice = symbol,
-                VisibiltyStates = visibilityStates,
+                VisibilityStates = visibilityStates,
                 Ports = new List<Port>(),
                 Extents = GetExtents(side, objId)
             };

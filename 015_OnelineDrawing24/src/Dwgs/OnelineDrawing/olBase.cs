@@ -10,7 +10,7 @@ namespace OnelineDrawing
 {
     class olBase
     {
-        public static Point3d MoveSmartPortSwithes(Database db, bool isUp
+        public static Point3d MoveSmartPortSwitches(Database db, bool isUp
                                                                 , int numberOfPortsUsedAfterThisOne
                                                                 , Point3d location
                                                                 , double distToMoveToTheRight
@@ -143,9 +143,9 @@ namespace OnelineDrawing
 
         internal static void MoveSmartPortDeviceVertical(Database db, bool isUp
                                                     , int numberOfPortsUsedAfterThisOne
-                                                    , ref OnelineBlk olSenser)
+                                                    , ref OnelineBlk olSensor)
         {
-            Point3d pntFrom = olSenser.Location;
+            Point3d pntFrom = olSensor.Location;
             Point3d pntTo = Point3d.Origin;
             double dist = 0;
 
@@ -158,55 +158,55 @@ namespace OnelineDrawing
             dist += numberOfPortsUsedAfterThisOne * SymbolMan.Port.distBetweenSmartPortRows;
             if (isUp)
             {
-                dist += System.Math.Abs(pntFrom.Y - olSenser.Extents.MinPoint.Y);
+                dist += System.Math.Abs(pntFrom.Y - olSensor.Extents.MinPoint.Y);
                 pntTo = new Point3d(pntFrom.X, pntFrom.Y + dist, 0);
             }
             else
             {
-                dist += System.Math.Abs(pntFrom.Y - olSenser.Extents.MaxPoint.Y);
+                dist += System.Math.Abs(pntFrom.Y - olSensor.Extents.MaxPoint.Y);
                 pntTo = new Point3d(pntFrom.X, pntFrom.Y - dist, 0);
             }
 
             pntTo = new Point3d(pntTo.X + 3, pntTo.Y, 0);
 
 
-            MoveObject(db, olSenser.BrId, pntFrom, pntTo);
+            MoveObject(db, olSensor.BrId, pntFrom, pntTo);
 
 
-            olSenser.Location = olSenser.Location.ParallelPoint(pntFrom, pntTo);
-            olSenser.Extents = new Extents2d(
-                            olSenser.Extents.MinPoint.ParallelPoint(pntFrom.To2d(), pntTo.To2d()),
-                            olSenser.Extents.MaxPoint.ParallelPoint(pntFrom.To2d(), pntTo.To2d()));
+            olSensor.Location = olSensor.Location.ParallelPoint(pntFrom, pntTo);
+            olSensor.Extents = new Extents2d(
+                            olSensor.Extents.MinPoint.ParallelPoint(pntFrom.To2d(), pntTo.To2d()),
+                            olSensor.Extents.MaxPoint.ParallelPoint(pntFrom.To2d(), pntTo.To2d()));
             List<Port> newPorts = new List<Port>();
-            foreach (Port port in olSenser.Ports)
+            foreach (Port port in olSensor.Ports)
             {
                 newPorts.Add(new Port(port.Name, port.Number,
                     port.Point.ParallelPoint(pntFrom, pntTo)));
             };
-            olSenser.Ports = newPorts;
+            olSensor.Ports = newPorts;
         }
 
         internal static void MoveToCenter(Database db, double gap
-                                                    , ref OnelineBlk olSenser, ref double bottomY)
+                                                    , ref OnelineBlk olSensor, ref double bottomY)
         {
-            Point3d pntFrom = olSenser.Extents.MaxPoint.To3d();
+            Point3d pntFrom = olSensor.Extents.MaxPoint.To3d();
             Point3d pntTo = new Point3d(pntFrom.X, bottomY - gap, 0);
 
-            MoveObject(db, olSenser.BrId, pntFrom, pntTo);
+            MoveObject(db, olSensor.BrId, pntFrom, pntTo);
 
 
-            olSenser.Location = olSenser.Location.ParallelPoint(pntFrom, pntTo);
-            bottomY = olSenser.Extents.MinPoint.ParallelPoint(pntFrom.To2d(), pntTo.To2d()).Y;
-            olSenser.Extents = new Extents2d(
-                            olSenser.Extents.MinPoint.ParallelPoint(pntFrom.To2d(), pntTo.To2d()),
-                            olSenser.Extents.MaxPoint.ParallelPoint(pntFrom.To2d(), pntTo.To2d()));
+            olSensor.Location = olSensor.Location.ParallelPoint(pntFrom, pntTo);
+            bottomY = olSensor.Extents.MinPoint.ParallelPoint(pntFrom.To2d(), pntTo.To2d()).Y;
+            olSensor.Extents = new Extents2d(
+                            olSensor.Extents.MinPoint.ParallelPoint(pntFrom.To2d(), pntTo.To2d()),
+                            olSensor.Extents.MaxPoint.ParallelPoint(pntFrom.To2d(), pntTo.To2d()));
             List<Port> newPorts = new List<Port>();
-            foreach (Port port in olSenser.Ports)
+            foreach (Port port in olSensor.Ports)
             {
                 newPorts.Add(new Port(port.Name, port.Number,
                     port.Point.ParallelPoint(pntFrom, pntTo)));
             };
-            olSenser.Ports = newPorts;
+            olSensor.Ports = newPorts;
         }
 
         internal static int NumberOfComConnections(Symbol symbol)
@@ -251,14 +251,14 @@ namespace OnelineDrawing
             return (symbol.GroupName.ToUpper() == groupName.ToUpper());
         }
 
-        internal static void SetVisiblity(Database db, OnelineBlk onelineBlk, int index)
+        internal static void SetVisibility(Database db, OnelineBlk onelineBlk, int index)
         {
-            var visibilty = onelineBlk.VisibiltyStates.FirstOrDefault(v => v.EndsWith(index.ToString()));
+            var visibility = onelineBlk.VisibilityStates.FirstOrDefault(v => v.EndsWith(index.ToString()));
 
-            if (string.IsNullOrEmpty(visibilty))
+            if (string.IsNullOrEmpty(visibility))
                 return;
 
-            onelineBlk.SetVisiblity(db, visibilty);
+            onelineBlk.SetVisibility(db, visibility);
         }
 
         public static ObjectId AddConnectionBetween(Database db, OnelineRmCtrlerBlk olRmCtrler, OnelineBlk oneline, int index
@@ -288,7 +288,7 @@ namespace OnelineDrawing
             return oid;
         }
 
-        public static List<ObjectId> AddConnectionBetweenSmartPortAndSwithes(Database db,
+        public static List<ObjectId> AddConnectionBetweenSmartPortAndSwitches(Database db,
                                                 Point3d pnt0, Point3d pnt1, Point3d pnt2, bool isUp, string linetypeName)
         {
             var ret = new List<ObjectId>();

@@ -24,7 +24,7 @@ namespace OnelineDrawing
             }
             olRmCtrler.ExtentsCollection.Add(extended.Extents);
             olRmCtrler.ObjectCollection.Add(extended.BrId);
-            SetVisiblity(db, extended, connections.Count);
+            SetVisibility(db, extended, connections.Count);
             return true;
         }
 

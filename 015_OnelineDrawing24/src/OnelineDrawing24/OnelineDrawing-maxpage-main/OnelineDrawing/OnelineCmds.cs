@@ -148,9 +148,9 @@ namespace OnelineDrawing
             List<Extents2d> extents = switches.Select(s => s.Extents).ToList();
             List<ObjectId> objects = switches.Select(s => s.BrId).ToList();
             bool isUp = connection.PortAtStart.IsUpper;
-            Vector3d shift = olRmCtrler.Location.GetVectorTo(olBase.MoveSmartPortSwithes(side, isUp, numberOfPortsUsedAfterThisOne,
+            Vector3d shift = olRmCtrler.Location.GetVectorTo(olBase.MoveSmartPortSwitches(side, isUp, numberOfPortsUsedAfterThisOne,
                                                                                          olRmCtrler.Location, 0, ref extents, ref objects));
-            List<ObjectId> lines = olBase.AddConnectionBetweenSmartPortAndSwithes(side, ConnectionPoint(switches.Last()) + shift,
+            List<ObjectId> lines = olBase.AddConnectionBetweenSmartPortAndSwitches(side, ConnectionPoint(switches.Last()) + shift,
                 olBase.GetPortPoint(olRmCtrler.Ports, connection.PortAtStart), ConnectionPoint(first) + shift, isUp, connection.LinetypeName);
             olRmCtrler.ExtentsCollection.AddRange(extents);
             olRmCtrler.ObjectCollection.AddRange(objects);

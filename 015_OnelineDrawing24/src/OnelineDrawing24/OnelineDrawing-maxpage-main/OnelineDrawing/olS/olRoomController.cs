@@ -22,7 +22,7 @@ namespace OnelineDrawing
             roomCtrlerBlk.ExtentsCollection.Add(roomCtrlerBlk.Extents);
             roomCtrlerBlk.ObjectCollection.Add(roomCtrlerBlk.BrId);
             int connectionsCount = ConnectionsThatCount(roomCtrlerBlk.SymbolDevice.ConnectionsOut);
-            SetVisiblity(db, roomCtrlerBlk, connectionsCount);
+            SetVisibility(db, roomCtrlerBlk, connectionsCount);
             
             return roomCtrlerBlk;
         }

@@ -120,7 +120,7 @@ namespace OnelineDrawing
                 BrId = brId,
                 Location = insertPoint ,
                 SymbolDevice = symbol,
-                VisibiltyStates = visibilityStates,
+                VisibilityStates = visibilityStates,
                 Ports = symbolPorts,
                 Extents = GetExtents(side, brId),
                 IsSmartPort = (symbol.Ports != null && symbol.Ports.Count > 0)
