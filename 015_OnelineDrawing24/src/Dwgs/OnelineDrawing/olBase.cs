@@ -182,7 +182,7 @@ namespace OnelineDrawing
             {
                 newPorts.Add(new Port(port.Name, port.Number,
                     port.Point.ParallelPoint(pntFrom, pntTo)));
-            };
+            }
             olSensor.Ports = newPorts;
         }
 
@@ -205,7 +205,7 @@ namespace OnelineDrawing
             {
                 newPorts.Add(new Port(port.Name, port.Number,
                     port.Point.ParallelPoint(pntFrom, pntTo)));
-            };
+            }
             olSensor.Ports = newPorts;
         }
 

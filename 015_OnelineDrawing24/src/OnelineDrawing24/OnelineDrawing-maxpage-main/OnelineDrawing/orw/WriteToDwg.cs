@@ -77,7 +77,7 @@ namespace OnelineDrawing
                 using (BlockTableRecord _BlockTableRecord = (BlockTableRecord)trans.GetObject(side.CurrentSpaceId, OpenMode.ForWrite))
                 {
                     BlockReference _BlockReference = new BlockReference(insertPnt, btrId);
-                    brId = (ObjectId)_BlockTableRecord.AppendEntity(_BlockReference);
+                    brId = _BlockTableRecord.AppendEntity(_BlockReference);
                     trans.AddNewlyCreatedDBObject(_BlockReference, true);
                 }
                 trans.Commit();
@@ -105,7 +105,7 @@ namespace OnelineDrawing
                 using (BlockTableRecord _BlockTableRecord = (BlockTableRecord)trans.GetObject(_BlockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite))
                 {
                     BlockReference _BlockReference = new BlockReference(insertPnt, btrId);
-                    brId = (ObjectId)_BlockTableRecord.AppendEntity(_BlockReference);
+                    brId = _BlockTableRecord.AppendEntity(_BlockReference);
                     trans.AddNewlyCreatedDBObject(_BlockReference, true);
                 }
                 trans.Commit();
@@ -143,7 +143,6 @@ namespace OnelineDrawing
                         ar.SetAttributeFromBlock( ad , br.BlockTransform );
                         ar.Position = ad.Position.TransformBy( br.BlockTransform );
                         ar.Justify = ad.Justify;
-                        ar.TextString = ad.TextString;
                         ar.TextString = ad.TextString;
                         try
                         {
