@@ -508,7 +508,7 @@ namespace DranoRix
                             continue;
                         }
                         Scaling.Scale.ScaleRange(trans, btr,doc.Database, inverseuserr3,scaleUserr3);
-                        Scaling.Scale.ScaleReferneces(trans, btr, ratio);
+                        Scaling.Scale.ScaleReferences(trans, btr, ratio);
                     }
                 }
                 trans.Commit();

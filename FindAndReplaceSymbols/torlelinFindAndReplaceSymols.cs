@@ -277,7 +277,7 @@ namespace FindAndReplaceSymbols
             {
                 //have not been scalled
                 Scaling.Scale.ScaleRange(trans, btr, db, deScale, destinationScale);
-                Scaling.Scale.ScaleReferneces(trans, btr, doubleScale);
+                Scaling.Scale.ScaleReferences(trans, btr, doubleScale);
             }
         }
     }

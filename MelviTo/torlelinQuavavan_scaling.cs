@@ -73,7 +73,7 @@ namespace MelviTo
                 else
                 {
                     Scale.ScaleRange(acTrans, bt_record, acCurDb, Decrease, factor);
-                    Scale.ScaleReferneces(acTrans, bt_record, Increase);
+                    Scale.ScaleReferences(acTrans, bt_record, Increase);
                 }
                 acTrans.Commit();
             }

@@ -68,7 +68,7 @@ namespace Scaling
                     }
 
                     ScaleRange(trans, btr, db, scFactor, dimScale);
-                    ScaleReferneces(trans, btr, scFactor2);
+                    ScaleReferences(trans, btr, scFactor2);
                
                 }
                 // Save changes
@@ -118,7 +118,7 @@ namespace Scaling
             }
 
         }
-        public static void ScaleReferneces(Transaction trans,BlockTableRecord btr, double scaleFactor)
+        public static void ScaleReferences(Transaction trans,BlockTableRecord btr, double scaleFactor)
         {
             foreach (ObjectId id in btr.GetBlockReferenceIds(true,true))
             {
