@@ -25,9 +25,9 @@ namespace OnelineDrawing
             double dist = 0;
 
             if (isUp)
-                dist = SymbolMan.Port.distToClearUpperSmarpPortCabnit;
+                dist = SymbolMan.Port.distToClearUpperSmartPortCabinet;
             else
-                dist = SymbolMan.Port.distToClearLowerSmarpPortCabnit;
+                dist = SymbolMan.Port.distToClearLowerSmartPortCabinet;
 
             dist++;
             dist += numberOfPortsUsedAfterThisOne * SymbolMan.Port.distBetweenSmartPortRows;
@@ -150,9 +150,9 @@ namespace OnelineDrawing
             double dist = 0;
 
             if (isUp)
-                dist = SymbolMan.Port.distToClearUpperSmarpPortCabnit;
+                dist = SymbolMan.Port.distToClearUpperSmartPortCabinet;
             else
-                dist = SymbolMan.Port.distToClearLowerSmarpPortCabnit;
+                dist = SymbolMan.Port.distToClearLowerSmartPortCabinet;
 
             dist++;
             dist += numberOfPortsUsedAfterThisOne * SymbolMan.Port.distBetweenSmartPortRows;

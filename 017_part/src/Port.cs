@@ -18,8 +18,8 @@ namespace SymbolMan
         }
 
         public static double distBetweenSmartPortRows = 6.000;
-        public static double distToClearUpperSmarpPortCabnit = 7.341;
-        public static double distToClearLowerSmarpPortCabnit = 9.9971;
+        public static double distToClearUpperSmartPortCabinet = 7.341;
+        public static double distToClearLowerSmartPortCabinet = 9.9971;
 
         public Port()
         {
