@@ -11,7 +11,7 @@ namespace SymbolMan
         public static bool IsClose(this Point3d pnt, Point3d point, double tolerance = 0.3)
         {
             double dist = pnt.DistanceTo(point);
-            return (dist <= tolerance) ? true : false;
+            return dist <= tolerance;
         }
 
         internal static Point3dCollection SelectionPoints(this Point3d point, double radius, int grans = 20)
@@ -31,7 +31,7 @@ namespace SymbolMan
         /// <summary>
         /// checks to verify that the point is ON a line that is shortened by addDist at both ends.
         /// </summary>
-        public static bool PointOn(this LineSegment3d segment, Point3d point, double addDist = 12.0f, double tolerance = 3.0)
+        public static bool PointOn(this LineSegment3d segment, Point3d point, double addDist = 12.0, double tolerance = 3.0)
         {
             Point2d grip1 = new Point2d(segment.StartPoint.X, segment.StartPoint.Y);
             Point2d grip2 = new Point2d(segment.EndPoint.X, segment.EndPoint.Y);

@@ -13,7 +13,7 @@ namespace SymbolMan
         public bool IsUpper { get
             {
                 char topIndication = Name.ToUpper().ToCharArray().Last();
-                return topIndication == 'A' ? true : false;
+                return topIndication == 'A';
             }
         }
 

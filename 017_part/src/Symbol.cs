@@ -170,7 +170,7 @@ namespace SymbolMan
                     AttributeDefinition attDef = trans.GetObject(entId, OpenMode.ForRead) as AttributeDefinition;
                     if (attDef == null) continue;
 
-                    if (attDef.Constant == true)
+                    if (attDef.Constant)
                     {
                         if (attDef.IsMTextAttributeDefinition)
                         {
