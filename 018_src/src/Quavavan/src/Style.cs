@@ -10,9 +10,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using Autodesk.AutoCAD.Runtime;
 
-using autocad = Autodesk.AutoCAD.DatabaseServices;
-using mygeometry = Autodesk.AutoCAD.Geometry;
-
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 
@@ -150,14 +147,14 @@ namespace Styles
             return result;
         }
 
-        static public autocad.ObjectId GetArcLayerId(autocad.Transaction trans, autocad.Database db)
+        static public ObjectId GetArcLayerId(Transaction trans, Database db)
         {        
             var layerName = "MileZo";
-            var result = autocad.ObjectId.Null;
+            var result = ObjectId.Null;
 
-            var layerTable = (autocad.LayerTable)trans.GetObject(db.LayerTableId, autocad.OpenMode.ForRead);
+            var layerTable = (LayerTable)trans.GetObject(db.LayerTableId, OpenMode.ForRead);
             if (layerTable.Has(layerName)) return layerTable[layerName];
-            var layerTableRecord = new autocad.LayerTableRecord();
+            var layerTableRecord = new LayerTableRecord();
             layerTableRecord.Name = layerName;
             layerTableRecord.IsFrozen = false;
             layerTableRecord.IsPlottable = true;
