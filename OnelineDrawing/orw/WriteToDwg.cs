@@ -84,7 +84,7 @@ namespace OnelineDrawing
             }
             using (Transaction trans = side.TransactionManager.StartTransaction())
             {
-                AddAttributeRefernces(trans, brId, btrId);
+                AddAttributeReferences(trans, brId, btrId);
                 trans.Commit();
             }
             return brId;
@@ -112,7 +112,7 @@ namespace OnelineDrawing
             }
             using (Transaction trans = side.TransactionManager.StartTransaction())
             {
-                AddAttributeRefernces(trans, brId, btrId);
+                AddAttributeReferences(trans, brId, btrId);
                 trans.Commit();
             }
             return brId;
@@ -128,7 +128,7 @@ namespace OnelineDrawing
         /// this needs the ObjectIdS of the BlockReferences...
         /// </summary>
         /// <param name="brId"></param>
-        private static void AddAttributeRefernces(Transaction trans, ObjectId brId, ObjectId btrId)
+        private static void AddAttributeReferences(Transaction trans, ObjectId brId, ObjectId btrId)
         {
             BlockTableRecord btr = (BlockTableRecord)trans.GetObject( btrId , OpenMode.ForRead );
             using ( BlockReference br = (BlockReference)trans.GetObject( brId , OpenMode.ForWrite ) )
