@@ -265,8 +265,8 @@ namespace FindAndReplaceSymbols
 
             BlockTableRecord btr = (BlockTableRecord)trans.GetObject(br.BlockTableRecord, OpenMode.ForRead);
 
-            bool hasbeenScaled = Scaling.Scale.BtrHasBeenScaled(trans, btr);
-            if (hasbeenScaled)
+            bool hasBeenScaled = Scaling.Scale.BtrHasBeenScaled(trans, btr);
+            if (hasBeenScaled)
             {
                 Matrix3d tmpMatrix = Matrix3d.Scaling(doubleScale, br.Position);
                 br.UpgradeOpen();
